@@ -1,0 +1,10 @@
+namespace DBDef
+{
+	/// <summary>
+	/// The only member, ARROW_1, is 0 and is also the default value.
+	/// </summary>
+	public enum VECTROSITY_ARROWS
+	{
+	   ARROW_1
+	}
+}

@@ -1,0 +1,744 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Steamworks;
+using Thea2.Common;
+using Thea2.Client;
+using UnityEngine;
+
+
+public class SteamManager : MonoBehaviour
+{
+	public static SteamManager Instance
+	{
+		get
+		{
+			if (SteamManager.instance == null)
+			{
+				SteamManager.instance = new GameObject("SteamManager").AddComponent<SteamManager>();
+			}
+			return SteamManager.instance;
+		}
+	}
+
+	private void OnDestroy()
+	{
+		if (SteamManager.instance != this)
+		{
+			return;
+		}
+		SteamManager.instance = null;
+	}
+
+	private void Awake()
+	{
+		SteamManager.instance = this;
+	}
+
+	private void Start()
+	{
+		bool flag = false;
+		string[] commandLineArgs = Environment.GetCommandLineArgs();
+		string text = string.Empty;
+		for (int i = 0; i < commandLineArgs.Length; i++)
+		{
+			text = string.Concat(new object[]
+			{
+				text,
+				i,
+				": ",
+				commandLineArgs[i]
+			});
+			if (commandLineArgs[i] == "-ConnectToSteam")
+			{
+				flag = true;
+			}
+		}
+		Debug.Log("ARGS: " + text);
+		if (!flag)
+		{
+			Debug.Log("Steam IS NOT Running, lack or parameter: -ConnectToSteam");
+			return;
+		}
+		if (SteamAPI.IsSteamRunning())
+		{
+			SteamAPI.Init();
+			this.appID = SteamUtils.GetAppID();
+			Debug.Log("SteamRunning " + SteamRemoteStorage.IsCloudEnabledForAccount().ToString() + " " + SteamRemoteStorage.IsCloudEnabledForApp().ToString());
+			int fileCount = SteamRemoteStorage.GetFileCount();
+			Debug.Log("GetFileCount " + fileCount);
+			this.steamInitialized = true;
+			SteamRemoteStorage.EnumerateUserPublishedFiles(0U);
+			return;
+		}
+		Debug.Log("Steam IS NOT Running");
+	}
+
+	public static void SaveProfile(string profileNameId)
+	{
+		// Cloud upload starts only after CloudLoadProfiles has set a mode, so the local disk is
+		// not pushed over the cloud before the two are compared. Otherwise only the local hash is
+		// written with the current time.
+		if (SteamManager.instance != null && Instance.steamInitialized && Instance.filePreservation != Mode.NotDecided && SteamRemoteStorage.IsCloudEnabledForApp() && SteamRemoteStorage.IsCloudEnabledForAccount())
+		{
+			Instance.CloudSaveProfiles(profileNameId);
+			return;
+		}
+		string profilePath = SaveManager.GetProfilePath(true);
+		long fileTimeUtc = DateTime.Now.ToFileTimeUtc();
+		byte[] bytes = BitConverter.GetBytes(fileTimeUtc);
+		string text = Path.Combine(profilePath, "cloud.hsh");
+		try
+		{
+			File.WriteAllBytes(text, bytes);
+		}
+		catch (Exception)
+		{
+			Debug.Log("Saving " + text + " to drive failed");
+		}
+	}
+
+	private HashSet<string> GetCloudFileNames()
+	{
+		return this.cloudFileNames;
+	}
+
+	/// <summary>
+	/// Uploads one profile. It deletes cloud files under the profile prefix that no longer exist
+	/// locally, then uploads the hash followed by each changed file. Names are lowercased,
+	/// relative, slash-separated paths such as "name/PlayerProfile.ppsav".
+	/// </summary>
+	private void CloudSaveProfiles(string profile)
+	{
+		int fileCount = SteamRemoteStorage.GetFileCount();
+		HashSet<string> hashSet = new HashSet<string>();
+		Debug.Log("Files in cloud count:" + fileCount);
+		if (this.GetCloudFileNames() == null)
+		{
+			this.cloudFileNames = new HashSet<string>();
+			if (fileCount > 0)
+			{
+				int num = 0;
+				int num2 = fileCount - 1;
+				for (int i = num; i <= num2; i++)
+				{
+					int num3 = 0;
+					string text = SteamRemoteStorage.GetFileNameAndSize(i, out num3).ToLower();
+					if (text != "cloud.hsh")
+					{
+						this.cloudFileNames.Add(text);
+					}
+				}
+			}
+		}
+		string profilePath = SaveManager.GetProfilePath(true);
+		string path = Path.Combine(profilePath, profile);
+		if (Directory.Exists(path))
+		{
+			string text2 = Path.Combine(path, "PlayerProfile.ppsav");
+			if (File.Exists(text2))
+			{
+				string text3 = this.CutToRelative(text2);
+				hashSet.Add(text3.ToLower());
+				Debug.Log("Profile file " + text3);
+				string path2 = Path.Combine(path, "Save");
+				if (Directory.Exists(path2))
+				{
+					string[] directories = Directory.GetDirectories(path2);
+					foreach (string text4 in directories)
+					{
+						string text5 = Path.Combine(path2, text4);
+						string[] files = Directory.GetFiles(text5);
+						if (files != null)
+						{
+							if (files.Length != 0)
+							{
+								foreach (string file in files)
+								{
+									string path3 = Path.Combine(text5, file);
+									text3 = this.CutToRelative(path3);
+									hashSet.Add(text3.ToLower());
+								}
+							}
+						}
+					}
+				}
+			}
+		}
+		int num4 = 0;
+		HashSet<string>.Enumerator enumerator = new HashSet<string>(this.GetCloudFileNames()).GetEnumerator();
+		while (enumerator.MoveNext())
+		{
+			string text6 = enumerator.Current;
+			// Prefix match on the profile name. A profile whose name starts with another profile's
+			// name also matches that prefix, and its files can be deleted here.
+			if (text6.StartsWith(profile))
+			{
+				if (!hashSet.Contains(text6))
+				{
+					num4++;
+					SteamRemoteStorage.FileDelete(text6);
+					this.cloudFileNames.Remove(text6);
+				}
+			}
+		}
+		Debug.Log("Files removed count: " + num4);
+		int num5 = 0;
+		string profilePath2 = SaveManager.GetProfilePath(true);
+		string text7 = null;
+		int num6 = 0;
+		long fileTimeUtc = DateTime.Now.ToFileTimeUtc();
+		byte[] bytes = BitConverter.GetBytes(fileTimeUtc);
+		// The hash is sent before the files. lastResult is never set to Failed by
+		// SendFileToCloud_2, so the failure branch below does not fire for this call.
+		this.SendFileToCloud_2("cloud.hsh", bytes);
+		if (this.lastResult == SteamManager.LastResult.Failed)
+		{
+			Debug.LogWarning("Writing file cloud.hsh failed ");
+			num6++;
+		}
+		else
+		{
+			try
+			{
+				text7 = Path.Combine(profilePath2, "cloud.hsh");
+				File.WriteAllBytes(text7, bytes);
+			}
+			catch (Exception)
+			{
+				Debug.Log("Saving " + text7 + " to drive failed");
+			}
+		}
+		DateTime utcNow = DateTime.UtcNow;
+		double realtimeSinceStartup = (double)Time.realtimeSinceStartup;
+		foreach (string text8 in hashSet)
+		{
+			text7 = Path.Combine(profilePath2, text8);
+			byte[] array2 = null;
+			try
+			{
+				DateTime lastWriteTimeUtc = File.GetLastWriteTimeUtc(text7);
+				TimeSpan timeSpan = utcNow.Subtract(lastWriteTimeUtc);
+				double totalSeconds = timeSpan.TotalSeconds;
+				// A file is uploaded only if it was written after the game started and its write
+				// time differs from the last one submitted. For example, if the game started 600 s
+				// ago, a file written 700 s ago is skipped.
+				if (totalSeconds < realtimeSinceStartup && this.ManagedChangeFileRequiresSubmit(text7, lastWriteTimeUtc))
+				{
+					// The marker is stored before the read and upload, so a failed read still
+					// counts as submitted until the file changes again.
+					this.lastSubmitMarker[text7] = lastWriteTimeUtc;
+					Debug.LogWarning("Make save of file " + text7);
+				}
+				else
+				{
+					Debug.LogWarning("Skip save of file " + text7);
+					continue;
+				}
+				array2 = File.ReadAllBytes(text7);
+			}
+			catch (Exception ex)
+			{
+				Debug.LogWarning(ex);
+			}
+			if (array2 != null)
+			{
+				if (array2.Length > 0)
+				{
+					this.SendFileToCloud_2(text8, array2);
+					if (this.lastResult == SteamManager.LastResult.Failed)
+					{
+						Debug.LogWarning("Writing file " + text8 + " failed ");
+						num6++;
+					}
+					else
+					{
+						num5++;
+					}
+				}
+			}
+		}
+		Debug.Log("Files saved to cloud: " + num5 + " files and had error count: " + num6);
+	}
+
+	private bool ManagedChangeFileRequiresSubmit(string name, DateTime lastChangedUTC)
+	{
+		return !this.lastSubmitMarker.ContainsKey(name) || this.lastSubmitMarker[name] != lastChangedUTC;
+	}
+
+	private void ReadLocalFile(string file, out byte[] bytes)
+	{
+		bytes = null;
+		string profilePath = SaveManager.GetProfilePath(true);
+		string path = null;
+		path = Path.Combine(profilePath, file);
+		try
+		{
+			bytes = File.ReadAllBytes(path);
+		}
+		catch (Exception ex)
+		{
+			Debug.LogWarning(ex);
+		}
+	}
+
+	private void CloudCreateHash()
+	{
+		string profilePath = SaveManager.GetProfilePath(true);
+		string path = null;
+		long fileTimeUtc = DateTime.Now.ToFileTimeUtc();
+		byte[] bytes = BitConverter.GetBytes(fileTimeUtc);
+		try
+		{
+			path = Path.Combine(profilePath, "cloud.hsh");
+			File.WriteAllBytes(path, bytes);
+		}
+		catch (Exception)
+		{
+			Debug.Log("Writing " + path + " to drive failed");
+		}
+		this.SendFileToCloud_2("cloud.hsh", bytes);
+		if (this.lastResult == SteamManager.LastResult.Failed)
+		{
+			Debug.LogWarning("Writing file cloud.hsh to cloud failed ");
+		}
+	}
+
+	/// <summary>
+	/// Coroutine run at startup. It returns early and leaves filePreservation unchanged when Steam
+	/// is not initialized or cloud is disabled, so SaveProfile keeps writing only the local
+	/// cloud.hsh until this reaches its hashIdentical check or finishes.
+	/// </summary>
+	public IEnumerator CloudLoadProfiles()
+	{
+		if (!this.steamInitialized)
+		{
+			yield break;
+		}
+		if (!SteamRemoteStorage.IsCloudEnabledForApp() || !SteamRemoteStorage.IsCloudEnabledForAccount())
+		{
+			yield break;
+		}
+		int filesInCloud = SteamRemoteStorage.GetFileCount();
+		Dictionary<string, long> gameFiles = new Dictionary<string, long>();
+		Debug.Log("Files in cloud count:" + filesInCloud);
+		bool hashIdentical = false;
+		string prof = SaveManager.GetProfilePath(true);
+		if (!SteamRemoteStorage.FileExists("cloud.hsh"))
+		{
+			Debug.LogWarning("cloud hash does not exists");
+		}
+		// cloud.hsh holds an 8-byte file time written at the last cloud save. If the local copy
+		// holds the same value, both sides were written by the same save and nothing is merged. A
+		// size of zero is taken to mean there is nothing to compare, so local is kept.
+		uint size = (uint)SteamRemoteStorage.GetFileSize("cloud.hsh");
+		if (size > 0U)
+		{
+			byte[] data = new byte[size];
+			yield return this.GetFileFromCloud("cloud.hsh", data);
+			// ToInt64 needs at least 8 bytes. The read result is not checked, so a failed read
+			// compares against a zeroed buffer.
+			long cloudInt = BitConverter.ToInt64(data, 0);
+			string path = Path.Combine(prof, "cloud.hsh");
+			try
+			{
+				data = File.ReadAllBytes(path);
+				if (data != null && data.Length > 0)
+				{
+					long localInt = BitConverter.ToInt64(data, 0);
+					hashIdentical = (localInt == cloudInt);
+				}
+			}
+			catch (Exception)
+			{
+				Debug.Log("Loading " + path + " from drive failed");
+			}
+		}
+		else
+		{
+			hashIdentical = true;
+		}
+		if (hashIdentical)
+		{
+			this.filePreservation = Mode.KeepLocalVersion;
+			yield break;
+		}
+		// The name cache is built once from the cloud listing and then kept current by
+		// SendFileToCloud_2 and the deletes. cloud.hsh is left out so it is never treated as a
+		// profile file.
+		if (this.GetCloudFileNames() == null)
+		{
+			this.cloudFileNames = new HashSet<string>();
+			if (filesInCloud > 0)
+			{
+				int num = 0;
+				int num2 = filesInCloud - 1;
+				for (int i = num; i <= num2; i++)
+				{
+					int num3 = 0;
+					string text = SteamRemoteStorage.GetFileNameAndSize(i, out num3).ToLower();
+					if (text != "cloud.hsh")
+					{
+						this.cloudFileNames.Add(text);
+					}
+				}
+			}
+		}
+		string profilesPath = SaveManager.GetProfilePath(true);
+		string[] directories = Directory.GetDirectories(profilesPath);
+		foreach (string text2 in directories)
+		{
+			string text3 = Path.Combine(profilesPath, text2.ToString());
+			if (!Directory.Exists(text3))
+			{
+				Debug.LogWarning("No root profile path :" + text3 + " available during load");
+			}
+			string text4 = Path.Combine(text3, "PlayerProfile.ppsav");
+			if (File.Exists(text4))
+			{
+				string text5 = this.CutToRelative(text4);
+				string text6 = text5.ToLower();
+				gameFiles[text6] = 0L;
+				string path2 = Path.Combine(text3, "Save");
+				if (Directory.Exists(path2))
+				{
+					string[] directories2 = Directory.GetDirectories(path2);
+					foreach (string text7 in directories2)
+					{
+						string text8 = Path.Combine(path2, text7);
+						string[] files = Directory.GetFiles(text8);
+						if (files != null)
+						{
+							if (files.Length != 0)
+							{
+								foreach (string file in files)
+								{
+									string path3 = Path.Combine(text8, file);
+									text5 = this.CutToRelative(path3);
+									text6 = text5.ToLower();
+									gameFiles[text6] = 0L;
+								}
+							}
+						}
+					}
+				}
+			}
+		}
+		// Local is the default. The first cloud file whose bytes differ from the local file of the
+		// same name switches to NotDecided, which asks the player. Files present on only one side
+		// do not trigger the prompt.
+		this.filePreservation = Mode.KeepLocalVersion;
+		Dictionary<string, byte[]> cloudContent = new Dictionary<string, byte[]>();
+		foreach (string text9 in this.GetCloudFileNames())
+		{
+			if (!text9.Equals("cloud.hsh"))
+			{
+				Debug.Log("Load file " + text9 + " from cloud ");
+				uint size2 = (uint)SteamRemoteStorage.GetFileSize(text9);
+				// A zero-length cloud file is deleted instead of read, so an empty upload never
+				// overwrites a local file.
+				if (size2 == 0U)
+				{
+					SteamRemoteStorage.FileDelete(text9);
+				}
+				else
+				{
+					byte[] data2 = new byte[size2];
+					cloudContent[text9] = data2;
+					yield return this.GetFileFromCloud(text9, data2);
+				}
+			}
+		}
+		Dictionary<string, byte[]> localContent = new Dictionary<string, byte[]>();
+		foreach (KeyValuePair<string, long> file in gameFiles)
+		{
+			if (!file.Key.Equals("cloud.hsh"))
+			{
+				byte[] array2 = null;
+				this.ReadLocalFile(file.Key, out array2);
+				if (array2 != null)
+				{
+					localContent[file.Key] = array2;
+				}
+			}
+		}
+		foreach (KeyValuePair<string, byte[]> cloudKeyValue in cloudContent)
+		{
+			if (localContent.ContainsKey(cloudKeyValue.Key))
+			{
+				byte[] array3 = cloudKeyValue.Value;
+				byte[] array4 = localContent[cloudKeyValue.Key];
+				if (!array3.SequenceEqual(array4))
+				{
+					this.filePreservation = Mode.NotDecided;
+					break;
+				}
+			}
+		}
+		if (this.filePreservation == Mode.NotDecided)
+		{
+			// The mode is set to KeepCloudVersion before the popup opens, so the wait loop below
+			// ends at once and the merge goes on with cloud as the choice. Only the "use local"
+			// button callback changes it back.
+			this.filePreservation = Mode.KeepCloudVersion;
+			PopupGeneral.OpenPopup(null, "UI_WARNING", "UI_LOCAL_AND_CLOUD_IS_DIFFERENT", "UI_USE_CLOUD", delegate(object o)
+			{
+			}, "UI_USE_LOCAL", delegate(object o)
+			{
+				this.filePreservation = Mode.KeepLocalVersion;
+			}, null, null);
+			while (this.filePreservation == Mode.NotDecided)
+			{
+				yield return null;
+			}
+		}
+		int filesLoaded = 0;
+		foreach (KeyValuePair<string, byte[]> cloudKeyValue2 in cloudContent)
+		{
+			if (this.errorDuringMerge)
+			{
+				break;
+			}
+			// Cloud files missing locally are always written, whichever side was chosen. When
+			// cloud wins, every cloud file is written over its local copy.
+			if (this.filePreservation == Mode.KeepCloudVersion || !gameFiles.ContainsKey(cloudKeyValue2.Key))
+			{
+				Debug.Log("Save to game " + cloudKeyValue2.Key + " from cloud ");
+				this.AddFile(cloudKeyValue2.Key, cloudContent[cloudKeyValue2.Key]);
+				Debug.Log("Save complete ");
+				filesLoaded++;
+			}
+		}
+		// A fresh hash is written to disk and cloud after the merge, so the next startup sees
+		// identical hashes and skips the comparison.
+		this.CloudCreateHash();
+		foreach (KeyValuePair<string, byte[]> localKeyValue in localContent)
+		{
+			if (!localKeyValue.Key.Equals("cloud.hsh"))
+			{
+				// When cloud wins, local files that also exist in the cloud are not uploaded,
+				// since they were just overwritten. Every other local file is pushed up.
+				if (this.filePreservation != Mode.KeepCloudVersion || !this.GetCloudFileNames().Contains(localKeyValue.Key))
+				{
+					if (localKeyValue.Value != null)
+					{
+						if (localKeyValue.Value.Length > 0)
+						{
+							this.SendFileToCloud_2(localKeyValue.Key, localKeyValue.Value);
+						}
+					}
+				}
+			}
+		}
+		Debug.Log("Files Loaded from Cloud " + filesLoaded.ToString());
+		// Reset to local after the merge so later SaveProfile calls go through the cloud upload
+		// path.
+		this.filePreservation = Mode.KeepLocalVersion;
+		yield break;
+	}
+
+	/// <summary>
+	/// Returns the part of the path after the first "Profiles" and its separator, with forward
+	/// slashes. For example, ".../Profiles/A/Save/1/x.sav" becomes "A/Save/1/x.sav". A path without
+	/// "Profiles" is returned whole.
+	/// </summary>
+	private string CutToRelative(string path)
+	{
+		if (string.IsNullOrEmpty(path))
+		{
+			return path;
+		}
+		string text = "Profiles";
+		int num = path.IndexOf(text);
+		string text2 = path;
+		if (num > -1)
+		{
+			text2 = path.Substring(num + text.Length + 1);
+		}
+		text2 = text2.Replace("\\", "/");
+		return text2;
+	}
+
+	/// <summary>
+	/// Writes a relative cloud name below the profile root and creates any missing folders. On
+	/// failure it sets errorDuringMerge, which stops the load loop and shows a popup.
+	/// </summary>
+	private void AddFile(string name, byte[] data)
+	{
+		try
+		{
+			string profilePath = SaveManager.GetProfilePath(true);
+			string[] array = name.Split(new char[]
+			{
+				'/'
+			});
+			string text = profilePath;
+			int num = 0;
+			int num2 = array.Length - 2;
+			for (int i = num; i <= num2; i++)
+			{
+				text = Path.Combine(text, array[i]);
+				if (!Directory.Exists(text))
+				{
+					Directory.CreateDirectory(text);
+				}
+			}
+			text = Path.Combine(text, array[array.Length - 1]);
+			using (Stream stream = File.Open(text, FileMode.Create))
+			{
+				stream.Write(data, 0, data.Length);
+			}
+		}
+		catch (Exception ex)
+		{
+			this.errorDuringMerge = true;
+			Debug.LogWarning("Loading from cloud error " + ex);
+			PopupGeneral.OpenPopup(null, "UI_WARNING", "UI_LOADING_FILES_FROM_CLOUD_FAILED", "UI_OK", null, null, null, null, null);
+		}
+	}
+
+	/// <summary>
+	/// Synchronous stream write. Cloud.hsh is kept out of the name cache, which must already exist
+	/// at this point or the Add throws.
+	/// </summary>
+	private void SendFileToCloud_2(string name, byte[] data)
+	{
+		this.lastResult = SteamManager.LastResult.None;
+		UGCFileWriteStreamHandle_t ugcfileWriteStreamHandle_t = SteamRemoteStorage.FileWriteStreamOpen(name);
+		SteamRemoteStorage.FileWriteStreamWriteChunk(ugcfileWriteStreamHandle_t, data, data.Length);
+		SteamRemoteStorage.FileWriteStreamClose(ugcfileWriteStreamHandle_t);
+		if (name != "cloud.hsh")
+		{
+			this.cloudFileNames.Add(name);
+		}
+	}
+
+	private IEnumerator SendFileToCloud(string name, byte[] data)
+	{
+		this.lastResult = SteamManager.LastResult.None;
+		bool errorIO;
+		SteamAPICall_t m_SteamAPICall = SteamRemoteStorage.FileWriteAsync(name, data, (uint)data.Length);
+		Debug.Log("Cloud writing call: " + m_SteamAPICall.ToString());
+		while (!SteamUtils.IsAPICallCompleted(m_SteamAPICall, out errorIO))
+		{
+			yield return null;
+		}
+		Debug.Log("Cloud error: " + errorIO.ToString());
+		if (errorIO)
+		{
+			this.lastResult = SteamManager.LastResult.Failed;
+		}
+		else if (name != "cloud.hsh")
+		{
+			this.cloudFileNames.Add(name);
+		}
+		yield break;
+	}
+
+	/// <summary>
+	/// Fills the caller's buffer in place. The length of data decides how many bytes are requested,
+	/// and the buffer is left untouched on an IO error.
+	/// </summary>
+	private IEnumerator GetFileFromCloud(string name, byte[] data)
+	{
+		this.lastResult = SteamManager.LastResult.None;
+		uint size = (uint)data.Length;
+		SteamAPICall_t m_SteamAPICall = SteamRemoteStorage.FileReadAsync(name, 0U, size);
+		Debug.Log("Cloud reading call: " + m_SteamAPICall.ToString());
+		bool errorIO;
+		while (!SteamUtils.IsAPICallCompleted(m_SteamAPICall, out errorIO))
+		{
+			yield return null;
+		}
+		Debug.Log("Cloud error: " + errorIO.ToString());
+		if (errorIO)
+		{
+			this.lastResult = SteamManager.LastResult.Failed;
+		}
+		else
+		{
+			SteamRemoteStorage.FileReadAsyncComplete(m_SteamAPICall, data, size);
+		}
+		yield break;
+	}
+
+	public void SendAchievements()
+	{
+		if (!this.steamInitialized)
+		{
+			return;
+		}
+		HashSet<int> unlockedAchievements = PlayerProfile.selectedProfile.unlockedAchievements;
+		if (unlockedAchievements == null)
+		{
+			return;
+		}
+		foreach (int num in unlockedAchievements)
+		{
+			AchievementsManager.Achievement achievement = (AchievementsManager.Achievement)num;
+			bool flag;
+			SteamUserStats.GetAchievement(achievement.ToString(), out flag);
+			if (!flag)
+			{
+				SteamUserStats.SetAchievement(achievement.ToString());
+			}
+		}
+		SteamUserStats.StoreStats();
+	}
+
+	public void ForceClearAchievements()
+	{
+		if (!this.steamInitialized)
+		{
+			return;
+		}
+		// Clears achievement ids 0 to 27 and resets the selected profile's list to match.
+		for (int i = 0; i < 28; i++)
+		{
+			AchievementsManager.Achievement achievement = (AchievementsManager.Achievement)i;
+			bool flag;
+			SteamUserStats.GetAchievement(achievement.ToString(), out flag);
+			if (flag)
+			{
+				SteamUserStats.ClearAchievement(achievement.ToString());
+			}
+		}
+		PlayerProfile.selectedProfile.unlockedAchievements = new HashSet<int>();
+		SteamUserStats.StoreStats();
+	}
+
+	private bool debugSteamMode;
+
+	public bool steamInitialized;
+
+	private SteamManager.Mode filePreservation;
+
+	private bool errorDuringMerge;
+
+	private const string fileHash = "cloud.hsh";
+
+	private SteamManager.LastResult lastResult;
+
+	private AppId_t appID;
+
+	private HashSet<string> cloudFileNames;
+
+	private Dictionary<string, DateTime> lastSubmitMarker = new Dictionary<string, DateTime>();
+
+	private static SteamManager instance;
+
+	private enum LastResult
+	{
+		None,
+		Failed
+	}
+
+	private enum Mode
+	{
+		NotDecided,
+		KeepLocalVersion,
+		KeepCloudVersion
+	}
+}

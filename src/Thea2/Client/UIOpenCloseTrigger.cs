@@ -1,0 +1,45 @@
+using UnityEngine;
+using UnityEngine.UI;
+using Thea2.Client;
+
+namespace Thea2.Client
+{
+    /// <summary>
+    /// Button hooks that open, reopen or close a screen by its scene name on a chosen layer.
+    /// </summary>
+    public class UIOpenCloseTrigger : MonoBehaviour
+    {
+        public string screenSceneName;
+        public bool reopenIfNeeded;
+        public UIManager.Layer layer;
+
+        public void OpenTargetScreen()
+        {
+            // Any open instance of this screen is closed first, so each call leaves one fresh
+            // instance open.
+            if(UIManager.IsOpen(screenSceneName, layer))            
+            {
+                UIManager.Close(screenSceneName);
+            }
+            UIManager.Open<ScreenBase>(screenSceneName, layer);
+        }
+
+        public void OpenTargetScreenAsChild()
+        {
+            if (UIManager.IsOpen(screenSceneName, layer))
+            {
+                UIManager.Close(screenSceneName);
+            }
+
+            // The enclosing screen becomes the state parent of the newly opened one.
+            var me = gameObject.GetComponentInParent<ScreenBase>();
+
+            UIManager.Open<ScreenBase>(screenSceneName, layer, me);
+        }
+
+        public void CloseTargetScreen()
+        {
+            UIManager.Close(screenSceneName);
+        }
+    }
+}

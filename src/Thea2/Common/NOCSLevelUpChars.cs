@@ -1,0 +1,58 @@
+using System.Collections.Generic;
+using ProtoBuf;
+using Thea2.Server;
+using UnityEngine;
+using PrinoVio;
+
+namespace Thea2.Common
+{
+    [ProtoContract]
+    public class NOCSLevelUpChars : NOrder
+    {
+        [ProtoMember(1)]
+        public List<PrinoVio.Multitype<int, int, string, string>> levelupData; // <charID,deltaLevel,attribId,skillId>
+
+        public NOCSLevelUpChars()
+            : base()
+        {
+        }
+
+        public override void Activate(NONetworkOrder source)
+        {
+            if (levelupData != null)
+            {
+                HashSet<int> affected = new HashSet<int>();
+
+                // Level-up characters
+                foreach (Multitype<int, int, string, string> c in levelupData)
+                {
+                    Server.Character ch = EntityManager.Get<Server.Character>(c.t0, true);
+
+                    if (!string.IsNullOrEmpty(c.t2))
+                    {
+                        DBDef.Tag gameTag = Globals.GetInstanceFromDB<DBDef.Tag>(c.t2);
+                        ch.attributes.AddToBase(gameTag, new FInt(c.t1), true, false);
+                    }
+
+                    if (!string.IsNullOrEmpty(c.t3))
+                    {
+                        ch.LearnSkill(Server.Character.SkillCategory.Personal, (DBDef.Skill)c.t3, FInt.ONE, true, 1);
+                    }
+                    ch.Xp -= GameplayUtils.XPRequiredForNextLevel(ch.level);
+                    ch.level++;
+
+                    affected.Add(ch.GetGroup().ID);
+                }
+                foreach (int gID in affected)
+                {
+                    NOCSRequestGroupDetails order = new NOCSRequestGroupDetails();
+                    order.group = gID;
+                    order.addEntityInfo = true;
+                    order.Activate(source);
+                }
+                AchievementsManager.CheckAndTriggerServer(AchievementsManager.Achievement.Veteran, source.sender);
+            }
+
+        }
+    }
+}

@@ -1,0 +1,3 @@
+namespace Thea2.Common
+{
+}
