@@ -5,7 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
-using Thea2.Common.NetType;
+using static Thea2.Common.NetType;
 
 public class ObjectComparer
 {

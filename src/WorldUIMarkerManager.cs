@@ -892,7 +892,7 @@ public class WorldUIMarkerManager : MonoBehaviour
             else
             {
                 root.SetActive(true);
-                cgd.Sort((a,b)=>a.Get().GroupID.CompareTo(b.Get().GroupID));
+                cgd.Sort((x,y)=>x.Get().GroupID.CompareTo(y.Get().GroupID));
                 int ind = cgd.IndexOf(cgData);
 
                 TextMeshProUGUI text = GameObjectUtils.FindByNameGetComponent<TextMeshProUGUI>(root, "GroupCount", false);

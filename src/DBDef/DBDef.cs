@@ -644,7 +644,7 @@ namespace DBDef
     	public Research()
     	{}
     	
-    	public static explicit operator Research(Enum e)
+    	public static implicit operator Research(Enum e)
     	{
     		return Globals.GetInstanceFromDB<Research>(e);
     	}

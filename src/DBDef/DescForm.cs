@@ -45,6 +45,23 @@ namespace DBDef
         }
 
         /// <summary>
+        /// A record equals an enum key when it is the record stored under that key, e.g. a Tag
+        /// named "TAG-WINTER" equals TAG.WINTER. Against null it compares by reference, so
+        /// "record == null" keeps its usual meaning.
+        /// </summary>
+        public static bool operator ==(DBClass a, Enum b)
+        {
+            if ((object)b == null)
+                return (object)a == null;
+            return (object)a != null && a.dbName == DBHelpers.GetDBName(b);
+        }
+
+        public static bool operator !=(DBClass a, Enum b)
+        {
+            return !(a == b);
+        }
+
+        /// <summary>
         /// Returns null by default, for records that carry no description.
         /// </summary>
         public virtual DescriptionInfo GetDI()
@@ -346,11 +363,11 @@ namespace DBDef
         [Prototype("Parent", false, false)]
         public Tag[] parents;
 
-        public static explicit operator Tag(Enum e)
+        public static implicit operator Tag(Enum e)
         {
             return Thea2.Common.Globals.GetInstanceFromDB<Tag>(e);
         }
-        public static explicit operator Tag(string e)
+        public static implicit operator Tag(string e)
         {
             return Thea2.Common.Globals.GetInstanceFromDB<Tag>(e);
         }
@@ -494,7 +511,7 @@ namespace DBDef
         {
             return Thea2.Common.Globals.GetInstanceFromDB<Biome>(e);
         }
-        public static explicit operator Biome(string e)
+        public static implicit operator Biome(string e)
         {
             return Thea2.Common.Globals.GetInstanceFromDB<Biome>(e);
         }

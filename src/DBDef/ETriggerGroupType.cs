@@ -25,6 +25,12 @@ namespace DBDef {
 		/// Group values appear only on Idols and check the cards within the idol's radius.
 		/// </summary>
 		GroupPassive,
+		/// <summary>
+		/// EventTurnStart opens the range of world event groups that SkillManager keys by group;
+		/// only groups after EventOnPlayerTurnInit and before COUNT are registered for triggering.
+		/// </summary>
+		EventTurnStart,
+		EventOnPlayerTurnInit,
 		OnMovement,
 		GroupOnMovement,
 		OnStartTurn,
@@ -35,6 +41,11 @@ namespace DBDef {
 		GroupOnSezonEnd,
 		OnYearEnd,
 		GroupOnYearEnd,
+		/// <summary>
+		/// Ends the world event range; the challenge groups below are never registered by
+		/// SkillManager.
+		/// </summary>
+		COUNT,
 		/// <summary>
 		/// Do values and On values come in pairs with the same stem, such as DoAttack and OnAttack;
 		/// keep the pairs together.
@@ -54,5 +65,11 @@ namespace DBDef {
 		/// New triggers belong at the end, because values are numbered by position.
 		/// </summary>
 		OnDamage,
+		/// <summary>
+		/// Summoned cards skip groups from OnStartGame on, and groups from OnArmyCreated on must
+		/// name a trigger script.
+		/// </summary>
+		OnStartGame,
+		OnArmyCreated,
 	}
 }

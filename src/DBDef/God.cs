@@ -22,7 +22,7 @@ namespace DBDef
         [Prototype("CardSlot", false, true)]
         public CardSlot[] cardSlot;
 
-        public static explicit operator God(Enum e)
+        public static implicit operator God(Enum e)
         {
             return Globals.GetInstanceFromDB<God>(e);
         }

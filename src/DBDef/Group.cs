@@ -53,7 +53,7 @@ namespace DBDef
         public CountedMembers[] members;
 
 
-        static public explicit operator Group(System.Enum e)
+        static public implicit operator Group(System.Enum e)
         {
             return Globals.GetInstanceFromDB<Group>(e);
         }

@@ -77,11 +77,11 @@ namespace DBDef
         /// Looks up the loaded instance for this enum value rather than building a new object, so
         /// callers share one record per entry.
         /// </summary>
-        static public explicit operator Resource(System.Enum e)
+        static public implicit operator Resource(System.Enum e)
         {
             return Globals.GetInstanceFromDB<Resource>(e);
         }
-        static public explicit operator Resource(string e)
+        static public implicit operator Resource(string e)
         {
             return Globals.GetInstanceFromDB<Resource>(e);
         }

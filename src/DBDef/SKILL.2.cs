@@ -340,6 +340,20 @@ namespace DBDef
 		WEATHER_SUNNY_DAY,
 		SKILL_TEST,
 		SKILL_TEST_OPONENT,
-		RACE_TROLL_OBI
+		RACE_TROLL_OBI,
+		/// <summary>
+		/// Morale effects by tens of morale (Character picks MORALE_1 + morale/10 - 1), so the ten
+		/// members must stay consecutive, from MORALE_1 to MORALE_10.
+		/// </summary>
+		MORALE_1,
+		MORALE_2,
+		MORALE_3,
+		MORALE_4,
+		MORALE_5,
+		MORALE_6,
+		MORALE_7,
+		MORALE_8,
+		MORALE_9,
+		MORALE_10
 	}
 }

@@ -11,7 +11,7 @@ namespace PrinoVio
         /// Linear search by value that returns the first match; with no match or a null dictionary
         /// it returns the default pair, with default key and value.
         /// </summary>
-        public static KeyValuePair<T, K> FindInDictionary<T, K>(Dictionary<T, K> d, K value)
+        public static KeyValuePair<T, K> FindInDictionary<T, K>(this Dictionary<T, K> d, K value)
         {
             if (d != null)
             {

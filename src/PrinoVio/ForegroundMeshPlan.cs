@@ -1,6 +1,5 @@
 using UnityEngine;
 using PrinoVio.TerrainTypes;
-using Thea2.Extensions;
 
 namespace PrinoVio
 {

@@ -5,11 +5,8 @@ using Thea2.Client;
 using Thea2.Server;
 using System;
 using UnityEngine;
-using Thea2.Data;
 using Random = UnityEngine.Random;
 using System.Text;
-using Thea2.Network;
-using Thea2.Mods;
 using UnityEngine.UI;
 
 #if UNITY_EDITOR
@@ -104,7 +101,7 @@ namespace PrinoVio
             StringBuilder debugReport = new StringBuilder();
             foreach (DBDef.Group group in groupList) {
                 for (int i = 0; i < count; i++) {
-                    Thea2.Server.Group g = Thea2.Server.Group.FactoryFromDBGroup(group);
+                    Thea2.Server.Group g = Thea2.Server.Group.FactoryFromDBGroup(group, -1, Vector3i.zero, true, false);
                     FInt pPower = GameplayUtils.GetGroupStrength(DBDef.EChallengeType.TypePhysical, g.characters);
                     FInt mPower = GameplayUtils.GetGroupStrength(DBDef.EChallengeType.TypeMental, g.characters);
                     FInt sPower = GameplayUtils.GetGroupStrength(DBDef.EChallengeType.TypeSpirit, g.characters);
@@ -124,7 +121,7 @@ namespace PrinoVio
             StringBuilder debugReport = new StringBuilder();
             for (int i = 0; i < 10; i++)
             {
-                Thea2.Server.Group g = Thea2.Server.Group.FactoryFromDBGroup(gr);
+                Thea2.Server.Group g = Thea2.Server.Group.FactoryFromDBGroup(gr, -1, Vector3i.zero, true, false);
                 FInt pPower = GameplayUtils.GetGroupStrength(DBDef.EChallengeType.TypePhysical, g.characters);
                 FInt mPower = GameplayUtils.GetGroupStrength(DBDef.EChallengeType.TypeMental, g.characters);
                 FInt sPower = GameplayUtils.GetGroupStrength(DBDef.EChallengeType.TypeSpirit, g.characters);

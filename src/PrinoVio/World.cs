@@ -7,7 +7,6 @@ using Thea2.Common;
 using Thea2.Client;
 using Thea2.Server;
 using DBDef;
-using DBRuntime;
 using PrinoVio.Foliage;
 using PrinoVio.TerrainTypes;
 

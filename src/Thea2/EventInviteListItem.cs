@@ -5,7 +5,6 @@ using UnityEngine.UI;
 namespace Thea2
 {
     using Client;
-    using PrinoVio.shared;
     using Thea2.Common;
     using Thea2.General;
     using UnityEngine.Events;

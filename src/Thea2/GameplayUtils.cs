@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using UnityEngine;
 using PrinoVio;
 using Thea2.Common;
+using Thea2.General;
+using Thea2.Server;
 
 namespace Thea2
 {
@@ -527,7 +529,7 @@ namespace Thea2
 
 		public static FInt GetSubskillPower( SkillInstance si, DBDef.Skill s, DBDef.Subskill ss, DBDef.EChallengeType type, FInt mainAtt, bool applyMainAtt = false)
 		{
-			Common.DBDef.Tag mainTag = si.GetGeneralMainTag(ss);
+			DBDef.Tag mainTag = si.GetGeneralMainTag(ss);
 
 			FInt spData				= FInt.ZERO;
 			FInt ssLevel	= si.level;
@@ -631,10 +633,10 @@ namespace Thea2
 						
 
 						switch (ss.trigger.triggerGroup) {
-						case DBDef.TriggerGroup.PassiveEssenceTrigger:
-						case DBDef.TriggerGroup.PreMainTrigger  :
-						case DBDef.TriggerGroup.OnMainTrigger   :
-						case DBDef.TriggerGroup.PostMainTrigger :
+						case DBDef.ETriggerGroupType.DoAttack:
+						case DBDef.ETriggerGroupType.DoAlternateAttack:
+						case DBDef.ETriggerGroupType.DoCast:
+						case DBDef.ETriggerGroupType.DoCastInstant:
 							if (powerFromSkill > power) {
 								power = powerFromSkill;
 							}

@@ -1,4 +1,3 @@
-using PrinoVio.shared;
 using Thea2.Common;
 using Thea2.General;
 using TMPro;

@@ -47,7 +47,7 @@ namespace Thea2
 		}
 	}
 
-	[AttributeUsage(AttributeTargets.Field)]
+	[AttributeUsage(AttributeTargets.Field | AttributeTargets.Property)]
 	public class DebugProtoField : System.Attribute
 	{
 		public bool shouldCompare;

@@ -527,7 +527,7 @@ namespace Thea2.Client
             var rRes = r as Resource;
             if (rRes != null)
             {
-                if (rRes.resourceType == EResourceType.None)
+                if (rRes.resourceType == EResourceType.Normal)
                 {
                     improvedIcon.gameObject.SetActive(false);
                     wildIcon.gameObject.SetActive(false);

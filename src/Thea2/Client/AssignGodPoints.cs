@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using PrinoVio;
-using PrinoVio.shared;
 using DBDef;
 using Thea2.Common;
 using Thea2.General;

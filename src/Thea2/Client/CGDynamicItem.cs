@@ -1,7 +1,6 @@
 namespace Thea2.Client
 {
 	using Thea2.Common;
-	using Thea2.Common.Helpers;
 	using PrinoVio;
 	using System.Collections.Generic;
 	using System.Linq;
@@ -153,7 +152,7 @@ namespace Thea2.Client
 				{
 					if (!NetTypeAtomic.IsValid(queueItem.Targets) || queueItem.Targets.value.Count == 0)
 					{
-						if (skill.GetSubSkill().targets.targetCountRange.targetIndication == Targeting.EIndication.Targets) //onlyTargetsWillNeedNewPlayers
+						if (skill.GetSubSkill().targets.targetCountRange.targetIndication == DBDef.ETargetIndicationType.Chosen) //onlyTargetsWillNeedNewPlayers
 						{
 							List<NetQueueItem> sorted = battlefield.GetSortedLocalStackEffects();
 							//Top card needs effect

@@ -46,7 +46,7 @@ namespace Thea2.Client
             HideManualTargetIndicators();
 
             //no reason to show manual selection of targets if they are automatically selected or we are not supposed to see them
-            if (q.GetNetSkill(battleField).GetSubSkill().targets.targetCountRange.targetIndication != DBDef.SkillOldTargetIndication.MANUAL_FROM_RANGE || (!q.Fake && battleField.GetCardByID(q.CardID).PlayerOwnerID <= 0) || q.TargetsSelected)
+            if (q.GetNetSkill(battleField).GetSubSkill().targets.targetCountRange.targetIndication != DBDef.ETargetIndicationType.Chosen || (!q.Fake && battleField.GetCardByID(q.CardID).PlayerOwnerID <= 0) || q.TargetsSelected)
                 return;
 
             //start targeted skill cast
@@ -362,7 +362,7 @@ namespace Thea2.Client
 
         public void UpdateTargetSelection(NetBattlefield bf, NetQueueItem q)
         {
-            if (q.GetNetSkill(bf).GetSubSkill().targets.targetCountRange.targetIndication != SkillOldTargetIndication.MANUAL_FROM_RANGE || (!q.Fake && bf.GetCardByID(q.CardID).PlayerOwnerID <= 0) || q.TargetsSelected)
+            if (q.GetNetSkill(bf).GetSubSkill().targets.targetCountRange.targetIndication != ETargetIndicationType.Chosen || (!q.Fake && bf.GetCardByID(q.CardID).PlayerOwnerID <= 0) || q.TargetsSelected)
                 return;
 
             UpdateTargetSelection(bf, q, (o) => TargetSelectionFinished(q), (o) => TargetSelectionCanceled(q));

@@ -3,7 +3,6 @@ using System.Linq;
 using Thea2.Common;
 using Thea2.General;
 using PrinoVio;
-using PrinoVio.Shared;
 using UnityEngine;
 
 

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using DBDef;
 using PrinoVio; 
-using PrinoVio.shared;
 using Thea2.Common;
 using Thea2.General;
 using TMPro;
@@ -2259,7 +2258,7 @@ namespace Thea2.Client
 				return;
 			}
 
-			List<int> targets = ns.FindValidTargets(battleField);
+			List<int> targets = ns.FindValidTargets(battleField, -1);
 			skillTargetPositions = targets;
 			
 			int currentCastingCost = battleField.GetCardCastingCostFast(ns.OwnerCardID);

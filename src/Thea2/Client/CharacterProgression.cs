@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using PrinoVio;
-using PrinoVio.shared;
 using Thea2.Common;
 using Thea2.General;
 
@@ -97,7 +96,7 @@ namespace Thea2.Client
         /// level, so the same character at the same level always gets the same offers on every
         /// redraw.
         /// </summary>
-        private void ItemUpdate(GameObject item, System.Object source, System.Object data, int index)
+        private void ItemUpdate(GameObject item, System.Object source, System.Object data, int itemIndex)
         {
             CharacterProgressionListItem cItem = item.GetComponent<CharacterProgressionListItem>();
             ClientTurnSummaryData tSummary = source as ClientTurnSummaryData;

@@ -4,7 +4,6 @@ using PrinoVio;
 using UnityEngine;
 using System;
 using UnityEngine.UI;
-using Thea2.Protobuf;
 using System.Linq;
 using DBDef;
 using Thea2.Server;
@@ -384,7 +383,7 @@ namespace Thea2.Client
 				{
 					Callback m1IconRollOverOut = (o) =>
 					{
-						ClientEntityItem r = new ClientEntityItem(ir, reqCount, libraryItem: true);
+						ClientEntityItem r = new ClientEntityItem(ir, reqCount);
 						TopLayer.ShowClientEntityInfo(r, item);
 					};
 
@@ -431,7 +430,7 @@ namespace Thea2.Client
 					{
 						Callback m1IconRollOverOut = (o) =>
 						{
-							ClientEntityItem r = new ClientEntityItem(ir2, reqCount, libraryItem: true);
+							ClientEntityItem r = new ClientEntityItem(ir2, reqCount);
 							TopLayer.ShowClientEntityInfo(r, item);
 						};
 
@@ -715,7 +714,7 @@ namespace Thea2.Client
 
 				Callback m1IconRollOverOut = (o) =>
 				{
-					ClientEntityItem r = new ClientEntityItem(ItemBase.GetItemForResource(ct.GetMaterial1()), ct.GetMaterial1Count(), libraryItem: true);
+					ClientEntityItem r = new ClientEntityItem(ItemBase.GetItemForResource(ct.GetMaterial1()), ct.GetMaterial1Count());
 					TopLayer.ShowClientEntityInfo(r, item);
 				};
 
@@ -726,7 +725,7 @@ namespace Thea2.Client
 
 				Callback m2IconRollOverOut = (o) =>
 				{
-					ClientEntityItem r = new ClientEntityItem(ItemBase.GetItemForResource(ct.GetMaterial2()), ct.GetMaterial2Count(), libraryItem: true);
+					ClientEntityItem r = new ClientEntityItem(ItemBase.GetItemForResource(ct.GetMaterial2()), ct.GetMaterial2Count());
 					TopLayer.ShowClientEntityInfo(r, item);
 				};
 
@@ -757,7 +756,7 @@ namespace Thea2.Client
 
 				Callback m1IconRollOverOut = (o) =>
 				{
-					ClientEntityItem r = new ClientEntityItem(ItemBase.GetItemForResource(ct.GetMaterial1()), tc, libraryItem: true);
+					ClientEntityItem r = new ClientEntityItem(ItemBase.GetItemForResource(ct.GetMaterial1()), tc);
 					TopLayer.ShowClientEntityInfo(r, item);
 				};
 

@@ -1,4 +1,4 @@
-namespace Thea2.Client; // SCOPE: Client
+namespace Thea2.Client { // SCOPE: Client
 
 using System.Collections;
 
@@ -117,4 +117,5 @@ public class DominationVictory : ScreenBase
 		// Every click counts as handled, whether or not it was the close button.
 		return true;
 	}
+}
 }

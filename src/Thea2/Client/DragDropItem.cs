@@ -10,8 +10,6 @@ using AssetBundles;
 using UnityEngine.Networking;
 using Prime31;
 using Thea2.Client;
-using Thea2.DataSource;
-using Thea2.Data;
 using UnityEngine.EventSystems;
 
 

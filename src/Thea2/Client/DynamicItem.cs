@@ -923,11 +923,11 @@ namespace Thea2.Client
                     // icon.
                     if (ce.GetAttribute(DBDef.TAG.FOOD) > FInt.ZERO)
                     {
-                        typeItem.texture = AssetManager.GetTexture(TextureAtlasses.Tags, DBDef.TAG.FOOD.descriptionInfo.iconName);
+                        typeItem.texture = AssetManager.GetTexture(TextureAtlasses.Tags, ((DBDef.Tag)DBDef.TAG.FOOD).descriptionInfo.iconName);
                     }
                     else if (ce.GetAttribute(DBDef.TAG.FUEL) > FInt.ZERO)
                     {
-                        typeItem.texture = AssetManager.GetTexture(TextureAtlasses.Tags, DBDef.TAG.FUEL.descriptionInfo.iconName);
+                        typeItem.texture = AssetManager.GetTexture(TextureAtlasses.Tags, ((DBDef.Tag)DBDef.TAG.FUEL).descriptionInfo.iconName);
                     }
                     else
                     {
@@ -1096,11 +1096,11 @@ namespace Thea2.Client
 
                     if (ce.GetAttribute(DBDef.TAG.FOOD) > FInt.ZERO)
                     {
-                        typeItem.texture = AssetManager.GetTexture(TextureAtlasses.Tags, DBDef.TAG.FOOD.descriptionInfo.iconName);
+                        typeItem.texture = AssetManager.GetTexture(TextureAtlasses.Tags, ((DBDef.Tag)DBDef.TAG.FOOD).descriptionInfo.iconName);
                     }
                     else if (ce.GetAttribute(DBDef.TAG.FUEL) > FInt.ZERO)
                     {
-                        typeItem.texture = AssetManager.GetTexture(TextureAtlasses.Tags, DBDef.TAG.FUEL.descriptionInfo.iconName);
+                        typeItem.texture = AssetManager.GetTexture(TextureAtlasses.Tags, ((DBDef.Tag)DBDef.TAG.FUEL).descriptionInfo.iconName);
                     }
                     else
                     {

@@ -1,4 +1,4 @@
-namespace Thea2.Client; // SCOPE: Client
+namespace Thea2.Client { // SCOPE: Client
 
 using System;
 using System.Collections.Generic;
@@ -8,7 +8,6 @@ using UnityEngine.UI;
 using PrinoVio;
 using Thea2.Common;
 using Thea2.General;
-using Thea2.Client.SubSystems;
 
 /// <summary>
 /// Shows the end-of-game score breakdown. It also applies the result to the selected profile and
@@ -87,7 +86,7 @@ public class EndGame : ScreenBase
 	{
 		message = m;
 
-		if (stateStatus >= EScreenState.PreStart)
+		if (stateStatus >= StateStatus.PreStart)
 		{
 			UpdateScreen();
 		}
@@ -207,4 +206,5 @@ public class EndGame : ScreenBase
 			}
 		);
 	}
+}
 }

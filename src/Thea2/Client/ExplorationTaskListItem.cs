@@ -7,7 +7,6 @@ namespace Thea2.Client
 {
     using Common;
     using General;
-    using PrinoVio.shared;
 
     /// <summary>
     /// List row for an exploration task, with separate grids for filled and empty character slots.

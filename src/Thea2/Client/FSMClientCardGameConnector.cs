@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 
 using HutongGames.PlayMaker;
-using PrinoVio.PlayMakerUtils;
 using UnityEngine;
 
 using Thea2.Common;

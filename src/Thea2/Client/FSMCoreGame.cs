@@ -452,7 +452,7 @@ namespace Thea2.Client
 			}
 			else
 			{
-				instance = UIManager.Open<ResolveEvent>(UIManager.Screen.ResolveEvent);
+				instance = UIManager.Open<ResolveEvent>(UIManager.Screen.ResolveEvent, UIManager.Layer.Standard);
 			}
 
 			if (instance != null)

@@ -5,7 +5,6 @@ using HutongGames.PlayMaker;
 using UnrealByte.EasyJira;
 using Thea2.Common;
 using PrinoVio;
-using PrinoVio.SaveGame;
 using Thea2.General;
 using Thea2.Server;
 

@@ -6,7 +6,6 @@ using UnrealByte.EasyJira;
 using Thea2.Common;
 using Thea2.General;
 using PrinoVio;
-using PrinoVio.SaveGame;
 
 namespace Thea2.Client
 {

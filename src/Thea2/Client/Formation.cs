@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using Thea2.Common;
 using PrinoVio;
 using System;
-using Thea2.Client.Map;
 
 namespace Thea2.Client
 {

@@ -1,7 +1,6 @@
 using System.Collections;
 using UnityEngine;
 
-using PrinoVio.UI;
 using DBDef;
 using Thea2.General;
 using PrinoVio;

@@ -75,7 +75,7 @@ namespace Thea2.Client
             }
             
             Resource res = task.GetResource();
-            if (res == null || res.resourceType == EResourceType.None)
+            if (res == null || res.resourceType == EResourceType.Normal)
             {
                 render.improvedIcon.SetActive(false);
                 render.wildIcon.SetActive(false);

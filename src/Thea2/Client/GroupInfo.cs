@@ -4,6 +4,7 @@ using UnityEngine.UI;
 using System.Collections.Generic;
 using DBDef;
 using Thea2.Common;
+using PrinoVio;
 
 namespace Thea2.Client
 {
@@ -42,7 +43,7 @@ namespace Thea2.Client
 				}
 				// A copy is kept; Closing compares it by reference against the live settings to
 				// decide whether to send them.
-				prevSettings = displayGroup.forbidden.Clone2();
+				prevSettings = displayGroup.forbidden.Clone2<NetForbiddenUsages>();
 				tgAllowNewFood.isOn = displayGroup.forbidden.AllowNewFood;
 				tgAllowNewFuel.isOn = displayGroup.forbidden.AllowNewFuel;
 			}

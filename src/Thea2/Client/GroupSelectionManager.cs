@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using PrinoVio;
 using Thea2.Common;
-using Thea2.Generic;
 using Thea2.General;
 
 namespace Thea2.Client

@@ -2391,7 +2391,7 @@ namespace Thea2.Client
 
                     //Check material type
                     Resource res = cei.GetResource();
-                    if (res == null || res.resourceType == EResourceType.None)
+                    if (res == null || res.resourceType == EResourceType.Normal)
                     {
                         imgImproved.gameObject.SetActive(false);
                         imgWild.gameObject.SetActive(false);
@@ -2412,12 +2412,12 @@ namespace Thea2.Client
 
                     if (ce.GetAttribute(TAG.FOOD) > FInt.ZERO)
                     {
-                        typeBG.texture = (AssetManager.GetTexture(TextureAtlasses.Tags, TAG.FOOD.descriptionInfo.iconName));
+                        typeBG.texture = (AssetManager.GetTexture(TextureAtlasses.Tags, ((DBDef.Tag)DBDef.TAG.FOOD).descriptionInfo.iconName));
                     }
                     else
                     if (ce.GetAttribute(TAG.FUEL) > FInt.ZERO)
                     {
-                        typeBG.texture = (AssetManager.GetTexture(TextureAtlasses.Tags, TAG.FUEL.descriptionInfo.iconName));
+                        typeBG.texture = (AssetManager.GetTexture(TextureAtlasses.Tags, ((DBDef.Tag)DBDef.TAG.FUEL).descriptionInfo.iconName));
                     }
                     else
                     {

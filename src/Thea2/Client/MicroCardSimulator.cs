@@ -40,7 +40,7 @@ namespace Thea2.Client {
         private void AddQueueItem(NetQueueItem q ) {
             if (NetQueueItem.ValueEqual(skill, q)) return;
             resolved = null;
-            skill = q.Clone2();
+            skill = q.Clone2<NetQueueItem>();
         }
 
         /// <summary>
@@ -65,7 +65,7 @@ namespace Thea2.Client {
                 MHRandom random = new MHRandom(0);
                 resolved = battlefield.CloneAndRemember();
                 battlefield.eventlessQueueResolve = true;
-                processedSkill = skill.Clone2();
+                processedSkill = skill.Clone2<NetQueueItem>();
 
                 // A skill already waiting in the live queue is resolved from the local queue
                 // instead of being played again as a card.

@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using PrinoVio;
 using ProtoBuf;
-using PrinoVio.UI;
 using UnityEngine;
 using UnityEngine.UI;
 using Thea2.Common;

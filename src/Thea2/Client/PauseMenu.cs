@@ -1,7 +1,5 @@
 using Steamworks;
 using PrinoVio;
-using PrinoVio.UI;
-using PrinoVio.Shared;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;

@@ -1,5 +1,4 @@
 using PrinoVio;
-using PrinoVio.UI;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;

@@ -78,7 +78,7 @@ public class PopupUnlockResource: ScreenBase
 
 		// Base shows neither marker, Improved and Wild show their own. Any other type leaves the
 		// markers as they were.
-		if( dbRes.resourceType == EResourceType.Base )
+		if( dbRes.resourceType == EResourceType.Normal )
 		{
 			screen.improvedIcon.SetActive( false );
 			screen.wildIcon.SetActive( false );

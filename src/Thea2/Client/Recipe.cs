@@ -643,7 +643,7 @@ namespace Thea2.Client
                 Resource r = ei.GetResource();
 
                 // Reference resources and items with no resource show no quality icon.
-                if (r == null || r.resourceType == EResourceType.Reference)
+                if (r == null || r.resourceType == EResourceType.Normal)
                 {
                     improvedIcon.gameObject.SetActive(false);
                     wildIcon.gameObject.SetActive(false);
@@ -878,7 +878,7 @@ namespace Thea2.Client
 
             Resource r = sourceRes.resourceName;
 
-            if (r == null || r.resourceType == EResourceType.Reference)
+            if (r == null || r.resourceType == EResourceType.Normal)
             {
                 if (improvedIcon != null)
                 {

@@ -7,7 +7,6 @@ using TMPro;
 using System;
 using System.IO;
 using PrinoVio;
-using PrinoVio.CDGrid;
 using Thea2.Common;
 using Thea2.General;
 
@@ -938,7 +937,7 @@ namespace Thea2.Client
             TextMeshProUGUI txt = item.FindByNameGetComponent<TextMeshProUGUI>("Name", false);
             RawImage img = item.FindByNameGetComponent<RawImage>("CharacterImage", false);
             txt.text = Localization.Get(res.name);
-            Texture2D tex = AssetManager.GetTexture(res.character ? TextureAtlasses.CharacterIcon: TextureAtlasses.ItemIcon, res.graphic);
+            Texture2D tex = AssetManager.GetTexture(res.character ? TextureAtlasses.CharacterIcon: TextureAtlasses.Items, res.graphic);
             img.texture = tex;
             RolloverEntityTooltip cTooltip = item.GetOrAddComponent<RolloverEntityTooltip>();
             cTooltip.instanceData = res.ciData;
@@ -958,7 +957,7 @@ namespace Thea2.Client
             // A positive count gets an explicit plus sign, while a negative count already carries
             // its minus.
             txt.text = res.count<0 ? res.count.ToString() : "+"+res.count;
-            Texture2D tex = AssetManager.GetTexture(res.character ? TextureAtlasses.CharacterIcon: TextureAtlasses.ItemIcon, res.graphic);
+            Texture2D tex = AssetManager.GetTexture(res.character ? TextureAtlasses.CharacterIcon: TextureAtlasses.Items, res.graphic);
             img.texture = tex;
             RolloverEntityTooltip cTooltip = item.GetOrAddComponent<RolloverEntityTooltip>();
             cTooltip.instanceData = res.ciData;
@@ -987,7 +986,7 @@ namespace Thea2.Client
             TextMeshProUGUI txt = item.FindByNameGetComponent<TextMeshProUGUI>("Name", false);
             RawImage img = item.FindByNameGetComponent<RawImage>("CharacterImage", false);
             txt.text = Localization.Get(res.name);
-            Texture2D tex = AssetManager.GetTexture(res.character? TextureAtlasses.CharacterIcon: TextureAtlasses.ItemIcon, res.graphic);
+            Texture2D tex = AssetManager.GetTexture(res.character? TextureAtlasses.CharacterIcon: TextureAtlasses.Items, res.graphic);
             img.texture = tex;
 
             GameObject ciItem = item.FindByName("CharacterItem");

@@ -1,6 +1,7 @@
 using Thea2.Client;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using PrinoVio;
 
 namespace Thea2.Client
 {

@@ -26,7 +26,7 @@ namespace Thea2.Client
 		}
 		private void InitializeScreen()
 		{
-            TAG curr_season = GameplayUtils.CalculateSeasonClient();
+            Tag curr_season = GameplayUtils.CalculateSeasonClient();
 
             spring.SetActive(curr_season == TAG.SPRING);
             summer.SetActive(curr_season == TAG.SUMMER);

@@ -134,10 +134,10 @@ namespace Thea2.Client
             // Status is compared by order, so any later status also counts as collected or
             // researched.
             if (collected != null)
-                collected.SetActive(ra.status >= ResearchArtifactsBase.Status.COLLECTED);
+                collected.SetActive(ra.status >= ResearchArtifactsBase.Status.Found);
 
             if (researched != null)
-                researched.SetActive(ra.status >= ResearchArtifactsBase.Status.RESEARCHED);
+                researched.SetActive(ra.status >= ResearchArtifactsBase.Status.Researched);
 
             // Old listeners are removed first because cells are reused; without this one click
             // would open several pages.
@@ -192,8 +192,8 @@ namespace Thea2.Client
             this.characterPage.text = (index + 1) + "/" + characters.Count;
 
             // Collected and researched are shown for any status above the previous one in order.
-            this.characterCollected.SetActive(characters[index].status > ResearchArtifactsBase.Status.UNKNOWN);
-            this.characterResearched.SetActive(characters[index].status > ResearchArtifactsBase.Status.COLLECTED);
+            this.characterCollected.SetActive(characters[index].status > ResearchArtifactsBase.Status.None);
+            this.characterResearched.SetActive(characters[index].status > ResearchArtifactsBase.Status.Found);
 
             ResearchArtifactsCreatures r = characters[index] as ResearchArtifactsCreatures;
 
@@ -233,7 +233,7 @@ namespace Thea2.Client
 
             // Terrain pages always show the collected mark, whatever the status.
             this.terrainCollected.SetActive(true);
-            this.terrainResearched.SetActive(terrains[index].status > ResearchArtifactsBase.Status.COLLECTED);
+            this.terrainResearched.SetActive(terrains[index].status > ResearchArtifactsBase.Status.Found);
 
             this.terrainImage.texture = AssetManager.GetTexture (terrains [index].GetDI());
 

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using PrinoVio;
-using PrinoVio.ExtensionMethods;
 using TMPro;
 using Thea2.Common;
 using DBDef;
@@ -586,7 +585,7 @@ namespace Thea2.Client
 			}
 		}
 
-		public static void ShowClientEntityInfo(ClientEntity item, GameObject livingOwner, ClientEntityCharacter itemOwner, ClientGroupData group)
+		public static void ShowClientEntityInfo(ClientEntity item, GameObject livingOwner, ClientEntityCharacter itemOwner = null, ClientGroupData group = null)
 		{
 			if(item == null)
 			{

@@ -102,7 +102,7 @@ namespace Thea2.Client
 			this.source = source;
 			// Before the screen has started, the data is only stored, and OnStart draws it once
 			// the grids are set up.
-			if (stateStatus >= SCREEN_STATE_STATUS.Started)
+			if (stateStatus >= StateStatus.Started)
 			{
 				UpdateScreen();
 			}

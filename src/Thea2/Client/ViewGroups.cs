@@ -15,7 +15,6 @@ using Thea2.General;
 
 using TMPro;
 
-using NetConstants = Thea2.Common.NetworkConstants;
 
 /// <summary>
 /// This is a context where we can view entities that belong to a certain group (from 0 to n groups can be in a context, depends on contextual rules).

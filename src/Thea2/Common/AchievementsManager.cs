@@ -5,6 +5,7 @@ using Thea2.Server;
 using PrinoVio;
 using System;
 using DBDef;
+using Biome = DBDef.Biome;
 
 namespace Thea2.Common
 {

@@ -131,7 +131,7 @@ namespace Thea2.Common
         /// With both flags true, a name passes if either test matches, which also returns every
         /// name.
         /// </summary>
-        public HashSet<string> GetLocalAvaliableListNames( bool onlyPublic, bool onlyPrivate ) {
+        public HashSet<string> GetLocalAvaliableListNames( bool onlyPublic, bool onlyPrivate = false ) {
             HashSet<string> list = new HashSet<string>( );
 
             if( logic!=null )

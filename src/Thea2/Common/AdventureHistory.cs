@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using Thea2.General;
 using Thea2.Server;
 using UnityEngine;
+using Group = Thea2.Server.Group;
 
 namespace Thea2.Common
 {

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using Thea2.General;
 using System;
 using UnityEngine;
+using Group = Thea2.Server.Group;
 
 namespace Thea2.Common
 {

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Collections.Generic;
 using ProtoBuf;
 using PrinoVio;
-using PrinoVio.shared;
 using Thea2.General;
 using Thea2.Client;
 

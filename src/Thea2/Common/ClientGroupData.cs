@@ -23,7 +23,8 @@ namespace Thea2.Common
             ResourceDepleted,
             CharacterLevelUp,
             UnassignedTask,
-            BuildToClose
+            BuildToClose,
+            VPUpdate
         }
         [ProtoMember(1)]
         public TSType tsType;

@@ -155,7 +155,7 @@ public class ClientManager : MonoBehaviour {
 
         // Only layers from High up to Max affect the busy flag; closing a lower layer leaves it
         // untouched.
-        for(int i = ((int)Client.UIManager.Layer.High); i < (int)Client.UIManager.Layer.Max; i++) {
+        for(int i = ((int)Client.UIManager.Layer.Standard); i < (int)Client.UIManager.Layer.MAX; i++) {
             Client.UIManager.Layer iLayer = (Client.UIManager.Layer)i;
 
             if(iLayer == layer) {
@@ -179,7 +179,7 @@ public class ClientManager : MonoBehaviour {
     private void ScreenOpened(object sender, object e) {
         Client.UIManager.Layer layer = (Client.UIManager.Layer)e;
 
-        for(int i = ((int)Client.UIManager.Layer.High); i < (int)Client.UIManager.Layer.Max; i++) {
+        for(int i = ((int)Client.UIManager.Layer.Standard); i < (int)Client.UIManager.Layer.MAX; i++) {
             Client.UIManager.Layer iLayer = (Client.UIManager.Layer)i;
 
             if(iLayer == layer) {

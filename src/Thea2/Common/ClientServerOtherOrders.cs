@@ -234,7 +234,7 @@ namespace Thea2.Common
             }
             else
             {
-                character.UnEquip(item);
+                character.UnEquip(item, true);
             }
 
             if (character.attributes.ProduceAttributeChangeLog())

@@ -2,6 +2,7 @@ using DBDef;
 using System.Linq;
 using Thea2.Server;
 using ProtoBuf;
+using Group = Thea2.Server.Group;
 
 namespace Thea2.Common
 {

@@ -700,8 +700,8 @@ namespace Thea2.Common
                 List<string> data = new List<string>();
                 data.Add(NONE);
                 EventEditor.EventEditorModules em = Client.UIManager.GetScreenByClass<EventEditor.EventEditorModules>();
-                PrinoVio.AdvModule am = em.GetSelectedModule();
-                foreach (PrinoVio.AdvEvent evnt in am.events)
+                AdvModule am = em.GetSelectedModule();
+                foreach (AdvEvent evnt in am.events)
                 {
                     data.Add(evnt.name);
                 }
@@ -765,12 +765,12 @@ namespace Thea2.Common
         /// serialized. A name-only link whose event has a uniqueID is migrated to the ID form as a
         /// side effect of drawing.
         /// </summary>
-        public string GetTargetEventName(PrinoVio.AdvModule m)
+        public string GetTargetEventName(AdvModule m)
         {
             // Zero or below means no ID link; the name path below is then tried.
             if (linkedEventUniqueID > 0)
             {
-                PrinoVio.AdvEvent ae = Array.Find(m.events,delegate (PrinoVio.AdvEvent o)
+                AdvEvent ae = Array.Find(m.events,delegate (AdvEvent o)
                 {
                     return o.uniqueID == linkedEventUniqueID;
                 });
@@ -789,7 +789,7 @@ namespace Thea2.Common
             }
             else if (!string.IsNullOrEmpty(linkedEvent))
             {
-                PrinoVio.AdvEvent ae = Array.Find(m.events, delegate (PrinoVio.AdvEvent o)
+                AdvEvent ae = Array.Find(m.events, delegate (AdvEvent o)
                 {
                     return o.name == linkedEvent;
                 });
@@ -816,7 +816,7 @@ namespace Thea2.Common
         /// Stores the link chosen in the dropdown. A null module or name clears both fields, which
         /// is how the "---" entry unlinks.
         /// </summary>
-        public void SetTargetEventName(PrinoVio.AdvModule m,string name)
+        public void SetTargetEventName(AdvModule m,string name)
         {
             if (m == null || name == null)
             {
@@ -826,7 +826,7 @@ namespace Thea2.Common
             }
             // The name comes from the same module's event list the dropdown was filled from, so a
             // match is expected here.
-            PrinoVio.AdvEvent ae = Array.Find(m.events, delegate (PrinoVio.AdvEvent o)
+            AdvEvent ae = Array.Find(m.events, delegate (AdvEvent o)
             {
                 return o.name == name;
             });

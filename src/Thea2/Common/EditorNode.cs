@@ -8,7 +8,6 @@ using UnityEngine.EventSystems;
 using Thea2.EventEditor;
 using Thea2.Client;
 using System;
-using PrinoVio.test;
 using System.Xml.Schema;
 
 

@@ -144,7 +144,7 @@ namespace Thea2.Common
             return GetInstanceFromDB(instanceName) as T;
         }
 
-        public static Thea2.DBDef.DBClass GetInstanceFromDB(NetString instanceName)
+        public static global::DBDef.DBClass GetInstanceFromDB(NetString instanceName)
         {
             if (NetType.IsNullOrEmpty(instanceName))
             {
@@ -157,7 +157,7 @@ namespace Thea2.Common
         /// Looks in pureDB first and falls back to ProceduralDBHub for names not loaded from data.
         /// A null or empty name returns null without touching either.
         /// </summary>
-        public static Thea2.DBDef.DBClass GetInstanceFromDB(string instanceName)
+        public static global::DBDef.DBClass GetInstanceFromDB(string instanceName)
         {
             if (string.IsNullOrEmpty(instanceName))
             {
@@ -165,7 +165,7 @@ namespace Thea2.Common
             }
             if (pureDB.ContainsKey(instanceName))
             {
-                return pureDB[instanceName] as Thea2.DBDef.DBClass;
+                return pureDB[instanceName] as global::DBDef.DBClass;
             }
             return ProceduralDBHub.GetProcedural(instanceName);
         }
@@ -295,6 +295,31 @@ namespace Thea2.Common
             factoryResults.Clear();
 
             customRuntimeData.Clear();
+        }
+
+        /// <summary>
+        /// Writes a network message with protobuf as its NetworkBase contract, so the subtype tag
+        /// travels with it and DeserializeBytes gives back the same subtype. Only ProtoMember data
+        /// is kept.
+        /// </summary>
+        public static byte[] SerializeToBytes(NetworkBase data)
+        {
+            using (System.IO.MemoryStream ms = new System.IO.MemoryStream())
+            {
+                ProtoBuf.Serializer.Serialize<NetworkBase>(ms, data);
+                return ms.ToArray();
+            }
+        }
+
+        /// <summary>
+        /// Reads a message written by SerializeToBytes.
+        /// </summary>
+        public static NetworkBase DeserializeBytes(byte[] bytes)
+        {
+            using (System.IO.MemoryStream ms = new System.IO.MemoryStream(bytes))
+            {
+                return ProtoBuf.Serializer.Deserialize<NetworkBase>(ms);
+            }
         }
 
         #region Functions

@@ -3,8 +3,6 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using PrinoVio;
-using PrinoVio.Shared;
-using PrinoVio.Shared.Template;
 using UnityEngine;
 
 using Asset = DBDef;

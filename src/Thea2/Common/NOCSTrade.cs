@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using ProtoBuf;
 using Thea2.Server;
 using UnityEngine;
+using PrinoVio;
 
 namespace Thea2.Common
 {

@@ -77,7 +77,7 @@ namespace Thea2.Common
 			o.host = RootNetworkManager.GetMyPlayerID();
 
             // load mode merge save data with current lobby data
-            if( SaveManager.Get().mode != SaveMode.None )
+            if( SaveManager.Get().mode != SaveManager.Mode.None )
             {
                 o.loadMode = true;
                 // In load mode saved players are matched to lobby players by position, not by ID.

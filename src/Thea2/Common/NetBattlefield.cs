@@ -7,6 +7,7 @@ using Thea2.General;
 using Thea2.Server;
 using PrinoVio;
 using UnityEngine;
+using Group = Thea2.Server.Group;
 
 namespace Thea2.Common
 {
@@ -1632,7 +1633,7 @@ namespace Thea2.Common
 			} 
 		}
 		
-		public List<NetQueueItem> GetSortedLocalStackEffects (bool guaranteeStack)
+		public List<NetQueueItem> GetSortedLocalStackEffects (bool guaranteeStack = false)
 		{
 			if (guaranteeStack) {
 				EnsureLocalStackExists ();

@@ -3,7 +3,6 @@ namespace Thea2.Common
     using System;
     using PrinoVio;
     using Thea2.General;
-    using Thea2.Managers;
     using UnityEngine;
     using System.Collections.Generic;
 

@@ -3,7 +3,6 @@ namespace Thea2.Common
     using System;
     using PrinoVio;
     using Thea2.General;
-    using Thea2.Managers;
     using UnityEngine;
     using System.Collections.Generic;
 
@@ -550,7 +549,7 @@ namespace Thea2.Common
                 foreach (var trg in q2.Targets.value)
                 {
                     var card = bf.ConvertPositionIDToCard(trg);
-                    bf.TryToTrigger(battleFieldTrigger, card, trg, q2);
+                    bf.TryToTrigger(battleFieldTrigger, card, trg, q2, FInt.ZERO);
                 }
             }
             Globals.CallFunction(GetSubSkill().activation.scriptName, new object[]{bf, q2, stack, previousItems, random});

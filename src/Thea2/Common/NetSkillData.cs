@@ -22,7 +22,7 @@ namespace Thea2.Common
         public NetSkillData()
 		{
 		}
-        public NetSkillData(string dbRef, FInt level, int counter, float delayScaler)
+        public NetSkillData(string dbRef, FInt level, int counter = 0, float delayScaler = 1f)
 		{
             this.dbRef = dbRef;
             this.level = level;

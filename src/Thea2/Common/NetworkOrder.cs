@@ -91,7 +91,6 @@ namespace Thea2.Common
 
 	[ProtoBuf.ProtoInclude(600, typeof(NODemo))]
 	[ProtoBuf.ProtoInclude(601, typeof(NOCSDemoRequest))]
-	[ProtoBuf.ProtoContract]
 	public abstract class NOrder: NetTypeAdvanced
 	{
 		protected NOrder()

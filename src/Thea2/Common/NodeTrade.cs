@@ -9,6 +9,7 @@ using UnityEngine.UI;
 using TMPro;
 using Thea2.Client;
 using Thea2.EventEditor;
+using PrinoVio;
 
 namespace Thea2.Common
 {

@@ -4,7 +4,6 @@ namespace Thea2.Common
     using ProtoBuf;
     using PrinoVio;
     using Thea2.Client;
-    using Thea2.DBReference;
 
 	//from server vers
 	[ProtoContract]

@@ -2,7 +2,6 @@ namespace Thea2.Common
 {
     using System.Collections.Generic;
 	using ProtoBuf;
-    using DBReference;
 	using PrinoVio;
 	using Thea2.Client;
 	using Thea2.Server;

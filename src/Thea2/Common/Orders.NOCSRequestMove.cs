@@ -3,7 +3,6 @@ namespace Thea2.Common
 	using System;
 	using System.Collections.Generic;
 	using ProtoBuf;
-	using Thea2.DBReference;
 	using PrinoVio;
 	using Thea2.Server;
 	using Server = Thea2.Server;

@@ -9,7 +9,6 @@ namespace Thea2.Common
     using Thea2.Server;
     using UnityEngine;
     using UnityEngine.UI;
-    using DBReference;
     //from server vers
     [ProtoContract]
     public class NOPreFightGroupsInfo : NOrder

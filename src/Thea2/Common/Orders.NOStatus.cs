@@ -2,7 +2,6 @@ namespace Thea2.Common
 {
 	using ProtoBuf;
 	using System.Collections.Generic;
-	using DBReference;
 	using PrinoVio;
 	using Thea2.Client;
 	using Thea2.General;

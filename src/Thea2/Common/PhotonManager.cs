@@ -6,7 +6,6 @@ using Thea2.Client;
 using Thea2.General;
 using System.Collections.Generic;
 using ProtoBuf;
-using Thea2.Common.NetType;
 
 namespace Thea2.Common
 {
@@ -156,7 +155,7 @@ namespace Thea2.Common
 
         public static void SendToServer(Thea2.Common.NOrder data)
         {
-            SendToServer(data as NetworkBase);
+            SendToServer((NetworkBase)data);
         }
 
         /// <summary>
@@ -181,12 +180,12 @@ namespace Thea2.Common
 
 		public static void SendToPlayer(Thea2.Common.NOrder data, SPlayer player, EPhotonMessageID messageID = EPhotonMessageID.ServerAnswer)
 		{
-			SendToPlayer(data as NetworkBase, player, messageID);
+			SendToPlayer((NetworkBase)data, player, messageID);
 		}
 
         public static void SendToPlayer(Thea2.Common.NOrder data, int player, EPhotonMessageID messageID = EPhotonMessageID.ServerAnswer)
         {
-            SendToPlayer(data as NetworkBase, player, messageID);
+            SendToPlayer((NetworkBase)data, player, messageID);
         }
 
         public static void SendToPlayer(NetworkBase data, SPlayer player, EPhotonMessageID messageID = EPhotonMessageID.ServerAnswer)
@@ -200,7 +199,7 @@ namespace Thea2.Common
 
         public static void SendToPlayers(Thea2.Common.NOrder data, List<SPlayer> players, EPhotonMessageID messageID = EPhotonMessageID.ServerAnswer)
         {
-            SendToPlayers(data as NetworkBase, players, messageID);
+            SendToPlayers((NetworkBase)data, players, messageID);
         }
 
         public static void SendToPlayers(NetworkBase data, List<SPlayer> players, EPhotonMessageID messageID = EPhotonMessageID.ServerAnswer)
@@ -225,7 +224,7 @@ namespace Thea2.Common
 
 		public static void SendToPlayers(Thea2.Common.NOrder data, List<int> players, EPhotonMessageID messageID = EPhotonMessageID.ServerAnswer)
 		{
-			SendToPlayers(data as NetworkBase, players, messageID);
+			SendToPlayers((NetworkBase)data, players, messageID);
 		}
 
 		public static void SendToPlayers(NetworkBase data, List<int> players, EPhotonMessageID messageID = EPhotonMessageID.ServerAnswer)
@@ -244,7 +243,7 @@ namespace Thea2.Common
 
         public static void SendToAllPlayers(Thea2.Common.NOrder data)
 		{
-			SendToAllPlayers(data as NetworkBase);
+			SendToAllPlayers((NetworkBase)data);
 		}
 
         public static void SendToAllPlayers(NetworkBase data)

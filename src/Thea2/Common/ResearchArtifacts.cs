@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using PrinoVio;
-using Thea2.DBDef;
+using DBDef;
+using Group = Thea2.Server.Group;
+using TerrainTypes = PrinoVio.TerrainTypes;
 using Thea2.Server;
 using UnityEngine;
 

@@ -6,6 +6,7 @@ using ProtoBuf;
 using Thea2.General;
 using Thea2.Common;
 using PrinoVio;
+using Group = Thea2.Server.Group;
 
 namespace Thea2.Common
 {

@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Xml.Serialization;
-using Thea2.Binding;
 using Thea2.Client;
 using Thea2.Server.Save;
 using UnityEngine;

@@ -852,7 +852,7 @@ namespace Thea2.EventEditor
         /// Rebuilds the outputs of one node. The data shared by all nodes is prepared again only
         /// when asked, and lines are redrawn only when forceUpdateLinks is set.
         /// </summary>
-        public void RedrawNode(AdvNode node, bool doTempDataUpdate, bool forceUpdateLinks = false)
+        public void RedrawNode(AdvNode node, bool doTempDataUpdate = true, bool forceUpdateLinks = false)
         {
             if (node == null) return;
 

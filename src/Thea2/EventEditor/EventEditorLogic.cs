@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using Thea2.Common;
 using PrinoVio;
 using Thea2.Client;
-using ConditionalExpression;
 
 namespace Thea2.EventEditor
 {

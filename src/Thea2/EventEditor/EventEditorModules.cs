@@ -449,7 +449,7 @@ namespace Thea2.EventEditor
                     XMLLoader.RemoveXML(this.oryginalNames[module] + ".xml", instanceDirectory);
                 }
                 // save the file
-                bool xmlSaved = XMLLoader.SaveXML<AdvModule>(module.name + ".xml", instanceDirectory, module);
+                XMLLoader.SaveXML<AdvModule>(module.name + ".xml", instanceDirectory, module);
                 // update the oryginalNames dict
                 this.oryginalNames[module] = module.name;
             }

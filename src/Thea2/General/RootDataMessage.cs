@@ -1,7 +1,6 @@
 using PrinoVio;
 using Thea2.Client;
 using Thea2.Common;
-using Thea2.Common.NetType;
 using Thea2.Server;
 using UnityEngine;
 

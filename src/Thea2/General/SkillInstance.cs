@@ -190,7 +190,7 @@ namespace Thea2.General
                                             }
                                         }
                                         continue;
-                                    } else if (sf.requirement == DBDef.EScopeType.RequiredType) {
+                                    } else if (sf.requirement == DBDef.EScopeType.NecessaryType) {
                                         bool isIncluded = false;
                                         foreach (string ss in s.skillGroupFilters) {
                                             if (ss == sf.name) {
@@ -294,14 +294,14 @@ namespace Thea2.General
                 foreach (var ct in ss.challengeTypes) {
                     if (res != null) res += "|";
                     if (ct == DBDef.EChallengeType.TypePhysical) res += "StrengthIcon";
-                    else if (ct == DBDef.EChallengeType.TypeMind) res += "IntelligenceIcon";
+                    else if (ct == DBDef.EChallengeType.TypeMental) res += "IntelligenceIcon";
                     else if (ct == DBDef.EChallengeType.TypeSpirit) res += "MysticismIcon";
                 }
             } else if (t == DBDef.TAG.CA_2) {
                 foreach (var ct in ss.challengeTypes) {
                     if (res != null) res += "|";
                     if (ct == DBDef.EChallengeType.TypePhysical) res += "PerceptionIcon";
-                    else if (ct == DBDef.EChallengeType.TypeMind) res += "WisdomIcon";
+                    else if (ct == DBDef.EChallengeType.TypeMental) res += "WisdomIcon";
                     else if (ct == DBDef.EChallengeType.TypeSpirit) res += "DestinyIcon";
                 }
             } else return t.descriptionInfo.iconName;

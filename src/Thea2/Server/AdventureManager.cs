@@ -92,8 +92,12 @@ namespace Thea2.Server
             return false;
         }
 
-        public static AdventureManager TriggerEvent(int playerEventOwner, AdvEvent triggeredEvent, Group g, Group opponent, int previousEvent, bool warnIfFailed = true)
+        public static AdventureManager TriggerEvent(int playerEventOwner, AdvEvent triggeredEvent, Group g = null, Group opponent = null, int previousEvent = -1, bool warnIfFailed = true, bool ignorePlayerBusyCheck = false)
         {
+            // Like the list overload, a player already busy with an event gets no new one unless
+            // the caller asks to skip that check.
+            if (!ignorePlayerBusyCheck && IsPlayerBusyByEvent(playerEventOwner))
+                return null;
             AdventureEventData data = null;
             try
             {
@@ -131,7 +135,7 @@ namespace Thea2.Server
             return null;
         }
 
-        public static AdventureManager TriggerEvent(List<AdvEvent> consideredEvents, Group g, Group opponent, int previousEvent)
+        public static AdventureManager TriggerEvent(List<AdvEvent> consideredEvents, Group g, Group opponent, int previousEvent = -1)
         {
             if (consideredEvents == null || consideredEvents.Count == 0)
             {
@@ -376,7 +380,7 @@ namespace Thea2.Server
                 foreach (Group k in GameInstance.Get().GetValidPlayerGroups())
                 {
                     
-                    if (playedEvent.joinType == AdvEvent.JoinType.Ally && k.ownerID != data.GetMainPlayerID())
+                    if (playedEvent.joinType == AdvEvent.JoinType.OnlyOwn && k.ownerID != data.GetMainPlayerID())
                         continue;
 
                     switch (playedEvent.joinRange)

@@ -2,7 +2,6 @@ using System;
 using ProtoBuf;
 
 using DBDef;
-using PrinoVio.shared;
 using Thea2.Common;
 using PrinoVio;
 

@@ -3,12 +3,10 @@ using UnityEngine;
 
 using Thea2.Client;
 using Thea2.Common;
-using Thea2.Gamespace;
 using DBDef;
 using JalveRa;
 
 using ProtoBuf.Serializers;
-using BitStream;
 using ProtoBuf;
 using ProtoBuf.Meta;
 

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
 using PrinoVio;
-using PrinoVio.shared;
 using Thea2.Common;
 using ProtoBuf;
 

@@ -114,7 +114,7 @@ namespace Thea2.Server
                 return null;
             }
 
-            Group newGroup = Group.FactoryFromDBGroup(settlementData, -1, position, forceParent:true);
+            Group newGroup = Group.FactoryFromDBGroup(settlementData, -1, position, useGroupEvent: false);
 
             if (newGroup == null) {
                 return null;

@@ -366,7 +366,7 @@ namespace Thea2.Server
 		{
 			SPlayer sPlayer = new SPlayer(player);
 			this.players.Add(sPlayer);
-			if (SaveManager.Get().mode != SaveType.Server)
+			if (SaveManager.Get().mode != SaveManager.Mode.None)
 			{
 				SaveBlockMeta dynamicData = Globals.GetDynamicData<SaveBlockMeta>("SaveBlockMeta");
 				SaveBlock dynamicData2 = Globals.GetDynamicData<SaveBlock>("SaveBlock");

@@ -743,7 +743,7 @@ namespace Thea2.Server
             }
         }
 
-        public static Group FactoryFromDBGroup(DBDef.Settlement gr, int owner, Vector3i pos, int diffIncrease, bool abstractGroup = false, bool useGroupEvent = true)
+        public static Group FactoryFromDBGroup(DBDef.Settlement gr, int owner, Vector3i pos, int diffIncrease = 0, bool abstractGroup = false, bool useGroupEvent = true)
         {
             if (gr == null || gr.terrainModels == null || gr.terrainModels.Length == 0)
                 return null;
@@ -1499,7 +1499,7 @@ namespace Thea2.Server
             }
         }
 
-        public void Sanitize(bool cleanTasks, bool cleanGroupEffects, bool reassignWorkers = false)
+        public void Sanitize(bool cleanTasks, bool cleanGroupEffects = false, bool reassignWorkers = false)
         {
             if (cleanTasks && tasks != null)
             {

@@ -585,7 +585,7 @@ namespace Thea2.Server
             // a destroyed item.
             if (owner != null && owner.Get() != null)
             {
-                owner.Get().UnEquip(this);
+                owner.Get().UnEquip(this, false);
             }
             base.Destroy();
         }

@@ -303,7 +303,7 @@ namespace Thea2.Server
 			PhotonManager.SendToAllPlayers(playerStatus);
 
 			//Refresh all Group details (QoL changes so on). We just aggregate this into one message
-			NOCSRequestGroupDetails.ServerSelfRequestAllPlayersOwnGroups(skipPartyDetails: false, skipInventory: false, skipTowns: true);
+			NOCSRequestGroupDetails.ServerSelfRequestAllPlayersOwnGroups();
 
 			//Achievements
 			foreach (SPlayer player in GameInstance.Get().GetPlayers())

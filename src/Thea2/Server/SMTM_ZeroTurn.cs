@@ -24,7 +24,7 @@ namespace Thea2.Server
         yield return null;
 
       //Load and start new game
-      if (SaveManager.Get().mode == SaveManager.Mode.New)
+      if (SaveManager.Get().mode == SaveManager.Mode.None)
       {
         yield return StartNewGame();
       }

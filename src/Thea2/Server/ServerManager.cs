@@ -559,7 +559,7 @@ namespace Thea2.Server
 
 			// Loaded games override the chosen seed with the saved world seed, so both random
 			// paths above are replaced.
-			if (SaveManager.Get().mode != SaveMode.NewGame)
+			if (SaveManager.Get().mode != SaveManager.Mode.None)
 			{
 				worldSeed = World.gameSeed;
 				UnityEngine.Random.InitState(worldSeed);
@@ -575,7 +575,7 @@ namespace Thea2.Server
 				yield return null;
 			}
 
-			if (SaveManager.Get().mode == SaveMode.NewGame)
+			if (SaveManager.Get().mode == SaveManager.Mode.None)
 			{
 				foreach (SPlayer sp in GameInstance.Get().GetPlayers())
 				{

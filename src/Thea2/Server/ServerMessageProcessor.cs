@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using PrinoVio.shared;
 using Thea2;
 using Thea2.Common;
 

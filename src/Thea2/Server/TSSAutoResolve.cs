@@ -167,7 +167,7 @@ namespace Thea2.Server
             StringBuilder s = new StringBuilder();
             s.AppendLine("[Character Summary] Round: " + this.parentMachine.localEventReciver.roundNumber);
 
-            foreach (var c in GetBattlefield().Cards.value)
+            foreach (NetCard c in GetBattlefield().Cards.value)
             {
                 if (c.CharacterType == true)
                 {

@@ -184,7 +184,7 @@ namespace Thea2.Server {
                             }
 						}	
 						List<int> secTargets = skill.FindSecondaryTargets(GetBattlefield(), -1, cast.targetBattleSlots.value);
-                        NetQueueItem item = new NetQueueItem(GetBattlefield(), skill, new NetListInt(cast.targetBattleSlots.value), new NetListInt(secTargets), new FInt(parentMachine.turnNumber));
+                        NetQueueItem item = new NetQueueItem(GetBattlefield(), skill, new NetListInt(cast.targetBattleSlots.value), new NetListInt(secTargets), new FInt(parentMachine.turnNumber), -1);
                         item.TargetsSelected = true;
                         player.ApLeft -= card.GetCastingCost();
                         GetBattlefield ().PlayCard (item, parentMachine.randomizer, false);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using PrinoVio;
 using Thea2.Common;
+using UnityEngine;
 
 namespace Thea2.Server
 {
@@ -98,7 +99,7 @@ namespace Thea2.Server
 					NetSkill ss = currentlyProcessed.GetNetSkill (GetBattlefield ());
 
 					switch (ss.GetSubSkill ().targets.targetCountRange.targetIndication) {
-					case DBDef.ETargetIndicationType.OWNER_LOCATION_PICK:
+					case DBDef.ETargetIndicationType.Chosen:
 						// we are here so we need targets!
 						List<int> validTargets = ss.FindValidTargets (GetBattlefield (), currentlyProcessed.CastingPosition, random);
 						if (validTargets == null) {

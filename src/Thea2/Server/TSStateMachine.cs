@@ -1,6 +1,5 @@
 using PrinoVio;
 using Thea2.Common;
-using Cards;
 using DBDef;
 
 namespace Thea2.Server
