@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Text;
-using TMPro;
 using UnityEngine;
 
 namespace PrinoVio
@@ -10,8 +9,10 @@ namespace PrinoVio
 	/// search every descendant, inactive ones included, breadth first, so a direct child wins over
 	/// a deeper object of the same name. A lookup that finds nothing returns null and, unless
 	/// logIfMissing is false, logs a warning naming the root and the missing name (once per pair).
+	/// InstantiateWithLocalization is in GameObjectUtils.Localization.cs, apart, as the only helper
+	/// that needs the game's Localization.
 	/// </summary>
-	public static class GameObjectUtils
+	public static partial class GameObjectUtils
 	{
 		public static GameObject FindByName(this GameObject root, string name, bool logIfMissing = true)
 		{
@@ -180,50 +181,6 @@ namespace PrinoVio
 			GameObject go = Object.Instantiate(source, parent, false);
 			go.name = source.name;
 			return go;
-		}
-
-		/// <summary>
-		/// Instantiate, then translate the copy's texts: every text (inactive ones included) that
-		/// holds a localization key, such as "UI_CLOSE", is replaced by Localization.Get of it;
-		/// other texts (numbers, names, empty labels) are left as they are.
-		/// </summary>
-		public static GameObject InstantiateWithLocalization(this GameObject source, Transform parent)
-		{
-			GameObject go = Instantiate(source, parent);
-			if (go == null)
-			{
-				return null;
-			}
-			foreach (TMP_Text label in go.GetComponentsInChildren<TMP_Text>(true))
-			{
-				if (IsLocalizationKey(label.text))
-				{
-					label.text = Thea2.General.Localization.Get(label.text);
-				}
-			}
-			return go;
-		}
-
-		/// <summary>Keys are upper-case words joined by underscores, digits allowed: "UI_CLOSE", "DES_TAG_2".</summary>
-		private static bool IsLocalizationKey(string text)
-		{
-			if (string.IsNullOrEmpty(text) || text.IndexOf('_') < 0)
-			{
-				return false;
-			}
-			bool letter = false;
-			foreach (char c in text)
-			{
-				if (c >= 'A' && c <= 'Z')
-				{
-					letter = true;
-				}
-				else if (!(c == '_' || (c >= '0' && c <= '9')))
-				{
-					return false;
-				}
-			}
-			return letter;
 		}
 
 		public static T GetOrAddComponent<T>(this GameObject go) where T : Component

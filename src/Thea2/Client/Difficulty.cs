@@ -36,7 +36,7 @@ namespace Thea2.Client
             }
 
             // The server, and with it the settings in use, lives on the master.
-            if (!RootNetworkManager.IsMaster())
+            if (!PhotonManager.IsMaster())
             {
                 locked = true;
             }
@@ -110,7 +110,7 @@ namespace Thea2.Client
         /// <summary>The master shares every change with the other players.</summary>
         private void SendSettings()
         {
-            if (RootNetworkManager.IsMaster())
+            if (PhotonManager.IsMaster())
             {
                 PhotonManager.SendToAllPlayers(NOGameDifficultySettings.current);
             }

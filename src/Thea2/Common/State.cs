@@ -7,9 +7,10 @@ namespace Thea2.Common
 {
 	/// <summary>
 	/// A step of a StateMachine (a game phase, a server turn, an interface screen). The machine that
-	/// opens it runs its lifecycle as coroutines: PreStart, Starting and PostStart while it opens,
-	/// Activated once it is open, UpdateState every frame while it stays open, and PreClose, Closing
-	/// and PostClose when it is closed. Overrides call the base first
+	/// opens it runs its lifecycle as coroutines, from the frame after it was opened: PreStart,
+	/// Starting and PostStart while it opens, Activated once it is open, UpdateState every frame
+	/// while it stays open, and PreClose, Closing and PostClose when it is closed. A step that
+	/// throws is logged and the state goes on to its next step. Overrides call the base first
 	/// (<c>yield return base.PreStart();</c>). A state may have child states (for example popups
 	/// opened over a screen); they are closed before their parent finishes closing.
 	/// </summary>
