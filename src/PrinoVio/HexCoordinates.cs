@@ -4,16 +4,17 @@ namespace PrinoVio
 {
     /// <summary>
     /// Hex grid maths between cube coordinates (Vector3i) and the world.
-    /// Layout: flat-topped hexes with a circumradius of HEX_RADIUS (2) world units, lying on the
-    /// world's x-z plane (y is up). Hex (0, 0, 0) is centred on the world origin; a step of +1 in x
-    /// moves 3 units along world x and sqrt(3) along world z, a step of +1 in y moves 2 * sqrt(3)
-    /// along world z (north). So neighbouring centres are 2 * sqrt(3) (about 3.46) apart, and the
-    /// inner radius of a hex is sqrt(3).
+    /// Layout: flat-topped hexes with a circumradius of HEX_RADIUS (sqrt(3)) world units, lying on
+    /// the world's x-z plane (y is up): DataCell weighs heights by 1 - d / sqrt(3) for a distance d
+    /// inside the hex, and maps a hex 2 * sqrt(3) across onto one texture tile. Hex (0, 0, 0) is
+    /// centred on the world origin; a step of +1 in x moves 1.5 * sqrt(3) along world x and 1.5
+    /// along world z, a step of +1 in y moves 3 along world z (north). So neighbouring centres are
+    /// 3 units apart, and the inner radius of a hex is 1.5.
     /// The 2D positions (Vector2) are the world x and z; HexToWorld3D returns them at height 0.
     /// </summary>
     public static class HexCoordinates
     {
-        public const float HEX_RADIUS = 2f;
+        public const float HEX_RADIUS = 1.7320508f;
 
         const float SQRT3 = 1.7320508f;
         const float STEP_X = 1.5f * HEX_RADIUS;

@@ -29,8 +29,6 @@ namespace Thea2.General
         {
             /// <summary>The publish has ended, well or not.</summary>
             public bool finished;
-            /// <summary>Whether the item reached the workshop; meaningful once finished.</summary>
-            public bool success;
             public UpdateStage status;
         }
 
@@ -85,7 +83,6 @@ namespace Thea2.General
             lock (sync)
             {
                 current.finished = true;
-                current.success = false;
                 current.status = UpdateStage.Invalid;
             }
         }
