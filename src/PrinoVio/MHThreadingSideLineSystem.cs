@@ -39,11 +39,13 @@ namespace PrinoVio
         private bool ownsGameObject;
 
         /// <summary>
-        /// A new idle system on a GameObject of its own.
+        /// A new idle system on a GameObject of its own, kept when the scene that was active at its
+        /// creation unloads (the boot unloads the loader scene while item threads still run).
         /// </summary>
         public static MHThreadingSideLineSystem Create()
         {
             GameObject go = new GameObject("MHThreadingSideLineSystem");
+            DontDestroyOnLoad(go);
             MHThreadingSideLineSystem system = go.AddComponent<MHThreadingSideLineSystem>();
             system.ownsGameObject = true;
             return system;

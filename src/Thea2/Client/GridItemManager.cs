@@ -186,8 +186,9 @@ namespace Thea2.Client
         }
 
         /// <summary>
-        /// As UpdateGrid, then turns to the page holding selected and selects its row. A null or
-        /// missing selected clears the selection.
+        /// As UpdateGrid, then turns to the page holding selected and selects its row. A null
+        /// selected keeps the row selected before, if its entry is still listed; a missing one
+        /// clears the selection.
         /// </summary>
         public void UpdateGrid<T>(T selected, List<T> items, object commonExtraData = null)
         {
@@ -199,6 +200,10 @@ namespace Thea2.Client
                 return;
             }
 
+            if (selected == null)
+            {
+                selected = GetSelectedObject<T>();
+            }
             this.items = items;
             this.commonExtraData = commonExtraData;
 
@@ -794,6 +799,12 @@ namespace Thea2.Client
                 if (onSelectionChange != null)
                 {
                     onSelectionChange(current);
+                }
+                else if (refresh != null)
+                {
+                    // An owner that gave no selection listener learns of it through its refresh
+                    // (MainMenu's profile list enables its buttons there).
+                    refresh();
                 }
             }
         }

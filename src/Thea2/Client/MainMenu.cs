@@ -334,7 +334,7 @@ namespace Thea2.Client
 			{
 				bool fullReset = (bool)o;
 				// A full reset preselects the profile stored in PlayerPrefs; the reset callback
-				// passed to the grid always clears the selection.
+				// passed to the grid keeps the selected row.
 				if (fullReset && nameList != null && PlayerPrefs.HasKey(SaveManager.PLAYER_PROFILE_ID_VAR_NAME))
 				{
 					int id = PlayerPrefs.GetInt(SaveManager.PLAYER_PROFILE_ID_VAR_NAME);

@@ -1,0 +1,217 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using MadGoat_SSAA;
+using PrinoVio;
+using Thea2.Client;
+using Thea2.Common;
+using Thea2.General;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+
+namespace Host
+{
+    /// <summary>
+    /// The game's scenes, as builders registered with the stand-in SceneManager. Each makes the
+    /// objects the scene file held, with the fields the scene set; Awake and Start then run as
+    /// in Unity. Thea2Loader is the first scene (Loader); Loader loads Splash, TheGame, UIRoot and
+    /// Networking by name.
+    /// </summary>
+    public static class Scenes
+    {
+        public const string First = "Thea2Loader";
+
+        /// <summary>The main game FSM (on the GameFSM object of TheGame).</summary>
+        public static PlayMakerFSM MainFsm { get; private set; }
+
+        /// <summary>The client turn-manager FSM, enabled by the InGame and Tutorial states.</summary>
+        public static PlayMakerFSM TurnFsm { get; private set; }
+
+        public static void Register()
+        {
+            Prefabs.Load();
+            SceneManager.RegisterScene(First, BuildLoader);
+            SceneManager.RegisterScene("Splash", BuildSplash);
+            SceneManager.RegisterScene("TheGame", BuildTheGame);
+            SceneManager.RegisterScene("UIRoot", BuildUIRoot);
+            SceneManager.RegisterScene("Networking", BuildNetworking);
+        }
+
+        private static void BuildLoader()
+        {
+            new GameObject("Loader").AddComponent<Loader>();
+        }
+
+        private static void BuildSplash()
+        {
+            GameObject go = UI("Splash", null);
+            go.AddComponent<Canvas>();
+            Splash splash = go.AddComponent<Splash>();
+            splash.sliderCurrentlyLoading = UI("sliderCurrentlyLoading", go.transform).AddComponent<Slider>();
+            splash.sliderTotalLoaded = UI("sliderTotalLoaded", go.transform).AddComponent<Slider>();
+            splash.currentlyLoading = UI("currentlyLoading", go.transform).AddComponent<TextMeshProUGUI>();
+            splash.totalLoaded = UI("totalLoaded", go.transform).AddComponent<TextMeshProUGUI>();
+        }
+
+        private static void BuildTheGame()
+        {
+            new GameObject("HoneyDebug").AddComponent<HoneyDebug>();
+            new GameObject("SaveManager").AddComponent<SaveManager>();
+            new GameObject("AudioLibrary").AddComponent<AudioLibrary>();
+            new GameObject("AssetManager").AddComponent<AssetManager>();
+            new GameObject("ScriptLoader").AddComponent<ScriptLoader>();
+
+            ImageLibrary images = new GameObject("ImageLibrary").AddComponent<ImageLibrary>();
+            images.missingTextureFallback = Blank("missingTexture");
+            // One icon per combination of the three challenge types (a bitmask, 0..7).
+            images.challengeTypesIcons = new Sprite[8];
+            for (int i = 0; i < images.challengeTypesIcons.Length; i++)
+            {
+                Texture2D t = Blank("challengeType" + i);
+                images.challengeTypesIcons[i] = Sprite.Create(t, new Rect(0, 0, t.width, t.height), new Vector2(0.5f, 0.5f));
+            }
+            Placeholders(images);
+
+            GameObject worldGo = new GameObject("World");
+            World world = worldGo.AddComponent<World>();
+            worldGo.AddComponent<ForegroundFactory>();
+            // Three colours per biome (base, heights, mountains) for the six biomes.
+            MinimapTextures minimap = worldGo.AddComponent<MinimapTextures>();
+            minimap.minimapColors = new Color[18];
+            for (int i = 0; i < minimap.minimapColors.Length; i++)
+            {
+                minimap.minimapColors[i] = Color.Lerp(Color.black, Color.white, i / 17f);
+            }
+            minimap.minimapIcons = new Texture2D[0];
+            worldGo.AddComponent<TerrainMarkers>();
+            new GameObject("Foreground").transform.SetParent(worldGo.transform, false);
+            GameObject actors = new GameObject("ActorsRoot");
+            actors.transform.SetParent(worldGo.transform, false);
+            world.actorsRoot = actors.transform;
+            Placeholders(world);
+
+            // World generation paints an overview into the RawImage of "IMG".
+            UI("IMG", null).AddComponent<RawImage>();
+
+            GameObject rig = new GameObject("CameraRig");
+            rig.AddComponent<Animator>();
+            GameObject cameraGo = new GameObject("Main Camera");
+            cameraGo.transform.SetParent(rig.transform, false);
+            // Looking down on the map at the origin, as the camera controller keeps it.
+            cameraGo.transform.localPosition = new Vector3(0f, 8f, -6f);
+            cameraGo.transform.localRotation = Quaternion.Euler(50f, 0f, 0f);
+            Camera camera = cameraGo.AddComponent<Camera>();
+            cameraGo.AddComponent<MadGoatSSAA>();
+            Type globalWater = typeof(World).Assembly.GetType("PrinoVio.GlobalWater");
+            if (globalWater != null)
+            {
+                cameraGo.AddComponent(globalWater);
+            }
+            Renderer("Water", rig.transform);
+            GameObject fow = Renderer("FOW", rig.transform);
+            fow.AddComponent<FOVShaderParams>().mainCamera = camera;
+            rig.AddComponent<CameraControler>();
+
+            Placeholders(new GameObject("WorldUIMarkerManager").AddComponent<WorldUIMarkerManager>(), "marker");
+            Placeholders(new GameObject("WeatherManager").AddComponent<WeatherManager>());
+            new GameObject("MinimapManager").AddComponent<MinimapManager>();
+            new GameObject("CharactersLibrary").AddComponent<CharactersLibrary>();
+            new GameObject("CardEffectsLibrary").AddComponent<CardEffectsLibrary>();
+            new GameObject("SFXLibrary").AddComponent<SFXLibrary>();
+            new GameObject("SunControlledEmissions").AddComponent<SunControlledEmissions>();
+            Placeholders(new GameObject("CursorsLibrary").AddComponent<CursorsLibrary>());
+
+            new GameObject("GameplayManager").AddComponent<GameplayManager>();
+
+            // The game flow: GameFSM's Start runs before the FSM enters its first state.
+            GameObject fsmGo = new GameObject("GameFSM");
+            GameFSM gameFsm = fsmGo.AddComponent<GameFSM>();
+            PlayMakerFSM main = fsmGo.AddComponent<PlayMakerFSM>();
+            PlayMakerFSM turn = fsmGo.AddComponent<PlayMakerFSM>();
+            turn.enabled = false;
+            GameFlow.BuildMain(main.Fsm, turn);
+            GameFlow.BuildTurnManager(turn.Fsm);
+            gameFsm.gameMainFSM = main;
+            MainFsm = main;
+            TurnFsm = turn;
+        }
+
+        private static void BuildUIRoot()
+        {
+            GameObject root = UI("UIRoot", null);
+            root.AddComponent<Canvas>();
+            // The layer roots are clones of layerSource, under the manager.
+            GameObject layer = UI("Layer", root.transform);
+            layer.AddComponent<CanvasGroup>();
+            root.AddComponent<PickScaler>();
+            UIManager ui = root.AddComponent<UIManager>();
+            ui.layerSource = layer;
+            ui.screens = Prefabs.BuildScreens();
+            Placeholders(ui);
+
+            new GameObject("EventSystem").AddComponent<EventSystem>();
+            new GameObject("TweanTextManager").AddComponent<TweanTextManager>();
+        }
+
+        private static void BuildNetworking()
+        {
+            new GameObject("PhotonManager").AddComponent<PhotonManager>();
+        }
+
+        /// <summary>
+        /// What a scene links into a manager's texture, material and prefab fields, in plain
+        /// form: a blank texture, a material, or the [prefab] of the field's name (with the class
+        /// named as the field, when there is one: characterTooltip -> CharacterTooltip), or else
+        /// the [prefab template] section.
+        /// </summary>
+        private static void Placeholders(Component c, string template = null)
+        {
+            foreach (FieldInfo f in c.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public))
+            {
+                if (f.GetValue(c) as UnityEngine.Object != null)
+                {
+                    continue;
+                }
+                if (f.FieldType == typeof(Texture2D))
+                {
+                    f.SetValue(c, Blank(f.Name));
+                }
+                else if (f.FieldType == typeof(Material))
+                {
+                    f.SetValue(c, new Material(Shader.Find("Standard")) { name = f.Name });
+                }
+                else if (f.FieldType == typeof(GameObject))
+                {
+                    string className = char.ToUpperInvariant(f.Name[0]) + f.Name.Substring(1);
+                    Type cls = Prefabs.ResolveType(className);
+                    if (cls != null && !typeof(MonoBehaviour).IsAssignableFrom(cls))
+                    {
+                        cls = null;
+                    }
+                    f.SetValue(c, Prefabs.Prefab(f.Name, cls, template));
+                }
+            }
+        }
+
+        private static Texture2D Blank(string name)
+        {
+            return new Texture2D(4, 4) { name = name };
+        }
+
+        private static GameObject UI(string name, Transform parent)
+        {
+            return Prefabs.NewObject(name, parent);
+        }
+
+        private static GameObject Renderer(string name, Transform parent)
+        {
+            GameObject go = new GameObject(name);
+            go.transform.SetParent(parent, false);
+            go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = name };
+            return go;
+        }
+    }
+}
