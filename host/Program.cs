@@ -23,6 +23,7 @@ namespace Host
             "  --max-frames N  frames run at most while waiting for the game to settle (default 20000)\n" +
             "  --timeout S     seconds waited at most for the game to settle (default 120)\n" +
             "  -v              print the whole game log to stderr (it always goes to RUN/log.txt)\n" +
+            "  --relay [PORT]  run the local relay that stands in for the Photon cloud, and nothing else\n" +
             "commands: " + ConsoleHost.CommandHelp;
 
         public static int Main(string[] args)
@@ -45,6 +46,10 @@ namespace Host
                         case "--max-frames": maxFrames = int.Parse(args[++i]); break;
                         case "--timeout": timeout = double.Parse(args[++i], System.Globalization.CultureInfo.InvariantCulture); break;
                         case "-v": verbose = true; break;
+                        case "--relay":
+                            int port = i + 1 < args.Length && !args[i + 1].StartsWith("-") ? int.Parse(args[++i]) : RelayTransport.DefaultPort;
+                            RelayServer.Run(port);
+                            return 0;
                         case "-h":
                         case "--help":
                             Console.WriteLine(Usage);
@@ -84,6 +89,8 @@ namespace Host
                 // number of frames, however fast the console loop runs.
                 EngineLoop.fixedFrameTime = 1f / 60f;
 
+                // Multiplayer goes through the local relay (--relay) instead of the Photon cloud.
+                PhotonNetwork.Transport = new RelayTransport();
                 Scenes.Register();
                 SceneManager.LoadScene(Scenes.First, LoadSceneMode.Single);
 
