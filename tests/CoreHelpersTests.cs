@@ -19,7 +19,7 @@ public class CoreHelpersTests
     [Fact]
     public void BattleCardDamageIsExactAndSurvivesTheProtobufCopy()
     {
-        var card = new NetCard { CharacterType = true, ExpectedPower = new FInt(2.345f) };
+        var card = new NetCard { CharacterType = true, ExpectedPower = new FInt(2.3f) };
         card.SetCA_MAX_HEALTH(12);
         card.SetCA_HEALTH(12);
         card.SetCA_SHIELD(5);
@@ -40,42 +40,51 @@ public class CoreHelpersTests
         var copied = (NetCard)copy.Cards.value[0];
         Assert.Equal(5500, copied.GetCA_HEALTH().storage);
         Assert.Equal(500, copied.GetCA_SHIELD().storage);
-        Assert.Equal(2345, copied.ExpectedPower.storage);
+        Assert.Equal(2300, copied.ExpectedPower.storage);
         Assert.True(NetType.ValueEqual(bf, copy));
 
         copied.ReciveTrueDamage(1, copy, null, 0);
         Assert.Equal(4000, copied.GetCA_HEALTH().storage);
         Assert.False(NetType.ValueEqual(bf, copy));
+        copy = bf.CloneAndRemember();
+        ((NetCard)copy.Cards.value[0]).ExpectedPower += 0.5f;
+        Assert.False(NetType.ValueEqual(bf, copy));
     }
 
     // A player group that moves reveals the fog of war within its view radius (2.9 counts as 2),
-    // except where a mountain between it and the hex blocks the sight line.
+    // except where a hill between it and the hex blocks the sight line; no monster may spawn
+    // within that radius, seen or not.
     [Fact]
-    public void PlayerGroupRevealsFogOfWarWithinViewRadiusButNotBehindAMountain()
+    public void PlayerGroupRevealsTheMapAndKeepsSpawnsOutOfItsViewRadius()
     {
         EngineLoop.Reset();
         try
         {
             var at = new Vector3i(8, 8, -16);
-            var mountain = at + HexNeighbors.neighbours[0];
+            var hill = at + HexNeighbors.neighbours[0];
             World world = MakeWorld(new V3iRect(new Vector3i(0, 0, 0), new Vector3i(20, 20, -40)));
-            world.hexes[mountain] = Cell(mountain, TerrainInfo.Type.mountain);
+            world.hexes[hill] = Cell(hill, TerrainInfo.Type.hill);
             new GameInstance();
 
             var group = new Group { ownerID = 1, viewRadius = new FInt(2.9f) };
+            GameInstance.Get().RegisterGroup(group);
             group.SetPosition(at);
 
             ClientFoW fow = GameInstance.Get().GetCurentClientFoW();
             Assert.True(fow.GetValueAt(at));
-            Assert.True(fow.GetValueAt(mountain));
+            Assert.True(fow.GetValueAt(hill));
             Assert.True(fow.GetValueAt(at + HexNeighbors.neighbours[3] + HexNeighbors.neighbours[3]));
-            Assert.False(fow.GetValueAt(mountain + HexNeighbors.neighbours[0]));
+            Assert.False(fow.GetValueAt(hill + HexNeighbors.neighbours[0]));
             Assert.False(fow.GetValueAt(new Vector3i(at.x, at.y - 3, at.z + 3)));
-            // The two hexes whose sight lines graze the mountain's edges may fall either way;
+            // The two hexes whose sight lines graze the hill's edges may fall either way;
             // everything else within 2 hexes is seen and nothing further.
-            int grazing = (fow.GetValueAt(mountain + HexNeighbors.neighbours[1]) ? 1 : 0)
-                + (fow.GetValueAt(mountain + HexNeighbors.neighbours[5]) ? 1 : 0);
+            int grazing = (fow.GetValueAt(hill + HexNeighbors.neighbours[1]) ? 1 : 0)
+                + (fow.GetValueAt(hill + HexNeighbors.neighbours[5]) ? 1 : 0);
             Assert.Equal(1 + 6 + 12 - 3 + grazing, GameInstance.Get().GetCurentDiscoveredArea());
+
+            Assert.False(GameInstance.ValidForGroupSpawn(null, hill + HexNeighbors.neighbours[0]));
+            Assert.False(GameInstance.ValidForGroupSpawn(null, new Vector3i(at.x + 1, at.y + 1, at.z - 2)));
+            Assert.True(GameInstance.ValidForGroupSpawn(null, new Vector3i(at.x + 1, at.y + 2, at.z - 3)));
         }
         finally
         {

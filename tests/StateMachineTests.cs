@@ -45,6 +45,7 @@ public class StateMachineTests
             var inner = gm.OpenState<Inner>(false, outer);
             outer.log = inner.log = log;
             outer.closingFrames = 2;
+            inner.closingFrames = 1;
             inner.failStarting = true;
             Assert.True(EngineLoop.RunUntil(() => IsRunning(inner) && inner.updates > 1, 10));
             Assert.Null(gm.GetState<GStateMainMenu>());
@@ -97,11 +98,11 @@ public class StateMachineTests
 
             int confirmed = 0;
             PopupGeneral.OpenPopup(null, "UI_ISSUE_ENCOUNTERED", "UI_ISSUE_ENCOUNTERED_DES", "UI_CLOSE", o => confirmed++,
-                thirdMessage: "UI_LATER");
+                thirdMessage: "Remind me later");
             var popup = UIManager.GetScreenByClass<PopupGeneral>();
             Assert.NotNull(popup);
             Assert.Same(UIManager.GetLayer(UIManager.Layer.Popup).transform, popup.transform.parent);
-            Assert.Equal("UI_LATER", Find(popup, "Button2").GetComponentInChildren<TextMeshProUGUI>().text);
+            Assert.Equal("Remind me later", Find(popup, "Button2").GetComponentInChildren<TextMeshProUGUI>().text);
             Assert.False(Find(popup, "Button1").activeSelf);
             Assert.Equal(0f, popup.cGroup.alpha);
 
@@ -109,7 +110,7 @@ public class StateMachineTests
             Assert.Equal(1f, popup.cGroup.alpha);
             Assert.True(UIManager.IsOpen(popup));
 
-            var confirm = popup.GetSelectable<Button>("Button3");
+            var confirm = Find(popup, "Button3").GetComponent<Button>();
             UIManager.ClickFromScript(confirm);
             Assert.Equal(1, confirmed);
             Assert.False(UIManager.IsOpen(popup));
