@@ -26,7 +26,7 @@ namespace Host
     public class ConsoleHost
     {
         public const string CommandHelp =
-            "click <name> | toggle <name> [on|off] | fill <name> <text|number> | choose <dropdown> <option> | key <KeyCode> | " +
+            "click <name> [right] | toggle <name> [on|off] | fill <name> <text|number> | choose <dropdown> <option> | key <KeyCode>... | " +
             "cell <x> <y> [left|right] | wait [frames] | show | quit   (a bare control name clicks it)";
 
         private const int StableFrames = 3;
@@ -178,6 +178,24 @@ namespace Host
 
         private bool Click(string name)
         {
+            // "click NAME right": a right-button click; NAME may also be an open screen, for a
+            // click on its background (a screen that takes clicks itself, as the editor graph).
+            PointerEventData click = new PointerEventData(EventSystem.current);
+            if (name.EndsWith(" right", StringComparison.OrdinalIgnoreCase))
+            {
+                click.button = PointerEventData.InputButton.Right;
+                name = name.Substring(0, name.Length - 6).Trim();
+            }
+            ScreenBase screen = OpenScreens().FindLast(s => s.ScreenType.ToString() == name && s is IPointerClickHandler);
+            if (screen != null)
+            {
+                // the mouse clicks in the middle of the screen, and stays there
+                Vector3 middle = new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);
+                click.position = middle;
+                Input.SetMousePosition(middle);
+                ExecuteEvents.Execute(screen.gameObject, click, ExecuteEvents.pointerClickHandler);
+                return true;
+            }
             Control c = Find(name);
             if (c == null)
             {
@@ -187,7 +205,7 @@ namespace Host
             {
                 output.WriteLine("(" + c.display + " is not interactable)");
             }
-            ExecuteEvents.Execute(c.go, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
+            ExecuteEvents.Execute(c.go, click, ExecuteEvents.pointerClickHandler);
             return true;
         }
 
@@ -296,13 +314,44 @@ namespace Host
 
         private bool Key(string[] words)
         {
-            KeyCode key;
-            if (words.Length != 2 || !TryParseEnum(words[1], out key))
+            // Mouse0..Mouse6 are the mouse buttons, as Unity names them (releasing the left button
+            // ends a drag, e.g. a link in the event editor graph)
+            int button;
+            if (words.Length == 2 && words[1].StartsWith("Mouse", StringComparison.OrdinalIgnoreCase)
+                && int.TryParse(words[1].Substring(5), out button) && button >= 0 && button <= 6)
             {
-                output.WriteLine("key <KeyCode>, one of: " + string.Join(" ", Enum.GetNames(typeof(KeyCode))));
+                Input.PressMouseButton(button);
+                return true;
+            }
+            // "key F2 Alpha3": the keys before the last are held down while the last is pressed
+            KeyCode[] keys = new KeyCode[words.Length - 1];
+            for (int i = 1; i < words.Length; i++)
+            {
+                if (!TryParseEnum(words[i], out keys[i - 1]))
+                {
+                    keys = new KeyCode[0];
+                    break;
+                }
+            }
+            if (keys.Length == 0)
+            {
+                output.WriteLine("key <KeyCode> [<KeyCode>...], one of: " + string.Join(" ", Enum.GetNames(typeof(KeyCode))));
                 return false;
             }
-            Input.PressKey(key);
+            for (int i = 0; i < keys.Length - 1; i++)
+            {
+                Input.SetKey(keys[i], true);
+            }
+            Input.PressKey(keys[keys.Length - 1]);
+            if (keys.Length > 1)
+            {
+                // down, then up while the others are still held; then they are let go
+                EngineLoop.RunFrames(2);
+                for (int i = 0; i < keys.Length - 1; i++)
+                {
+                    Input.SetKey(keys[i], false);
+                }
+            }
             return true;
         }
 

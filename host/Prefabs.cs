@@ -36,6 +36,7 @@ namespace Host
             public string path;
             public List<string> types = new List<string>();
             public bool inactive;
+            public bool linked;
             public string item;
             public List<KeyValuePair<string, string>> values = new List<KeyValuePair<string, string>>();
         }
@@ -129,6 +130,10 @@ namespace Host
                     if (word == "inactive")
                     {
                         e.inactive = true;
+                    }
+                    else if (word == "linked")
+                    {
+                        e.linked = true;
                     }
                     else if (word.StartsWith("item="))
                     {
@@ -270,6 +275,10 @@ namespace Host
                 Component main = root.GetComponent(cls) ?? root.AddComponent(cls);
                 FillFields(root, main);
             }
+            foreach (Section s in Applied(cls, section))
+            {
+                FillLinked(root, s.entries);
+            }
             ApplyComponentSections(root);
 
             foreach (GridItemManager grid in root.GetComponentsInChildren<GridItemManager>(true))
@@ -343,6 +352,32 @@ namespace Host
             }
         }
 
+        /// <summary>
+        /// The "linked" entries: the game's own components they list get their fields filled as
+        /// the screen's class does (an object within an item that is itself a list item, as a
+        /// card slot's card).
+        /// </summary>
+        private static void FillLinked(GameObject root, List<Entry> entries)
+        {
+            foreach (Entry e in entries)
+            {
+                if (!e.linked)
+                {
+                    continue;
+                }
+                GameObject go = Ensure(root, e.path);
+                foreach (string typeName in e.types)
+                {
+                    Type t = ResolveType(typeName);
+                    Component c = t != null ? go.GetComponent(t) : null;
+                    if (c != null && IsOwnType(t))
+                    {
+                        FillFields(go, c);
+                    }
+                }
+            }
+        }
+
         /// <summary>Sets a property or field of that name on the first component of go that has one (a value the scene set, as a slider's maxValue).</summary>
         private static void SetValue(GameObject go, string member, string text)
         {
@@ -355,7 +390,7 @@ namespace Host
                 {
                     continue;
                 }
-                object value = t.IsEnum ? Enum.Parse(t, text) : Convert.ChangeType(text, t, System.Globalization.CultureInfo.InvariantCulture);
+                object value = t.IsEnum ? Enum.Parse(t, text) : t == typeof(Vector3) || t == typeof(Vector2) ? ParseVector(text, t) : Convert.ChangeType(text, t, System.Globalization.CultureInfo.InvariantCulture);
                 if (p != null)
                 {
                     p.SetValue(c, value, null);
@@ -367,6 +402,18 @@ namespace Host
                 return;
             }
             Debug.LogWarning("Host: " + go.name + " has no member " + member + " to set from screens.txt");
+        }
+
+        /// <summary>A Vector3 or Vector2 written "x;y;z" (a position the scene set, as localPosition=0;1080;0).</summary>
+        private static object ParseVector(string text, Type t)
+        {
+            string[] parts = text.Split(';');
+            float[] v = new float[3];
+            for (int i = 0; i < parts.Length && i < 3; i++)
+            {
+                v[i] = float.Parse(parts[i], System.Globalization.CultureInfo.InvariantCulture);
+            }
+            return t == typeof(Vector2) ? (object)new Vector2(v[0], v[1]) : new Vector3(v[0], v[1], v[2]);
         }
 
         /// <summary>The object at path under root, made (with every missing object on the way) when absent.</summary>
@@ -400,9 +447,11 @@ namespace Host
         /// <summary>
         /// Gives each serialised GameObject, Transform or component field of main the object the
         /// scene would have linked: the one of the field's name under root (made at the root when
-        /// there is none), with the field's component added where missing.
+        /// there is none), with the field's component added where missing. An array of a
+        /// serialisable class of the game (as MPOverlay.players) gets one element per child of
+        /// the object named as the field, its fields linked below that child.
         /// </summary>
-        private static void FillFields(GameObject root, Component main)
+        private static void FillFields(GameObject root, object main)
         {
             for (Type t = main.GetType(); t != null && IsOwnType(t); t = t.BaseType)
             {
@@ -413,6 +462,22 @@ namespace Host
                         continue;
                     }
                     Type ft = f.FieldType;
+                    if (ft.IsArray && f.GetValue(main) == null && IsSerialisableClass(ft.GetElementType()))
+                    {
+                        GameObject elements = FindBelow(root, f.Name);
+                        if (elements != null)
+                        {
+                            Array array = Array.CreateInstance(ft.GetElementType(), elements.transform.childCount);
+                            for (int i = 0; i < array.Length; i++)
+                            {
+                                object element = Activator.CreateInstance(ft.GetElementType());
+                                FillFields(elements.transform.GetChild(i).gameObject, element);
+                                array.SetValue(element, i);
+                            }
+                            f.SetValue(main, array);
+                        }
+                        continue;
+                    }
                     bool isObject = ft == typeof(GameObject);
                     if (!isObject && (!typeof(Component).IsAssignableFrom(ft) || Skipped(ft)))
                     {
@@ -444,6 +509,13 @@ namespace Host
                     f.SetValue(main, value);
                 }
             }
+        }
+
+        /// <summary>A plain [Serializable] class of the game (not a Unity object), which a scene stores inside a component.</summary>
+        private static bool IsSerialisableClass(Type t)
+        {
+            return t.IsClass && !typeof(UnityEngine.Object).IsAssignableFrom(t) && t.IsDefined(typeof(SerializableAttribute), false)
+                && IsOwnType(t) && t.GetConstructor(Type.EmptyTypes) != null;
         }
 
         /// <summary>A class of the game (not ScreenBase, State or the engine's), whose fields a scene sets.</summary>
@@ -551,14 +623,14 @@ namespace Host
         }
 
         /// <summary>
-        /// A type by full or simple name from the game and the stand-ins. Of several with the same
+        /// A type by full or simple name from the game, the stand-ins and the host. Of several with the same
         /// simple name, components win, then UnityEngine.UI, TMPro, UnityEngine, Thea2.Client.
         /// </summary>
         public static Type ResolveType(string name)
         {
             if (typesByName.Count == 0)
             {
-                foreach (Assembly a in new[] { typeof(GameObject).Assembly, typeof(UIManager).Assembly })
+                foreach (Assembly a in new[] { typeof(GameObject).Assembly, typeof(UIManager).Assembly, typeof(Prefabs).Assembly })
                 {
                     Type[] types;
                     try

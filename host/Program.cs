@@ -23,6 +23,8 @@ namespace Host
             "  --max-frames N  frames run at most while waiting for the game to settle (default 20000)\n" +
             "  --timeout S     seconds waited at most for the game to settle (default 120)\n" +
             "  -v              print the whole game log to stderr (it always goes to RUN/log.txt)\n" +
+            "  --debug F=V     set HoneyDebug's flag F to V, as in the scene (e.g. useDemoMode=true); repeatable\n" +
+            "  -ConnectToSteam the game's option to connect to Steam (SteamManager reads it)\n" +
             "  --relay [PORT]  run the local relay that stands in for the Photon cloud, and nothing else\n" +
             "commands: " + ConsoleHost.CommandHelp;
 
@@ -46,6 +48,9 @@ namespace Host
                         case "--max-frames": maxFrames = int.Parse(args[++i]); break;
                         case "--timeout": timeout = double.Parse(args[++i], System.Globalization.CultureInfo.InvariantCulture); break;
                         case "-v": verbose = true; break;
+                        case "--debug": Scenes.DebugFlags.Add(args[++i]); break;
+                        // the game's own option: SteamManager reads it from the command line
+                        case "-ConnectToSteam": break;
                         case "--relay":
                             int port = i + 1 < args.Length && !args[i + 1].StartsWith("-") ? int.Parse(args[++i]) : RelayTransport.DefaultPort;
                             RelayServer.Run(port);

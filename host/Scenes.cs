@@ -30,6 +30,9 @@ namespace Host
         /// <summary>The client turn-manager FSM, enabled by the InGame and Tutorial states.</summary>
         public static PlayMakerFSM TurnFsm { get; private set; }
 
+        /// <summary>"field=value" settings of HoneyDebug's flags (--debug), as set in the scene's inspector.</summary>
+        public static readonly List<string> DebugFlags = new List<string>();
+
         public static void Register()
         {
             Prefabs.Load();
@@ -45,6 +48,27 @@ namespace Host
             new GameObject("Loader").AddComponent<Loader>();
         }
 
+        /// <summary>Sets the public field named before '=' to the value after it (a bool, number, text or enum name).</summary>
+        private static void SetField(Component c, string setting)
+        {
+            int eq = setting.IndexOf('=');
+            FieldInfo f = eq > 0 ? c.GetType().GetField(setting.Substring(0, eq), BindingFlags.Instance | BindingFlags.Public) : null;
+            if (f == null)
+            {
+                Debug.LogWarning("Host: " + c.GetType().Name + " has no field for " + setting);
+                return;
+            }
+            string text = setting.Substring(eq + 1);
+            try
+            {
+                f.SetValue(c, f.FieldType.IsEnum ? Enum.Parse(f.FieldType, text) : Convert.ChangeType(text, f.FieldType, System.Globalization.CultureInfo.InvariantCulture));
+            }
+            catch (Exception e)
+            {
+                Debug.LogWarning("Host: " + setting + " does not fit " + c.GetType().Name + "." + f.Name + ": " + e.Message);
+            }
+        }
+
         private static void BuildSplash()
         {
             GameObject go = UI("Splash", null);
@@ -58,7 +82,11 @@ namespace Host
 
         private static void BuildTheGame()
         {
-            new GameObject("HoneyDebug").AddComponent<HoneyDebug>();
+            HoneyDebug honey = new GameObject("HoneyDebug").AddComponent<HoneyDebug>();
+            foreach (string flag in DebugFlags)
+            {
+                SetField(honey, flag);
+            }
             new GameObject("SaveManager").AddComponent<SaveManager>();
             new GameObject("AudioLibrary").AddComponent<AudioLibrary>();
             new GameObject("AssetManager").AddComponent<AssetManager>();

@@ -115,6 +115,10 @@ namespace PrinoVio
             // same folder, not against the index file's own directory.
             path = Path.Combine(Application.streamingAssetsPath, path);
             GameObject gm = new GameObject("XMLLoader");
+            // The loader outlives scene unloads: at boot it is made in the active scene, the
+            // loader scene that is unloaded as the boot goes on, possibly before the callback
+            // has run. It destroys itself once the callback is called.
+            DontDestroyOnLoad(gm);
             XMLLoader loader = gm.AddComponent<XMLLoader>();
             loader.callback = callback;
             loader.hashListCallback = hashListCallback;

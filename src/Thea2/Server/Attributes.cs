@@ -34,11 +34,14 @@ namespace Thea2.Server {
         private float lastFinalCreationTime;
         public List<Multitype<long, DBDef.Tag, FInt, bool>> changesLog;
 
+        // An owner-less set (a player's, the game's shared one) keeps an empty reference, whose
+        // Get() gives null, as the owner.Get() calls below expect.
         public Attributes() {
+            owner = new EntityReference<EntityInstance>();
         }
 
         public Attributes(EntityInstance owner) {
-            this.owner = owner;
+            this.owner = (EntityReference<EntityInstance>)owner ?? new EntityReference<EntityInstance>();
         }
 
         public void InitializeFrom(DBDef.CountedTag[] sourceTag) {
