@@ -27,7 +27,7 @@ namespace Host
     {
         public const string CommandHelp =
             "click <name> [right] | toggle <name> [on|off] | fill <name> <text|number> | choose <dropdown> <option> | key <KeyCode>... | " +
-            "cell <x> <y> [left|right] | wait [frames] | show | quit   (a bare control name clicks it)";
+            "cell <x> <y> [left|right] | drag <name> <onto name> | wait [frames] | show | quit   (a bare control name clicks it)";
 
         private const int StableFrames = 3;
 
@@ -147,6 +147,12 @@ namespace Host
                     break;
                 case "cell":
                     if (!Cell(words))
+                    {
+                        return true;
+                    }
+                    break;
+                case "drag":
+                    if (!Drag(words))
                     {
                         return true;
                     }
@@ -382,6 +388,32 @@ namespace Host
             return true;
         }
 
+        /// <summary>
+        /// A drag of one control onto another (a list row onto a row of another list), as the
+        /// pointer does it: the drag begins on the first, the pointer enters the second, the drag
+        /// ends.
+        /// </summary>
+        private bool Drag(string[] words)
+        {
+            if (words.Length != 3)
+            {
+                output.WriteLine("drag <name> <onto name>");
+                return false;
+            }
+            Control from = Find(words[1]);
+            Control onto = Find(words[2]);
+            if (from == null || onto == null)
+            {
+                output.WriteLine("no control named '" + (from == null ? words[1] : words[2]) + "' on the open screens");
+                return false;
+            }
+            PointerEventData pointer = new PointerEventData(EventSystem.current);
+            ExecuteEvents.Execute(from.go, pointer, ExecuteEvents.beginDragHandler);
+            ExecuteEvents.Execute(onto.go, pointer, ExecuteEvents.pointerEnterHandler);
+            ExecuteEvents.Execute(from.go, pointer, ExecuteEvents.endDragHandler);
+            return true;
+        }
+
         private static bool TryParseEnum<T>(string text, out T value) where T : struct
         {
             if (Enum.TryParse(text, true, out value) && Enum.IsDefined(typeof(T), value))
@@ -547,7 +579,39 @@ namespace Host
                     output.WriteLine("  " + l);
                 }
             }
+            PrintMap();
             output.Flush();
+        }
+
+        /// <summary>
+        /// While the HUD is open, what it shows on the map rather than in texts: the turn with the
+        /// time of day (its day/night icon), the selected group's cell (for the cell command) and
+        /// its characters.
+        /// </summary>
+        private void PrintMap()
+        {
+            if (HUD.Get() == null || FSMCoreGame.Get() == null || GroupSelectionManager.Get() == null)
+            {
+                return;
+            }
+            StringBuilder line = new StringBuilder("== map:");
+            NONewTurn turn = FSMCoreGame.GetTurnData();
+            if (turn != null)
+            {
+                line.Append(" turn " + turn.turnNumber + (Thea2.GameplayUtils.CalculateIsDay(turn.turnNumber) ? " (day)" : " (night)") + ";");
+            }
+            ClientGroupData group = GroupSelectionManager.Get().GetSelectedGroup();
+            if (group == null)
+            {
+                line.Append(" no group selected");
+            }
+            else
+            {
+                List<string> characters = group.GetCharacters().ConvertAll(c => c.GetName());
+                line.Append(" selected \"" + group.Get().Name + "\" at cell " + group.GetPos().x + " " + group.GetPos().y
+                    + "; characters: " + (characters.Count > 0 ? string.Join(", ", characters.ToArray()) : "none"));
+            }
+            output.WriteLine(line.ToString());
         }
 
         /// <summary>The active controls and texts under go, in hierarchy order.</summary>

@@ -76,10 +76,12 @@ namespace Host
                 new FSMCoreGame(),
                 new FSMClientCardGameConnector(),
                 new StartTurnManager { target = turnManager });
+            // FSMTutorial last: the event it starts reaches the client at once (single player),
+            // and FSMCoreGame must be there to take it.
             fsm.AddState("Tutorial",
-                new FSMTutorial(),
                 new FSMCoreGame(),
                 new FSMClientCardGameConnector(),
+                new FSMTutorial(),
                 new StartTurnManager { target = turnManager });
             fsm.AddState("Clearup", new FSMGameClearup());
 

@@ -23,6 +23,7 @@ namespace Host
     /// game's classes) whose type is GameObject, Transform or a component is linked to the object
     /// of the field's name (made as a child of the root when the table has none), carrying that
     /// component, as the scene would have set it.</item>
+    /// <item>A Toggle right under an object carrying a ToggleGroup joins that group.</item>
     /// <item>Each GridItemManager gets an itemPrefab: the [item] its line or its section names,
     /// else [item default].</item>
     /// </list>
@@ -38,6 +39,8 @@ namespace Host
             public bool inactive;
             public bool linked;
             public string item;
+            /// <summary>Fields of the prefab's class linked to this object instead of one of their own name (field=btNext).</summary>
+            public List<string> fields = new List<string>();
             public List<KeyValuePair<string, string>> values = new List<KeyValuePair<string, string>>();
         }
 
@@ -138,6 +141,10 @@ namespace Host
                     else if (word.StartsWith("item="))
                     {
                         e.item = word.Substring(5);
+                    }
+                    else if (word.StartsWith("field="))
+                    {
+                        e.fields.Add(word.Substring(6));
                     }
                     else if (word.IndexOf('=') > 0)
                     {
@@ -261,10 +268,18 @@ namespace Host
 
             List<GameObject> inactive = new List<GameObject>();
             Dictionary<GameObject, string> items = new Dictionary<GameObject, string>();
+            Dictionary<string, GameObject> fieldObjects = new Dictionary<string, GameObject>();
             string defaultItem = "default";
             foreach (Section s in Applied(cls, section))
             {
                 AddEntries(root, s.entries, inactive, items);
+                foreach (Entry e in s.entries)
+                {
+                    foreach (string field in e.fields)
+                    {
+                        fieldObjects[field] = Ensure(root, e.path);
+                    }
+                }
                 if (s.defaultItem != null)
                 {
                     defaultItem = s.defaultItem;
@@ -273,13 +288,23 @@ namespace Host
             if (cls != null)
             {
                 Component main = root.GetComponent(cls) ?? root.AddComponent(cls);
-                FillFields(root, main);
+                FillFields(root, main, fieldObjects);
             }
             foreach (Section s in Applied(cls, section))
             {
                 FillLinked(root, s.entries);
             }
             ApplyComponentSections(root);
+            // a toggle right under an object carrying a ToggleGroup is one of its choices, as the
+            // prefab links it
+            foreach (Toggle toggle in root.GetComponentsInChildren<Toggle>(true))
+            {
+                ToggleGroup group = toggle.group == null && toggle.transform.parent != null ? toggle.transform.parent.GetComponent<ToggleGroup>() : null;
+                if (group != null)
+                {
+                    toggle.group = group;
+                }
+            }
 
             foreach (GridItemManager grid in root.GetComponentsInChildren<GridItemManager>(true))
             {
@@ -446,12 +471,14 @@ namespace Host
 
         /// <summary>
         /// Gives each serialised GameObject, Transform or component field of main the object the
-        /// scene would have linked: the one of the field's name under root (made at the root when
-        /// there is none), with the field's component added where missing. An array of a
+        /// scene would have linked: the one the table names for it (field=Name), else the one of
+        /// the field's name under root (made at the root when there is none), with the field's
+        /// component added where missing; a Material or Texture2D field gets a plain material or
+        /// a blank texture. An array of a
         /// serialisable class of the game (as MPOverlay.players) gets one element per child of
         /// the object named as the field, its fields linked below that child.
         /// </summary>
-        private static void FillFields(GameObject root, object main)
+        private static void FillFields(GameObject root, object main, Dictionary<string, GameObject> fieldObjects = null)
         {
             for (Type t = main.GetType(); t != null && IsOwnType(t); t = t.BaseType)
             {
@@ -462,6 +489,17 @@ namespace Host
                         continue;
                     }
                     Type ft = f.FieldType;
+                    // the assets a prefab links (as HUD.minimapMaterial): a material, a blank texture
+                    if (ft == typeof(Material))
+                    {
+                        f.SetValue(main, new Material(Shader.Find("Standard")) { name = f.Name });
+                        continue;
+                    }
+                    if (ft == typeof(Texture2D))
+                    {
+                        f.SetValue(main, new Texture2D(4, 4) { name = f.Name });
+                        continue;
+                    }
                     if (ft.IsArray && f.GetValue(main) == null && IsSerialisableClass(ft.GetElementType()))
                     {
                         GameObject elements = FindBelow(root, f.Name);
@@ -483,7 +521,11 @@ namespace Host
                     {
                         continue;
                     }
-                    GameObject target = FindBelow(root, f.Name) ?? NewObject(f.Name, root.transform);
+                    GameObject target;
+                    if (fieldObjects == null || !fieldObjects.TryGetValue(f.Name, out target))
+                    {
+                        target = FindBelow(root, f.Name) ?? NewObject(f.Name, root.transform);
+                    }
                     object value;
                     if (isObject)
                     {

@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Reflection;
+using System.Xml;
 using MadGoat_SSAA;
 using PrinoVio;
+using PrinoVio.TerrainTypes;
 using Thea2.Client;
 using Thea2.Common;
 using Thea2.General;
@@ -102,6 +105,8 @@ namespace Host
                 images.challengeTypesIcons[i] = Sprite.Create(t, new Rect(0, 0, t.width, t.height), new Vector2(0.5f, 0.5f));
             }
             Placeholders(images);
+            LoadTerrainTextures(images);
+            MountPlaceholderModels();
 
             GameObject worldGo = new GameObject("World");
             World world = worldGo.AddComponent<World>();
@@ -119,6 +124,8 @@ namespace Host
             GameObject actors = new GameObject("ActorsRoot");
             actors.transform.SetParent(worldGo.transform, false);
             world.actorsRoot = actors.transform;
+            // The scene's size (ServerManager warns below 10; the map's size comes from the difficulty settings).
+            world.worldSize = 30;
             Placeholders(world);
 
             // World generation paints an overview into the RawImage of "IMG".
@@ -222,6 +229,98 @@ namespace Host
                     f.SetValue(c, Prefabs.Prefab(f.Name, cls, template));
                 }
             }
+        }
+
+        /// <summary>
+        /// The terrain atlases the scene's ImageLibrary holds: "Terrain Sources/[set]_*.png" of
+        /// every terrain set (terrains.xml) as the texture named after its file ("[set]_d").
+        /// </summary>
+        private static void LoadTerrainTextures(ImageLibrary images)
+        {
+            string sources = Path.Combine(Application.streamingAssetsPath, "Terrain Sources");
+            string list = Path.Combine(Application.streamingAssetsPath, "terrains.xml");
+            if (!File.Exists(list))
+            {
+                return;
+            }
+            foreach (TerrainDefinitionName set in TerrainDefinitionList.Load(list).definitions)
+            {
+                string setName = TerrainDefinitions.Load(Path.Combine(sources, set.name)).setName;
+                foreach (string file in Directory.GetFiles(sources, setName + "_*.png"))
+                {
+                    Texture2D texture = new Texture2D(2, 2) { name = Path.GetFileNameWithoutExtension(file) };
+                    if (texture.LoadImage(File.ReadAllBytes(file)))
+                    {
+                        images.textureStorage.Add(texture);
+                    }
+                    else
+                    {
+                        Debug.LogWarning("Host: " + file + " is not an image");
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// The shipped asset bundles are placeholders without assets; the 3D models are mounted
+        /// into them as empty objects before the boot loads them: the object models the database
+        /// names (TerrainModel of settlements and resources) and the code spawns (ClientGroup's
+        /// GroundCargo and Camp1) into ab_3dobjects, the character models
+        /// (ICON_TO_MODEL_LIBRARY's IconModelLink ModelName) into ab_3dcharacters. The names are
+        /// read from the DATA files database.xml lists.
+        /// </summary>
+        private static void MountPlaceholderModels()
+        {
+            Dictionary<string, UnityEngine.Object> objects = new Dictionary<string, UnityEngine.Object>();
+            Dictionary<string, UnityEngine.Object> characters = new Dictionary<string, UnityEngine.Object>();
+            foreach (string name in new[] { "GroundCargo", "Camp1" })
+            {
+                objects[name] = Model(name);
+            }
+            string manifest = Path.Combine(Application.streamingAssetsPath, "database.xml");
+            if (File.Exists(manifest))
+            {
+                XmlDocument db = new XmlDocument();
+                db.Load(manifest);
+                foreach (XmlElement data in db.SelectNodes("//DATA"))
+                {
+                    string file = Path.Combine(Path.Combine(Application.streamingAssetsPath, "DataBase"), data.GetAttribute("name"));
+                    if (!File.Exists(file))
+                    {
+                        continue;
+                    }
+                    XmlDocument doc = new XmlDocument();
+                    doc.Load(file);
+                    foreach (XmlElement model in doc.SelectNodes("//TerrainModel"))
+                    {
+                        string name = model.GetAttribute("Value");
+                        if (name.Length > 0)
+                        {
+                            objects[name] = Model(name);
+                        }
+                    }
+                    foreach (XmlElement link in doc.SelectNodes("//IconModelLink"))
+                    {
+                        string name = link.GetAttribute("ModelName");
+                        if (name.Length > 0)
+                        {
+                            characters[name] = Model(name);
+                        }
+                    }
+                }
+            }
+            string bundles = Path.Combine(Application.streamingAssetsPath, "AssetBundles");
+            AssetBundle.Mount(Path.Combine(bundles, "ab_3dobjects"), objects);
+            AssetBundle.Mount(Path.Combine(bundles, "ab_3dcharacters"), characters);
+        }
+
+        /// <summary>A model template: an inactive object that is instantiated in its place.</summary>
+        private static GameObject Model(string name)
+        {
+            GameObject model = new GameObject(name);
+            model.SetActive(false);
+            UnityEngine.Object.DontDestroyOnLoad(model);
+            return model;
         }
 
         private static Texture2D Blank(string name)

@@ -401,7 +401,7 @@ public class MultiplayerTests
         }
     }
 
-    /// <summary>PUN as at the program's start: out of any room (another test's offline game), not connected, no game.</summary>
+    /// <summary>PUN as at the program's start: out of any room (another test's offline game), not connected, no game running.</summary>
     private static void LeavePhoton()
     {
         if (PhotonNetwork.inRoom)
@@ -411,6 +411,8 @@ public class MultiplayerTests
         PhotonNetwork.Disconnect();
         PhotonNetwork.offlineMode = false;
         GameInstance.Clear();
+        // a game another test left running (its FSM never left the in-game state)
+        typeof(FSMCoreGame).GetField("instance", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
     }
 
     /// <summary>UIManager (in its scene) with the one screen these tests open: the general popup.</summary>

@@ -297,9 +297,9 @@ namespace Thea2.Client
                 this.data = data;
             }
 
-            // The screen is redrawn right away only between StartedOpening and Started. Otherwise
-            // OnStart draws it later from the stored data.
-            if (stateStatus >= StateStatus.StartedOpening && stateStatus <= StateStatus.Started)
+            // The screen is redrawn right away from StartedOpening on while it is open. Before
+            // that, OnStart draws it later from the stored data.
+            if (stateStatus >= StateStatus.StartedOpening && stateStatus <= StateStatus.Running)
             {
                 Debug.Log("Update Event while screen is ready");
                 UpdateScreen();

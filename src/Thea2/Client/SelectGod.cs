@@ -78,7 +78,7 @@ namespace Thea2.Client
                 GameFSM.SendEvent("DifficultySettings");
             });
 
-            TextMeshProUGUI difficultyLbl = btDifficulty.gameObject.GetComponentInChildren<TextMeshProUGUI>();
+            TextMeshProUGUI difficultyLbl = btDifficulty.gameObject.GetComponentInChildren<TextMeshProUGUI>(true);
             int curent = NOGameDifficultySettings.GetCurentScoreMultiplier();
             difficultyLbl.text = Localization.Get("UI_DIFFICULTY") +" "+ curent +"%";
         }
@@ -147,7 +147,7 @@ namespace Thea2.Client
                         // Cost is shown only when buying is possible, e.g. "Unlock (3)".
                         uiunlock = uiunlock + " (" + PlayerProfile.selectedProfile.GetNextGodCost() + ")";
                     }
-                    btUnlock.gameObject.GetComponentInChildren<TextMeshProUGUI>().text = uiunlock;
+                    btUnlock.gameObject.GetComponentInChildren<TextMeshProUGUI>(true).text = uiunlock;
                     animators[godDb].SetBool("Locked", isLocked);
                     animators[godDb].SetBool("Show", true);
                 } else {

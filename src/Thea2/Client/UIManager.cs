@@ -243,14 +243,15 @@ namespace Thea2.Client
         }
 
         /// <summary>
-        /// Closes every open screen except TopLayer. Each list is copied first because Close
-        /// removes entries while it is being iterated.
+        /// Closes every open screen except TopLayer. The table and each list are copied first
+        /// because Close removes entries while they are being iterated (a screen that closes at
+        /// once, as an instantOpen one, leaves the table within Close).
         /// </summary>
         internal static void ClearScreens()
         {
             if (Get() != null && Get().openScreensByEnum != null)
             {
-                foreach (var a in Get().openScreensByEnum)
+                foreach (var a in new List<KeyValuePair<Screen, List<ScreenBase>>>(Get().openScreensByEnum))
                 {
                     if (a.Value == null || a.Value.Count < 1) { continue; }
                     var t = new List<ScreenBase>(a.Value);

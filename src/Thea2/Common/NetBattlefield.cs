@@ -140,6 +140,10 @@ namespace Thea2.Common
 			this.ChallengeType = cType;
 			this.BattlefieldSize = size;
 			BattlefieldPositions = new NetListInt(null, size * 4);
+			// The played cards' queue and the local stack exist from the start (empty), so the
+			// turn states and the client read them before anything is played.
+			Queue = new NetCollection(new List<NetType>());
+			TemporaryLocalQueue = new NetCollection(new List<NetType>());
 
 			Players = new NetList(new List<NetType>());
 			// Order 0 is always the enemy side with Id -1. Active players follow from order 1, and

@@ -642,7 +642,7 @@ namespace Thea2.Server
         {
             if (di == null)
             {
-
+                di = source.Get().resourceName.descriptionInfo;
             }
             return di;
         }
