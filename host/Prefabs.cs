@@ -516,6 +516,23 @@ namespace Host
                         }
                         continue;
                     }
+                    // an array of components (as GroupInfo.bonusGridArray): the children of the object
+                    // named as the field, in order, each with that component
+                    if (ft.IsArray && f.GetValue(main) == null && typeof(Component).IsAssignableFrom(ft.GetElementType()))
+                    {
+                        GameObject elements = FindBelow(root, f.Name);
+                        if (elements != null)
+                        {
+                            Array array = Array.CreateInstance(ft.GetElementType(), elements.transform.childCount);
+                            for (int i = 0; i < array.Length; i++)
+                            {
+                                GameObject child = elements.transform.GetChild(i).gameObject;
+                                array.SetValue(child.GetComponent(ft.GetElementType()) ?? child.AddComponent(ft.GetElementType()), i);
+                            }
+                            f.SetValue(main, array);
+                        }
+                        continue;
+                    }
                     bool isObject = ft == typeof(GameObject);
                     if (!isObject && (!typeof(Component).IsAssignableFrom(ft) || Skipped(ft)))
                     {

@@ -45,7 +45,7 @@ public class TutorialDevTests
             Assert.Single(group.characters);
             Assert.Equal(new[] { "ChallengeTutorials" }, FSMCoreGame.GetAdventuresWaiting().Select(s => s.moduleName));
 
-            // the popup explaining events, shown once per profile
+            // the popup explaining events, marked as seen on the profile as it opens
             TutorialEvent popup = Running<TutorialEvent>();
             Assert.True(PlayerProfile.TutorialState(PlayerProfile.TutorialScreens.tutorialEvent));
             Click(popup, popup.close);
@@ -53,9 +53,7 @@ public class TutorialDevTests
 
             Button close = screen.btClose;
             Assert.False(close.gameObject.activeSelf);
-            Button[] answers = screen.storyLayoutRoot.GetComponentsInChildren<Button>();
-            Assert.True(answers.Length == 1, screen.storyLayoutRoot.childCount + " " + data.Tail());
-            Button answer = answers[0];
+            Button answer = screen.storyLayoutRoot.GetComponentsInChildren<Button>().Single(); // the event's one answer
             Click(screen, answer);
             Assert.True(GameData.RunUntil(() => AdventureManager.eventOwners.Count == 0 && close.gameObject.activeSelf, 10), data.Tail());
 

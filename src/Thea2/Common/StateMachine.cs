@@ -148,6 +148,15 @@ namespace Thea2.Common
 				}
 			}
 
+			// A state opened over one that is still opening begins once that one runs: the parent's
+			// own start comes first (NavBar.OnStart resets the task lists its child screen then
+			// fetches in its PreStart).
+			while (state != null && state.stateStatus == StateStatus.None && state.parent != null
+				&& state.parent.stateStatus < StateStatus.Active && state.parent.IsNotClosing())
+			{
+				yield return null;
+			}
+
 			if (state == null || state.stateStatus != StateStatus.None)
 			{
 				yield break;
