@@ -363,7 +363,8 @@ namespace Host
 
         /// <summary>
         /// A click on map cell (x, y) (cube coordinates, z = -x - y), the way FSMCoreGame reads
-        /// clicks: the mouse is put where the camera sees the cell's centre and the button is
+        /// clicks: the map is scrolled to the cell (CameraControler.CenterAt) until the view is at
+        /// rest, the mouse is put where the camera sees the cell's centre and the button is
         /// pressed for a frame.
         /// </summary>
         private bool Cell(string[] words)
@@ -381,7 +382,20 @@ namespace Host
                 output.WriteLine("there is no camera to click through");
                 return false;
             }
-            Vector3 world = new Vector3i(x, y, -x - y).HexToWorld3D();
+            // The map is scrolled to the cell first and the view left to come to rest, so the
+            // camera does not glide between aiming and the click.
+            Vector3i cell = new Vector3i(x, y, -x - y);
+            if (CameraControler.Get() != null)
+            {
+                CameraControler.CenterAt(cell);
+            }
+            Vector3 last = new Vector3(float.NaN, 0f, 0f);
+            for (int frame = 0; frame < 600 && camera.transform.position != last; frame++)
+            {
+                last = camera.transform.position;
+                EngineLoop.Tick();
+            }
+            Vector3 world = cell.HexToWorld3D();
             Vector3 viewport = camera.WorldToViewportPoint(world);
             Input.SetMousePosition(new Vector3(viewport.x * Screen.width, viewport.y * Screen.height, 0f));
             Input.PressMouseButton(right ? 1 : 0);
@@ -407,10 +421,14 @@ namespace Host
                 output.WriteLine("no control named '" + (from == null ? words[1] : words[2]) + "' on the open screens");
                 return false;
             }
+            // the left button is held through the drag (the game ends a drag it finds released)
+            Input.SetMouseButton(0, true);
+            EngineLoop.RunFrames(1);
             PointerEventData pointer = new PointerEventData(EventSystem.current);
             ExecuteEvents.Execute(from.go, pointer, ExecuteEvents.beginDragHandler);
             ExecuteEvents.Execute(onto.go, pointer, ExecuteEvents.pointerEnterHandler);
             ExecuteEvents.Execute(from.go, pointer, ExecuteEvents.endDragHandler);
+            Input.SetMouseButton(0, false);
             return true;
         }
 
