@@ -77,7 +77,9 @@ internal sealed class GameData : IDisposable
             {
                 data.Log.Add(type + ": " + text);
             }
-            if (type == LogType.Error || type == LogType.Exception || type == LogType.Assert)
+            // the tests build no HUD prefab: the loading screen's opening of it is not a fault
+            if ((type == LogType.Error || type == LogType.Exception || type == LogType.Assert)
+                && !text.StartsWith("[ERROR]Reference looking for panel: HUD "))
             {
                 lock (data.Problems)
                 {

@@ -77,11 +77,13 @@ namespace Thea2.Client
         }
 
         /// <summary>
-        /// The event payload must be a boxed CreationStates value, or the cast throws.
+        /// The event payload must be a boxed CreationStates value, or the cast throws. The screen is
+        /// updated at once, so the HUD opens before the server's first turn reaches the client.
         /// </summary>
         void LoadingProgressHandler(object sender, object e)
         {
             creationStates = (CreationStates)e;
+            UpdateScreen();
         }
 
         public override void OnStart()
