@@ -211,7 +211,19 @@ namespace Host
             {
                 output.WriteLine("(" + c.display + " is not interactable)");
             }
+            bool rightClick = click.button == PointerEventData.InputButton.Right;
+            if (rightClick)
+            {
+                // the pointer rests on the control first (its tooltip opens), then the right
+                // button goes down and up over it (a tooltip's right click opens the full info)
+                ExecuteEvents.Execute(c.go, click, ExecuteEvents.pointerEnterHandler);
+                EngineLoop.Tick();
+            }
             ExecuteEvents.Execute(c.go, click, ExecuteEvents.pointerClickHandler);
+            if (rightClick)
+            {
+                Input.PressMouseButton(1);
+            }
             return true;
         }
 
@@ -398,6 +410,9 @@ namespace Host
             Vector3 world = cell.HexToWorld3D();
             Vector3 viewport = camera.WorldToViewportPoint(world);
             Input.SetMousePosition(new Vector3(viewport.x * Screen.width, viewport.y * Screen.height, 0f));
+            // the pointer rests on the cell a frame before the click, as a hand does: the game
+            // plans the move to the hovered cell and the click confirms that plan
+            EngineLoop.Tick();
             Input.PressMouseButton(right ? 1 : 0);
             return true;
         }
@@ -415,8 +430,14 @@ namespace Host
                 return false;
             }
             Control from = Find(words[1]);
-            Control onto = Find(words[2]);
-            if (from == null || onto == null)
+            // a drop area that is no control (a list's panel) is found by its object name
+            GameObject ontoGo = FindDropArea(words[2]);
+            if (ontoGo == null)
+            {
+                Control onto = Find(words[2]);
+                ontoGo = onto != null ? onto.go : null;
+            }
+            if (from == null || ontoGo == null)
             {
                 output.WriteLine("no control named '" + (from == null ? words[1] : words[2]) + "' on the open screens");
                 return false;
@@ -426,10 +447,27 @@ namespace Host
             EngineLoop.RunFrames(1);
             PointerEventData pointer = new PointerEventData(EventSystem.current);
             ExecuteEvents.Execute(from.go, pointer, ExecuteEvents.beginDragHandler);
-            ExecuteEvents.Execute(onto.go, pointer, ExecuteEvents.pointerEnterHandler);
+            ExecuteEvents.Execute(ontoGo, pointer, ExecuteEvents.pointerEnterHandler);
             ExecuteEvents.Execute(from.go, pointer, ExecuteEvents.endDragHandler);
             Input.SetMouseButton(0, false);
             return true;
+        }
+
+        /// <summary>The active object of that name on the topmost open screen that takes a pointer.</summary>
+        private static GameObject FindDropArea(string name)
+        {
+            List<ScreenBase> screens = OpenScreens();
+            for (int i = screens.Count - 1; i >= 0; i--)
+            {
+                foreach (MonoBehaviour b in screens[i].GetComponentsInChildren<MonoBehaviour>(true))
+                {
+                    if (b.gameObject.name == name && b.gameObject.activeInHierarchy && b is IPointerEnterHandler)
+                    {
+                        return b.gameObject;
+                    }
+                }
+            }
+            return null;
         }
 
         private static bool TryParseEnum<T>(string text, out T value) where T : struct

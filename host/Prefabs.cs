@@ -516,9 +516,10 @@ namespace Host
                         }
                         continue;
                     }
-                    // an array of components (as GroupInfo.bonusGridArray): the children of the object
-                    // named as the field, in order, each with that component
-                    if (ft.IsArray && f.GetValue(main) == null && typeof(Component).IsAssignableFrom(ft.GetElementType()))
+                    // an array of components (as GroupInfo.bonusGridArray) or of objects (as
+                    // SeasonInfo.nonEasyEffects): the children of the object named as the field, in
+                    // order, each with that component
+                    if (ft.IsArray && f.GetValue(main) == null && (typeof(Component).IsAssignableFrom(ft.GetElementType()) || ft.GetElementType() == typeof(GameObject)))
                     {
                         GameObject elements = FindBelow(root, f.Name);
                         if (elements != null)
@@ -527,6 +528,11 @@ namespace Host
                             for (int i = 0; i < array.Length; i++)
                             {
                                 GameObject child = elements.transform.GetChild(i).gameObject;
+                                if (ft.GetElementType() == typeof(GameObject))
+                                {
+                                    array.SetValue(child, i);
+                                    continue;
+                                }
                                 array.SetValue(child.GetComponent(ft.GetElementType()) ?? child.AddComponent(ft.GetElementType()), i);
                             }
                             f.SetValue(main, array);

@@ -651,7 +651,7 @@ namespace Thea2.Client
 
 		void UpdateSkills()
 		{
-			if(!character.LearnedSkills.IsNullOrEmpty())
+			if(!NetType.IsNullOrEmpty(character.LearnedSkills))
 			{
 				skillsFromAttributesGrid.UpdateGrid(character.LearnedSkills.value);
 			}
@@ -660,7 +660,7 @@ namespace Thea2.Client
 				skillsFromAttributesGrid.UpdateGrid(new List<NetSkillData>());
 			}
 
-			if(!character.EquipmentSkills.IsNullOrEmpty())
+			if(!NetType.IsNullOrEmpty(character.EquipmentSkills))
 			{
 				skillsFromEquipmentGrid.UpdateGrid(character.EquipmentSkills.value);
 			}
@@ -669,7 +669,7 @@ namespace Thea2.Client
 				skillsFromEquipmentGrid.UpdateGrid(new List<NetSkillData>());
 			}
 
-			if(!character.EffectsSkills.IsNullOrEmpty())
+			if(!NetType.IsNullOrEmpty(character.EffectsSkills))
 			{
 				effectsFromAttributesGrid.UpdateGrid(character.EffectsSkills.value);
 			}

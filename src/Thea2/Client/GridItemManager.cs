@@ -91,6 +91,7 @@ namespace Thea2.Client
         Toggle lastTurnedOn;
         Dictionary<Toggle, UnityAction<bool>> toggleListeners = new Dictionary<Toggle, UnityAction<bool>>();
         bool suppressSelectionReport;
+        bool startingSlots;
 
         /// <summary>
         /// Every slot of the grid, shown or not, in row order.
@@ -106,8 +107,34 @@ namespace Thea2.Client
 
         void Start()
         {
+            // The slots made here stay shown until they are first drawn or the frame ends, so
+            // their own Start runs before a filler uses what it sets up.
+            startingSlots = instances == null;
             Initialize();
             UpdatePagingInfo();
+        }
+
+        void LateUpdate()
+        {
+            EndSlotsStart();
+        }
+
+        /// <summary>
+        /// The slots made at Start are hidden and join the grid's ToggleGroup, as PrepareSlot
+        /// does with the others.
+        /// </summary>
+        void EndSlotsStart()
+        {
+            if (!startingSlots)
+            {
+                return;
+            }
+            startingSlots = false;
+            foreach (GameObject go in instances)
+            {
+                go.SetActive(false);
+                JoinGroup(go.GetComponent<Toggle>());
+            }
         }
 
         // ---------------------------------------------------------------------------------
@@ -590,11 +617,15 @@ namespace Thea2.Client
 
         /// <summary>
         /// A new slot starts hidden and off, joins the grid's ToggleGroup if it has none, gets
-        /// the selection listener and the components asked for with AddComponent.
+        /// the selection listener and the components asked for with AddComponent. One made at
+        /// Start is hidden and joins the group only at EndSlotsStart.
         /// </summary>
         void PrepareSlot(GameObject go)
         {
-            go.SetActive(false);
+            if (!startingSlots)
+            {
+                go.SetActive(false);
+            }
 
             Toggle t = go.GetComponent<Toggle>();
             if (t != null)
@@ -603,10 +634,9 @@ namespace Thea2.Client
                 {
                     t.isOn = false;
                 }
-                ToggleGroup group = GetComponent<ToggleGroup>();
-                if (t.group == null && group != null)
+                if (!startingSlots)
                 {
-                    t.group = group;
+                    JoinGroup(t);
                 }
                 AttachToggleListener(t);
             }
@@ -617,6 +647,15 @@ namespace Thea2.Client
                 {
                     go.AddComponent(type);
                 }
+            }
+        }
+
+        void JoinGroup(Toggle t)
+        {
+            ToggleGroup group = GetComponent<ToggleGroup>();
+            if (t != null && t.group == null && group != null)
+            {
+                t.group = group;
             }
         }
 
@@ -638,6 +677,7 @@ namespace Thea2.Client
         void Display()
         {
             Initialize();
+            EndSlotsStart();
 
             int count = items != null ? items.Count : 0;
             if (pageSizeController == PageSizeController.ScaleGridToFitAllItems)

@@ -103,9 +103,11 @@ namespace UnityEngine
             return GetComponentInChildren<T>(false);
         }
 
-        /// <summary>Depth-first over this object and its children; only active objects unless includeInactive.</summary>
+        /// <summary>Depth-first over this object and its children; only active objects unless includeInactive.
+        /// The object itself is always searched, as the engine does, even while inactive.</summary>
         public T GetComponentInChildren<T>(bool includeInactive)
         {
+            if (!includeInactive && !activeInHierarchy) return GetComponent<T>();
             foreach (GameObject go in Hierarchy(includeInactive))
             {
                 T found = go.GetComponent<T>();
