@@ -176,6 +176,7 @@ public sealed class MapGame : IDisposable
     public Group FreshMainGroup()
     {
         Group group = MainGroup;
+        group.stepPointsUntilNextEvent = int.MaxValue; // no random interrupt on the way
         if (group.camping)
         {
             Send(new NOCSGroupAction { group = group.ID, action = NOCSGroupAction.Action.BreakCamp });
@@ -678,6 +679,7 @@ public class MapJobsTests : IClassFixture<MapGame>
 
         // on different cells
         Vector3i home = split.position;
+        split.stepPointsUntilNextEvent = int.MaxValue;
         HashSet<Vector3i> occupied = game.Occupied();
         Vector3i step = HexNeighbors.neighbours.Select(n => home + n).First(c => !occupied.Contains(c) && SearcherData.GetMovementCost(home, c) > 0 && SearcherData.GetMovementCost(home, c) + SearcherData.GetMovementCost(c, home) <= split.currentMp.ToInt());
         game.Send(new NOCSRequestMove { group = split.ID, path = new List<Vector3i> { home, step } });

@@ -368,6 +368,7 @@ internal sealed class SaveGame : System.IDisposable
     public void Move(Group group)
     {
         Vector3i to = HexNeighbors.neighbours.Select(n => group.position + n).First(c => World.IsLand(c) && GameInstance.ValidForGroupSpawn(null, c, false));
+        group.stepPointsUntilNextEvent = int.MaxValue; // no random interrupt on the way
         PhotonManager.SendToServer(new NOCSRequestMove { group = group.ID, path = new List<Vector3i> { group.position, to } });
         Assert.Equal(to, group.position);
         // the client walks the group's figures there
