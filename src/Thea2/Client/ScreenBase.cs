@@ -14,7 +14,7 @@ namespace Thea2.Client
 	///
 	/// Every Button and Toggle under the screen (not under a screen nested in it) is collected by
 	/// its GameObject name and reports to ButtonClick: a Button when clicked, a Toggle whenever its
-	/// value changes. The screen's CanvasGroup (cGroup) fades it in while it opens and out while it
+	/// value changes once the screen has begun opening. The screen's CanvasGroup (cGroup) fades it in while it opens and out while it
 	/// closes, unless instantOpen; with delayedAnimateIn it stays hidden until SetVisible shows it.
 	/// OnStart runs when the screen has started (stateStatus Started), at least one frame after it
 	/// was opened, so the opener can hand it its data first.
@@ -281,7 +281,9 @@ namespace Thea2.Client
 			Toggle toggle = s as Toggle;
 			if (toggle != null)
 			{
-				toggle.onValueChanged.AddListener((bool on) => { ButtonClick(toggle); });
+				// a toggle set by code before the screen has begun opening (its opener syncing it,
+				// as NavBar.SwitchToggle does) is not a click
+				toggle.onValueChanged.AddListener((bool on) => { if (stateStatus != StateStatus.None) ButtonClick(toggle); });
 			}
 		}
 
