@@ -3290,7 +3290,7 @@ namespace Thea2.Client
 
 			// Secondary targets come from the first source only, and each bolt starts from the
 			// nearest primary target.
-			if(sources[0].SecondaryTargets.IsNullOrEmpty() || sources[0].SecondaryTargets.value.Count == 0)
+			if(NetType.IsNullOrEmpty(sources[0].SecondaryTargets) || sources[0].SecondaryTargets.value.Count == 0)
 			{
 				yield break;
 			}
@@ -3382,7 +3382,7 @@ namespace Thea2.Client
 			AudioLibrary.RequestSFX(sound);
 			yield return new WaitForSeconds(0.2f * GetSpeedAnimation());
 
-			if(source.SecondaryTargets.IsNullOrEmpty() || source.SecondaryTargets.value.Count == 0)
+			if(NetType.IsNullOrEmpty(source.SecondaryTargets) || source.SecondaryTargets.value.Count == 0)
 			{
 				yield break;
 			}
