@@ -827,6 +827,22 @@ public class GroupJobsTests : IClassFixture<GroupGame>
         Assert.Contains(game.Received.OfType<NOGroupDetails>(), d => d.Group == g.ID);
     }
 
+    // Morale gives, by its tens, the matching morale effect (Character.UpdateQoLSkill, run for
+    // every member at a turn's start); below ten the effect is taken away.
+    [Fact]
+    public void MoraleGivesTheEffectOfItsTens()
+    {
+        Character c = game.MainGroup.GetCharactersAsList()[0];
+        FInt morale = c.attributes.GetBase(TAG.MORALE);
+        c.attributes.SetBaseTo(TAG.MORALE, new FInt(37));
+        c.UpdateQoLSkill();
+        Assert.Equal(new[] { "SKILL-MORALE_3" }, c.effects.Select(e => e.source.dbName).Where(n => n.StartsWith("SKILL-MORALE_")));
+        c.attributes.SetBaseTo(TAG.MORALE, new FInt(5));
+        c.UpdateQoLSkill();
+        Assert.DoesNotContain(c.effects, e => e.source.dbName.StartsWith("SKILL-MORALE_"));
+        c.attributes.SetBaseTo(TAG.MORALE, morale);
+    }
+
     // Unlocking a resource (PopupUnlockResource) costs its points and gives ten of it to the group
     // of the Chosen; one already known is not bought again.
     [Fact]
