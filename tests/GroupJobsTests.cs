@@ -745,11 +745,13 @@ public class GroupJobsTests : IClassFixture<GroupGame>
         crafting.Populate(wood, wood);
         crafting.SetSkill(Globals.GetInstanceFromDB<Skill>("SKILL-BLADE_MIGHT"));
         Func<List<ItemCraftedEquipment>> swords = () => g.items.Select(o => o.GetItem()).OfType<ItemCraftedEquipment>().Where(o => o.source.Get().dbName == "ITEM_REC-SWORD_1H").ToList();
-        int before = swords().Count;
+        // a sword like one already made joins its stack
+        Func<int> swordCount = () => g.items.Where(o => o.GetItem() is ItemCraftedEquipment && ((ItemCraftedEquipment)o.GetItem()).source.Get().dbName == "ITEM_REC-SWORD_1H").Sum(o => o.count);
+        int before = swordCount();
         int wood0 = Count(g, "RES-WOOD");
         int crafted = game.Player.craftedEquipmentCount;
         Plan(g, task, g.GetCharactersAsList()[0]);
-        TurnsUntil(() => swords().Count > before, 10);
+        TurnsUntil(() => swordCount() > before, 10);
         ItemCraftedEquipment sword = swords().Last();
         Assert.Equal("SKILL-BLADE_MIGHT", sword.skill.source.Get().dbName);
         // at most the 4 gray essences of the wood for a skill costing 1 (the recipe's unlock
