@@ -548,10 +548,11 @@ public class GroupJobsTests : IClassFixture<GroupGame>
 
         Plan<GatheringTask>(g, null, g.GetCharactersAsList()[0], t => t is GatheringTask && (t as GatheringTask).GetResource() == Res("RES-TERRAIN_ARTIFACT"));
         game.EndTurn();
-        // one artifact of the range is found (the first of the range, which may be one the world
-        // placed); taking it off the map is the clients' part (NOResourceMapUpdate)
-        Assert.Equal(foundBefore + 1, found());
-        Assert.Equal(waiting - 1, artifacts.terrainArtifacts.Count);
+        // an artifact of the range is found (a gathering task left by an earlier job may find one
+        // the world placed too), each taken off the waiting list; taking it off the map is the
+        // clients' part (NOResourceMapUpdate)
+        Assert.True(found() > foundBefore);
+        Assert.Equal(waiting - (found() - foundBefore), artifacts.terrainArtifacts.Count);
 
         FInt rp = game.Player.researchProgress;
         Plan<ResearchTask>(g, null, g.GetCharactersAsList()[0], t => t is ResearchTask && (t as ResearchTask).type == ResearchTask.RType.Terrain);
