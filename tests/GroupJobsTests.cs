@@ -30,7 +30,7 @@ public sealed class GroupGame : IDisposable
         Data = GameData.Load();
         try
         {
-            BuildScene();
+            NewGameTests.BuildScene();
             EngineLoop.Tick();
             PlayerProfile profile = PlayerProfile.CreateProfile("Tester");
             PlayerProfile.selectedProfile = profile;
@@ -195,75 +195,6 @@ public sealed class GroupGame : IDisposable
     private static bool Running(State s)
     {
         return s != null && s.stateStatus == State.StateStatus.Running;
-    }
-
-    private static GameObject Child(GameObject parent, string name)
-    {
-        GameObject go = new GameObject(name, typeof(RectTransform));
-        go.transform.SetParent(parent.transform, false);
-        return go;
-    }
-
-    /// <summary>The objects of the game's scenes that a new game's server and its local client reach.</summary>
-    private static void BuildScene()
-    {
-        new GameObject("SaveManager").AddComponent<SaveManager>();
-
-        GameObject worldGo = new GameObject("World");
-        World world = worldGo.AddComponent<World>();
-        worldGo.AddComponent<ForegroundFactory>();
-        worldGo.AddComponent<TerrainMarkers>();
-        Child(worldGo, "Foreground");
-        world.actorsRoot = Child(worldGo, "ActorsRoot").transform;
-        world.material = new Material((Shader)null);
-        world.foregroundMaterial = new Material((Shader)null);
-        world.riverDepth = new Texture2D(4, 4);
-        world.worldSize = 30;
-        new GameObject("IMG").AddComponent<RawImage>();
-
-        GameObject rig = new GameObject("CameraRig");
-        rig.AddComponent<Animator>();
-        Camera camera = Child(rig, "Main Camera").AddComponent<Camera>();
-        Child(rig, "Water").AddComponent<MeshRenderer>().sharedMaterial = new Material((Shader)null);
-        GameObject fow = Child(rig, "FOW");
-        fow.AddComponent<MeshRenderer>().sharedMaterial = new Material((Shader)null);
-        fow.AddComponent<FOVShaderParams>().mainCamera = camera;
-        rig.AddComponent<CameraControler>();
-
-        GameObject uiRoot = new GameObject("UIRoot");
-        uiRoot.SetActive(false);
-        UIManager ui = uiRoot.AddComponent<UIManager>();
-        ui.layerSource = Child(uiRoot, "Layer");
-        ui.layerSource.AddComponent<CanvasGroup>();
-        GameObject assets = new GameObject("Assets");
-        assets.SetActive(false);
-        foreach (string name in Enum.GetNames(typeof(UIManager.Screen)).Where(n => n.StartsWith("Loading")))
-        {
-            GameObject screen = Child(assets, name);
-            screen.AddComponent<Load>();
-            Child(screen, "ProgressBarHorizontal").AddComponent<Slider>();
-            Child(screen, "Loaded").AddComponent<TMPro.TextMeshProUGUI>();
-            ui.screens.Add(screen);
-        }
-        uiRoot.SetActive(true);
-
-        WorldUIMarkerManager markers = new GameObject("WorldUIMarkerManager").AddComponent<WorldUIMarkerManager>();
-        GameObject marker = Child(assets, "Marker");
-        Child(marker, "FactionIcon").AddComponent<RawImage>();
-        Child(marker, "Icon").AddComponent<RawImage>();
-        Child(marker, "Remaining").AddComponent<Image>();
-        Child(marker, "Difficulty").AddComponent<TMPro.TextMeshProUGUI>();
-        Child(marker, "SettlementName").AddComponent<TMPro.TextMeshProUGUI>();
-        GameObject count = Child(marker, "GroupCountBg");
-        Child(count, "GroupCount").AddComponent<TMPro.TextMeshProUGUI>();
-        Child(count, "ButtonPrevGroup").AddComponent<Button>();
-        Child(count, "ButtonNextGroup").AddComponent<Button>();
-        foreach (var field in typeof(WorldUIMarkerManager).GetFields().Where(f => f.FieldType == typeof(GameObject)))
-        {
-            field.SetValue(markers, marker);
-        }
-
-        new GameObject("PhotonManager").AddComponent<PhotonManager>();
     }
 }
 

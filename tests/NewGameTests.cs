@@ -95,7 +95,7 @@ public class NewGameTests
     }
 
     /// <summary>The objects of the game's scenes that a new game's server and its local client reach.</summary>
-    private static void BuildScene()
+    internal static void BuildScene()
     {
         new GameObject("SaveManager").AddComponent<SaveManager>();
 
