@@ -265,7 +265,7 @@ namespace Host
         /// The shipped asset bundles are placeholders without assets; the 3D models are mounted
         /// into them as empty objects before the boot loads them: the object models the database
         /// names (TerrainModel of settlements and resources) and the code spawns (ClientGroup's
-        /// GroundCargo and Camp1) into ab_3dobjects, the character models
+        /// GroundCargo, Camp1 and the HumanVillage1 sizes) into ab_3dobjects, the character models
         /// (ICON_TO_MODEL_LIBRARY's IconModelLink ModelName) into ab_3dcharacters. The names are
         /// read from the DATA files database.xml lists.
         /// </summary>
@@ -273,7 +273,7 @@ namespace Host
         {
             Dictionary<string, UnityEngine.Object> objects = new Dictionary<string, UnityEngine.Object>();
             Dictionary<string, UnityEngine.Object> characters = new Dictionary<string, UnityEngine.Object>();
-            foreach (string name in new[] { "GroundCargo", "Camp1" })
+            foreach (string name in new[] { "GroundCargo", "Camp1", "HumanVillage1_Small", "HumanVillage1_Normal", "HumanVillage1_Big" })
             {
                 objects[name] = Model(name);
             }

@@ -478,10 +478,21 @@ public class GroupJobsTests : IClassFixture<GroupGame>
         int waiting = artifacts.terrainArtifacts.Count;
 
         Plan<GatheringTask>(g, null, g.GetCharactersAsList()[0], t => t is GatheringTask && (t as GatheringTask).GetResource() == Res("RES-TERRAIN_ARTIFACT"));
-        game.EndTurn();
+        // the turn start's work with the client on, as in the program: the client takes the
+        // artifact off the map it shares with the server (NOResourceMapUpdate), which gives the
+        // camp its exploring task while the tasks work
+        ClientTurnSummaryData.StartCollectingData();
+        try
+        {
+            g.AdvanceAllTasks();
+        }
+        finally
+        {
+            ClientTurnSummaryData.StopCollectingData();
+        }
+        Assert.Contains(g.tasks, t => t is ResearchTask && (t as ResearchTask).type == ResearchTask.RType.Terrain);
         // an artifact of the range is found (a gathering task left by an earlier job may find one
-        // the world placed too), each taken off the waiting list; taking it off the map is the
-        // clients' part (NOResourceMapUpdate)
+        // the world placed too), each taken off the waiting list
         Assert.True(found() > foundBefore);
         Assert.Equal(waiting - (found() - foundBefore), artifacts.terrainArtifacts.Count);
 

@@ -1468,7 +1468,8 @@ namespace Thea2.Server
         {
             if (tasks != null)
             {
-                foreach (var task in tasks)
+                // A task's work can change the list (a found artifact adds the exploring task).
+                foreach (var task in new List<Common.GroupTask>(tasks))
                 {
                     if (task.workers != null && task.workers.Count > 0)
                         task.AdvanceWork();
