@@ -14,8 +14,9 @@ namespace Thea2.Client
 	///
 	/// Every Button and Toggle under the screen (not under a screen nested in it) is collected by
 	/// its GameObject name and reports to ButtonClick: a Button when clicked, a Toggle whenever its
-	/// value changes once the screen has begun opening. The screen's CanvasGroup (cGroup) fades it in while it opens and out while it
-	/// closes, unless instantOpen; with delayedAnimateIn it stays hidden until SetVisible shows it.
+	/// value changes once the screen has begun opening. The screen's CanvasGroup (cGroup) fades it
+	/// in while it opens and out while it closes, unless instantOpen; with delayedAnimateIn it stays
+	/// hidden until SetVisible shows it.
 	/// OnStart runs when the screen has started (stateStatus Started), at least one frame after it
 	/// was opened, so the opener can hand it its data first.
 	/// </summary>
