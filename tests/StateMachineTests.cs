@@ -85,14 +85,7 @@ public class StateMachineTests
         var events = new List<string>();
         try
         {
-            new GameObject("EventSystem").AddComponent<EventSystem>();
-            var root = new GameObject("UIRoot", typeof(RectTransform));
-            root.SetActive(false);
-            var ui = root.AddComponent<UIManager>();
-            ui.layerSource = new GameObject("Layer", typeof(RectTransform));
-            ui.layerSource.transform.SetParent(root.transform, false);
-            ui.screens.Add(PopupGeneralPrefab());
-            root.SetActive(true);
+            NewUIManager(PopupGeneralPrefab());
             MHEventSystem.RegisterListener(EventNames.UIScreenOpen, (s, e) => events.Add("open " + s.GetType().Name + " " + e), owner);
             MHEventSystem.RegisterListener(EventNames.UIScreenClose, (s, e) => events.Add("close " + s.GetType().Name + " " + e), owner);
 
@@ -127,6 +120,66 @@ public class StateMachineTests
             MHEventSystem.UnRegisterListenersLinkedToObject(owner);
             EngineLoop.Reset();
         }
+    }
+
+    // A toggle that a screen's own OnStart sets (TaskScreen restoring ToggleShowBusy before Gathering
+    // has filled what its ButtonClick reads) is no click; the player's change after it is.
+    [Fact]
+    public void ToggleSetByTheScreensOwnStartIsNoClick()
+    {
+        EngineLoop.Reset();
+        try
+        {
+            var assets = new GameObject("Assets");
+            assets.SetActive(false);
+            var prefab = Child(assets, "Gathering");
+            prefab.AddComponent<ShowBusyScreen>();
+            Child(prefab, "ToggleShowBusy").AddComponent<Toggle>();
+            NewUIManager(prefab);
+
+            var screen = UIManager.Open<ShowBusyScreen>(UIManager.Screen.Gathering, UIManager.Layer.Standard);
+            Assert.True(EngineLoop.RunUntil(() => IsRunning(screen), 10));
+            var toggle = screen.GetSelectable<Toggle>("ToggleShowBusy");
+            Assert.True(toggle.isOn);
+            Assert.Empty(screen.clicks);
+
+            toggle.isOn = false;
+            Assert.Equal(new[] { false }, screen.clicks);
+        }
+        finally
+        {
+            EngineLoop.Reset();
+        }
+    }
+
+    private class ShowBusyScreen : ScreenBase
+    {
+        public readonly List<bool> clicks = new List<bool>();
+
+        public override void OnStart()
+        {
+            base.OnStart();
+            GetSelectable<Toggle>("ToggleShowBusy").isOn = true;
+        }
+
+        protected override bool ButtonClick(Selectable s)
+        {
+            clicks.Add(((Toggle)s).isOn);
+            return true;
+        }
+    }
+
+    // The scene's UIRoot: an EventSystem and a UIManager with its layers and these screen prefabs.
+    private static void NewUIManager(params GameObject[] prefabs)
+    {
+        new GameObject("EventSystem").AddComponent<EventSystem>();
+        var root = new GameObject("UIRoot", typeof(RectTransform));
+        root.SetActive(false);
+        var ui = root.AddComponent<UIManager>();
+        ui.layerSource = new GameObject("Layer", typeof(RectTransform));
+        ui.layerSource.transform.SetParent(root.transform, false);
+        ui.screens.AddRange(prefabs);
+        root.SetActive(true);
     }
 
     private static bool IsRunning(State s)

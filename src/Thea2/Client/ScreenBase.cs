@@ -14,9 +14,9 @@ namespace Thea2.Client
 	///
 	/// Every Button and Toggle under the screen (not under a screen nested in it) is collected by
 	/// its GameObject name and reports to ButtonClick: a Button when clicked, a Toggle whenever its
-	/// value changes once the screen has begun opening. The screen's CanvasGroup (cGroup) fades it
-	/// in while it opens and out while it closes, unless instantOpen; with delayedAnimateIn it stays
-	/// hidden until SetVisible shows it.
+	/// value changes once the screen has begun opening, but for a value its own OnStart gives it.
+	/// The screen's CanvasGroup (cGroup) fades it in while it opens and out while it closes, unless
+	/// instantOpen; with delayedAnimateIn it stays hidden until SetVisible shows it.
 	/// OnStart runs when the screen has started (stateStatus Started), at least one frame after it
 	/// was opened, so the opener can hand it its data first.
 	/// </summary>
@@ -41,6 +41,7 @@ namespace Thea2.Client
 		private readonly HashSet<Selectable> wired = new HashSet<Selectable>();
 		private readonly HashSet<string> missingWarned = new HashSet<string>();
 		private Coroutine fadeRoutine;
+		private bool inOnStart;
 
 		protected virtual void Awake()
 		{
@@ -82,7 +83,9 @@ namespace Thea2.Client
 		{
 			yield return base.PostStart();
 
+			inOnStart = true;
 			OnStart();
+			inOnStart = false;
 		}
 
 		/// <summary>The screen's own setup, run once it has started (stateStatus Started).</summary>
@@ -283,8 +286,9 @@ namespace Thea2.Client
 			if (toggle != null)
 			{
 				// a toggle set by code before the screen has begun opening (its opener syncing it,
-				// as NavBar.SwitchToggle does) is not a click
-				toggle.onValueChanged.AddListener((bool on) => { if (stateStatus != StateStatus.None) ButtonClick(toggle); });
+				// as NavBar.SwitchToggle does) or by the screen's own OnStart (TaskScreen restoring
+				// ToggleShowBusy before Gathering has its sort pack) is not a click
+				toggle.onValueChanged.AddListener((bool on) => { if (stateStatus != StateStatus.None && !inOnStart) ButtonClick(toggle); });
 			}
 		}
 
