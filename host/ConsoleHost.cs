@@ -375,9 +375,11 @@ namespace Host
 
         /// <summary>
         /// A click on map cell (x, y) (cube coordinates, z = -x - y), the way FSMCoreGame reads
-        /// clicks: the map is scrolled to the cell (CameraControler.CenterAt) until the view is at
-        /// rest, the mouse is put where the camera sees the cell's centre and the button is
-        /// pressed for a frame.
+        /// clicks: the map is scrolled to the cell (CameraControler.CenterAt, which brings the
+        /// point under the mouse there, so the mouse first rests in the middle of the screen) until
+        /// the view is at rest, the mouse is put where the camera sees the cell's centre and the
+        /// button is pressed for a frame. A cell off the map is refused, and so is any cell while a
+        /// screen is open (the game's ScreenOpen flag: the map neither scrolls nor takes clicks).
         /// </summary>
         private bool Cell(string[] words)
         {
@@ -394,9 +396,21 @@ namespace Host
                 output.WriteLine("there is no camera to click through");
                 return false;
             }
+            Vector3i cell = new Vector3i(x, y, -x - y);
+            if (PrinoVio.World.GetInstance() == null || PrinoVio.World.GetInstance().GetHexAt(cell) == null)
+            {
+                output.WriteLine("cell " + x + " " + y + " is not on the map");
+                return false;
+            }
+            if (Flag(ClientManager.EBusy.ScreenOpen))
+            {
+                output.WriteLine("the map takes no clicks while a screen is open");
+                return false;
+            }
             // The map is scrolled to the cell first and the view left to come to rest, so the
             // camera does not glide between aiming and the click.
-            Vector3i cell = new Vector3i(x, y, -x - y);
+            Input.SetMousePosition(new Vector3(Screen.width / 2f, Screen.height / 2f, 0f));
+            EngineLoop.Tick();
             if (CameraControler.Get() != null)
             {
                 CameraControler.CenterAt(cell);
@@ -461,7 +475,7 @@ namespace Host
             {
                 foreach (MonoBehaviour b in screens[i].GetComponentsInChildren<MonoBehaviour>(true))
                 {
-                    if (b.gameObject.name == name && b.gameObject.activeInHierarchy && b is IPointerEnterHandler)
+                    if (b.gameObject.name == name && b.isActiveAndEnabled && b is IPointerEnterHandler)
                     {
                         return b.gameObject;
                     }
@@ -531,7 +545,10 @@ namespace Host
             bool loading = false;
             foreach (ScreenBase s in OpenScreens())
             {
-                if (s.stateStatus != State.StateStatus.Active)
+                // a screen closing while it waits for the server's ping (Inventory's transfers)
+                // waits for another program when the server is the master's
+                if (s.stateStatus != State.StateStatus.Active
+                    && !(s.stateStatus > State.StateStatus.Running && Flag(ClientManager.EBusy.Ping) && ServerElsewhere()))
                 {
                     return true;
                 }
@@ -553,7 +570,8 @@ namespace Host
                 return true;
             }
             PlayMakerFSM turn = Scenes.TurnFsm;
-            if (turn != null && turn.enabled && turn.Fsm.Started && Array.IndexOf(GameFlow.WorkingTurnStates, turn.Fsm.ActiveStateName) >= 0)
+            if (turn != null && turn.enabled && turn.Fsm.Started && Array.IndexOf(GameFlow.WorkingTurnStates, turn.Fsm.ActiveStateName) >= 0
+                && !WaitsForOthers(turn.Fsm.ActiveStateName))
             {
                 return true;
             }
@@ -563,6 +581,39 @@ namespace Host
             }
             SaveManager save = SaveManager.Get();
             return save != null && save.mode != SaveManager.Mode.None;
+        }
+
+        /// <summary>
+        /// Whether a working turn state waits for this player or for another program rather than
+        /// for this one: InitTurn while a screen, an invitation or a co-op trade waits for an
+        /// answer; in multiplayer the ended turn, for the other players to end theirs; on a
+        /// program whose server is the master's, every state.
+        /// </summary>
+        private static bool WaitsForOthers(string state)
+        {
+            if (ServerElsewhere() || (state == "EndTurnPressed" && Multiplayer()))
+            {
+                return true;
+            }
+            return state == "InitTurn"
+                && (Flag(ClientManager.EBusy.ScreenOpen) || Flag(ClientManager.EBusy.InvitationWaiting) || Flag(ClientManager.EBusy.CoopTrade));
+        }
+
+        /// <summary>Whether the game's client has that busy flag set (none before the game's network scene is there).</summary>
+        private static bool Flag(ClientManager.EBusy flag)
+        {
+            return ClientManager.Get() != null && ClientManager.BusyByFlag(flag);
+        }
+
+        private static bool Multiplayer()
+        {
+            return ConnectionManager.GetPlayerList() != null && ConnectionManager.IsMultiplayer();
+        }
+
+        /// <summary>Whether the game's server runs in another program (a multiplayer game this program joined).</summary>
+        private static bool ServerElsewhere()
+        {
+            return Multiplayer() && !PhotonManager.IsMaster();
         }
 
         private static string Signature()
@@ -589,7 +640,7 @@ namespace Host
             public Selectable selectable;
         }
 
-        /// <summary>The open screens, bottom layer first, in the order they lie in each layer.</summary>
+        /// <summary>The open screens (and those still closing), bottom layer first, in the order they lie in each layer.</summary>
         private static List<ScreenBase> OpenScreens()
         {
             List<ScreenBase> list = new List<ScreenBase>();
@@ -605,7 +656,7 @@ namespace Host
                 for (int j = 0; j < layer.childCount; j++)
                 {
                     ScreenBase s = layer.GetChild(j).GetComponent<ScreenBase>();
-                    if (s != null && s.stateStatus <= State.StateStatus.Closing && UIManager.IsOpen(s))
+                    if (s != null && s.stateStatus < State.StateStatus.Closed && (s.stateStatus > State.StateStatus.Running || UIManager.IsOpen(s)))
                     {
                         list.Add(s);
                     }
@@ -677,6 +728,8 @@ namespace Host
             {
                 return;
             }
+            int firstLine = lines.Count;
+            int firstControl = controls.Count;
             string name = ShownName(go);
             TMP_Text text = go.GetComponent<TMP_Text>();
             string shown = text != null && text.enabled ? Clean(text.text) : string.Empty;
@@ -684,6 +737,8 @@ namespace Host
 
             Selectable sel = go.GetComponent<Selectable>();
             DropDownFilters dropdown = go.GetComponent<DropDownFilters>();
+            DragDropItem drag = go.GetComponent<DragDropItem>();
+            string picture = PictureName(go);
             GameObject labelObject = null;
             if (shown.Length == 0 && (sel is Button || sel is UnityEngine.UI.Toggle))
             {
@@ -735,9 +790,18 @@ namespace Host
                     line += "  [open: " + string.Join(" | ", options.ToArray()) + "]";
                 }
             }
+            else if (drag != null && drag.enabled && drag.dragAndDropGroup != 0)
+            {
+                // a row the game lets the player drag (DragDropItem.OnBeginDrag)
+                line = "draggable " + Register(go, null, controls) + label;
+            }
             else if (shown.Length > 0)
             {
                 line = "text " + name + ":" + label;
+            }
+            else if (picture != null)
+            {
+                line = "image " + name + ": \"" + picture + "\"";
             }
             if (line != null)
             {
@@ -752,11 +816,37 @@ namespace Host
             for (int i = 0; i < t.childCount; i++)
             {
                 GameObject child = t.GetChild(i).gameObject;
+                if (Covers(child))
+                {
+                    // a panel stretched over its parent is drawn over what came before it there
+                    // and takes the pointer: what it covers is neither shown nor clickable
+                    lines.RemoveRange(firstLine, lines.Count - firstLine);
+                    controls.RemoveRange(firstControl, controls.Count - firstControl);
+                }
                 if (child != labelObject)
                 {
                     Describe(child, lines, controls);
                 }
             }
+        }
+
+        /// <summary>The name of the picture the game gave go's image (its texture or sprite); null for none or the missing-picture fallback.</summary>
+        private static string PictureName(GameObject go)
+        {
+            RawImage raw = go.GetComponent<RawImage>();
+            Image image = go.GetComponent<Image>();
+            UnityEngine.Object picture = raw != null && raw.enabled ? (UnityEngine.Object)raw.texture : image != null && image.enabled ? image.sprite : null;
+            ImageLibrary images = ImageLibrary.Get();
+            return picture == null || string.IsNullOrEmpty(picture.name) || (images != null && picture == images.missingTextureFallback) ? null : picture.name;
+        }
+
+        /// <summary>Whether go is an active panel whose image is stretched over its whole parent (anchors 0,0 to 1,1), as a modal panel's backdrop.</summary>
+        private static bool Covers(GameObject go)
+        {
+            Image image = go.GetComponent<Image>();
+            RectTransform rect = go.transform as RectTransform;
+            return go.activeInHierarchy && image != null && image.enabled && rect != null
+                && rect.anchorMin == Vector2.zero && rect.anchorMax == Vector2.one;
         }
 
         /// <summary>The label of a button: its child named Label, else its first child with a text; null if none is active.</summary>

@@ -106,7 +106,7 @@ namespace Host
             }
             Placeholders(images);
             LoadTerrainTextures(images);
-            MountPlaceholderModels();
+            MountPlaceholderAssets();
 
             GameObject worldGo = new GameObject("World");
             World world = worldGo.AddComponent<World>();
@@ -262,17 +262,21 @@ namespace Host
         }
 
         /// <summary>
-        /// The shipped asset bundles are placeholders without assets; the 3D models are mounted
-        /// into them as empty objects before the boot loads them: the object models the database
-        /// names (TerrainModel of settlements and resources) and the code spawns (ClientGroup's
-        /// GroundCargo, Camp1 and the HumanVillage1 sizes) into ab_3dobjects, the character models
-        /// (ICON_TO_MODEL_LIBRARY's IconModelLink ModelName) into ab_3dcharacters. The names are
-        /// read from the DATA files database.xml lists.
+        /// The shipped asset bundles are placeholders without assets; the 3D models (as empty
+        /// objects) and the item pictures are mounted into them before the boot loads them: the
+        /// object models the database names (TerrainModel of settlements and resources) and the
+        /// code spawns (ClientGroup's GroundCargo, Camp1 and the HumanVillage1 sizes) into
+        /// ab_3dobjects, the character models
+        /// (ICON_TO_MODEL_LIBRARY's IconModelLink ModelName) into ab_3dcharacters; the item
+        /// pictures (the IconName of resources, item recipes and recipe icon links) into ab_items
+        /// as blank textures of that name. The names are read from the DATA files database.xml
+        /// lists.
         /// </summary>
-        private static void MountPlaceholderModels()
+        private static void MountPlaceholderAssets()
         {
             Dictionary<string, UnityEngine.Object> objects = new Dictionary<string, UnityEngine.Object>();
             Dictionary<string, UnityEngine.Object> characters = new Dictionary<string, UnityEngine.Object>();
+            Dictionary<string, UnityEngine.Object> items = new Dictionary<string, UnityEngine.Object>();
             foreach (string name in new[] { "GroundCargo", "Camp1", "HumanVillage1_Small", "HumanVillage1_Normal", "HumanVillage1_Big" })
             {
                 objects[name] = Model(name);
@@ -307,11 +311,20 @@ namespace Host
                             characters[name] = Model(name);
                         }
                     }
+                    foreach (XmlElement info in doc.SelectNodes("//*[starts-with(name(), 'RES-')]/DescriptionInfo | //*[starts-with(name(), 'ITEM_REC-')]/RecipeBase/DescriptionInfo | //IconResLink/DescriptionInfo"))
+                    {
+                        string name = info.GetAttribute("IconName");
+                        if (name.Length > 0)
+                        {
+                            items["assets/items/" + name + ".png"] = Blank(name);
+                        }
+                    }
                 }
             }
             string bundles = Path.Combine(Application.streamingAssetsPath, "AssetBundles");
             AssetBundle.Mount(Path.Combine(bundles, "ab_3dobjects"), objects);
             AssetBundle.Mount(Path.Combine(bundles, "ab_3dcharacters"), characters);
+            AssetBundle.Mount(Path.Combine(bundles, "ab_items"), items);
         }
 
         /// <summary>A model template: an inactive object that is instantiated in its place.</summary>
