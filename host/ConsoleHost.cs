@@ -545,10 +545,11 @@ namespace Host
             bool loading = false;
             foreach (ScreenBase s in OpenScreens())
             {
-                // a screen closing while it waits for the server's ping (Inventory's transfers)
-                // waits for another program when the server is the master's
-                if (s.stateStatus != State.StateStatus.Active
-                    && !(s.stateStatus > State.StateStatus.Running && Flag(ClientManager.EBusy.Ping) && ServerElsewhere()))
+                // a screen opening (PreStart waits for the server's data) or closing while it waits
+                // for the server's ping (Inventory's transfers) waits for another program when the
+                // server is the master's
+                if (s.stateStatus != State.StateStatus.Active && !(ServerElsewhere()
+                    && (s.stateStatus == State.StateStatus.PreStart || (s.stateStatus > State.StateStatus.Running && Flag(ClientManager.EBusy.Ping)))))
                 {
                     return true;
                 }
@@ -665,6 +666,12 @@ namespace Host
             return list;
         }
 
+        /// <summary>Whether the screen shows: a screen still waiting to open or in PreStart (where it waits for its data) shows nothing yet.</summary>
+        private static bool Shown(ScreenBase s)
+        {
+            return s.stateStatus > State.StateStatus.PreStart;
+        }
+
         /// <summary>Prints the open screens: per screen its active texts and controls.</summary>
         public void Print()
         {
@@ -674,7 +681,10 @@ namespace Host
             foreach (ScreenBase s in OpenScreens())
             {
                 List<string> lines = new List<string>();
-                Describe(s.gameObject, lines, controls);
+                if (Shown(s))
+                {
+                    Describe(s.gameObject, lines, controls);
+                }
                 if (lines.Count == 0 && UIManager.GetLayerFor(s) == UIManager.Layer.TopLayer)
                 {
                     continue;
@@ -906,7 +916,10 @@ namespace Host
             for (int i = 0; i < screens.Count; i++)
             {
                 int first = controls.Count;
-                Describe(screens[i].gameObject, new List<string>(), controls);
+                if (Shown(screens[i]))
+                {
+                    Describe(screens[i].gameObject, new List<string>(), controls);
+                }
                 for (int j = first; j < controls.Count; j++)
                 {
                     controls[j].screen = i;
