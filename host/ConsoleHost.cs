@@ -561,8 +561,9 @@ namespace Host
             {
                 return true;
             }
+            // A load in its first mode waits on the flow above (a hosted load, on the players).
             SaveManager save = SaveManager.Get();
-            return save != null && save.mode != SaveManager.Mode.None;
+            return save != null && save.mode > SaveManager.Mode.Loading;
         }
 
         private static string Signature()

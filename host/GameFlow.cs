@@ -120,15 +120,17 @@ namespace Host
             fsm.AddTransition("Join", "Back", MainMenu);
             fsm.AddTransition("HostPlayer", "Connected", "CreateRoom");
             fsm.AddTransition("JoinPlayer", "Connected", "JoinRoom");
-            fsm.AddTransition("CreateRoom", "RoomJoined", "MPLoadIntercept");
-            fsm.AddTransition("JoinRoom", "RoomJoined", "MPLoadIntercept");
+            fsm.AddTransition("CreateRoom", "RoomJoined", "Lobby");
+            fsm.AddTransition("JoinRoom", "RoomJoined", "Lobby");
             foreach (string from in new[] { "HostPlayer", "JoinPlayer", "CreateRoom", "JoinRoom" })
             {
                 fsm.AddTransition(from, "Back", MainMenu);
             }
-            fsm.AddTransition("MPLoadIntercept", FsmEvent.Finished.Name, "Lobby");
             fsm.AddTransition("Lobby", "SelectGod", "MPSelectGod");
-            fsm.AddTransition("Lobby", "Advance", InGame);
+            // A hosted load goes on once the lobby holds the saved players (SaveBlock.ApplySettings
+            // matches them by index); its "LoadGame" then finds the game started.
+            fsm.AddTransition("Lobby", "Advance", "MPLoadIntercept");
+            fsm.AddTransition("MPLoadIntercept", FsmEvent.Finished.Name, InGame);
             fsm.AddTransition("Lobby", "Back", MainMenu);
             fsm.AddTransition("MPSelectGod", "Advance", "MPAssignGodPoints");
             fsm.AddTransition("MPSelectGod", "Back", "Lobby");

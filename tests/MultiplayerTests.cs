@@ -8,6 +8,7 @@ using Thea2.Client;
 using Thea2.Common;
 using Thea2.General;
 using Thea2.Server;
+using Thea2.Server.Save;
 using UnityEngine;
 using Xunit;
 
@@ -68,6 +69,46 @@ public class MultiplayerTests
                 Assert.NotNull(bob.Last<NOLobbyAdvance>());
                 Assert.True(hostAdvanced);
                 MHEventSystem.UnRegisterListenersLinkedToObject(this);
+            }
+        }
+    }
+
+    // A two-player game hosted from its save (ButtonHostLoad) with the main FSM as the program
+    // builds it: the players meet in the lobby as the save lists them, and once both are ready the
+    // load takes the session over (each saved player in his place, the saved game's id).
+    [Fact]
+    public void AHostedSaveGoesOnFromTheLobbyOnceBothSavedPlayersAreReady()
+    {
+        using (GameData data = GameData.Load())
+        {
+            using (Wire wire = Wire.Host("Alice"))
+            {
+                var save = new SaveBlock { gameUniqueID = 77, difficulty = NOGameDifficultySettings.Create(), players = new List<SPlayer>
+                    { new SPlayer { ID = 1, Name = "Alice", chosenGod = (DBDef.God)"GOD-SVAROG" }, new SPlayer { ID = 2, Name = "Bob", chosenGod = (DBDef.God)"GOD-LADA" } } };
+                string folder = Directory.CreateDirectory(Path.Combine(SaveManager.GetActiveProfileSavePath(true), "Duo")).FullName;
+                SaveManager.SaveData(save, "Duo.sav", folder, false);
+                UIWithPopup(typeof(Lobby));
+                GameObject go = new GameObject("GameFSM");
+                PlayMakerFSM main = go.AddComponent<GameFSM>().gameMainFSM = go.AddComponent<PlayMakerFSM>();
+                Host.GameFlow.BuildMain(main.Fsm, go.AddComponent<PlayMakerFSM>());
+                main.Fsm.StartState = "Lobby"; // where CreateRoom leaves the host
+                EngineLoop.Tick();
+                Globals.SetDynamicData("LoadSP", false);
+                SaveManager.Get().ManagedLoadSaveGame(new SaveBlockMeta { saveName = "Duo", players = new List<string> { "Alice", "Bob" } });
+
+                Peer bob = wire.Join("Bob");
+                bob.Send(new NOCSLobbyReadyStatus(true));
+                wire.Run(3);
+                Assert.Equal(new[] { "GOD-SVAROG", "GOD-LADA" }, bob.Last<NOPLayerList>().playerGods);
+                Assert.True(data.Problems.Count == 0, data.Tail());
+                UIManager.ClickFromScript(UIManager.GetScreenByClass<Lobby>().GetSelectable<UnityEngine.UI.Button>("ButtonStart"));
+                wire.Run(3);
+
+                // the load then waits for the world (which needs the map scene, not built here)
+                Assert.Equal("InGame", main.Fsm.ActiveStateName);
+                Assert.Equal(77, GameInstance.Get().gameUniqueID);
+                Assert.Same(bob.player, GameInstance.Get().GetPlayer(2).GetPhotonPlayer());
+                Assert.Equal(SaveManager.Mode.Loading_Connected, SaveManager.Get().mode);
             }
         }
     }
@@ -415,8 +456,8 @@ public class MultiplayerTests
         typeof(FSMCoreGame).GetField("instance", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
     }
 
-    /// <summary>UIManager (in its scene) with the one screen these tests open: the general popup.</summary>
-    private static void UIWithPopup()
+    /// <summary>UIManager (in its scene) with the general popup and the screens of host/screens.txt given.</summary>
+    private static void UIWithPopup(params System.Type[] screens)
     {
         GameObject prefabs = new GameObject("Prefabs");
         prefabs.SetActive(false);
@@ -436,6 +477,7 @@ public class MultiplayerTests
         UIManager ui = root.AddComponent<UIManager>();
         ui.layerSource = UI("Layer", root.transform);
         ui.screens.Add(popup);
+        ui.screens.AddRange(screens.Select(t => new ScreenTable(prefabs.transform).Screen(t)));
         root.SetActive(true);
         EngineLoop.Tick();
     }
