@@ -143,6 +143,11 @@ namespace UnityEngine
             return default(T);
         }
 
+        internal int IndexOfComponent(Component c)
+        {
+            lock (m_Components) return m_Components.IndexOf(c);
+        }
+
         internal Component[] ComponentsSnapshot()
         {
             lock (m_Components) return m_Components.ToArray();

@@ -14,11 +14,32 @@ namespace UnityEngine
         private static readonly List<ScriptableObject> s_ScriptableObjects = new List<ScriptableObject>();
         private static int s_Removed;
 
+        /// <summary>The components of GameObjects by their class, in creation order, so that finding one type walks only its own.</summary>
+        private static readonly Dictionary<Type, List<Component>> s_ComponentsByClass = new Dictionary<Type, List<Component>>();
+
+        /// <summary>For a type asked for, the lists of s_ComponentsByClass whose class is that type or derives from it (forgotten when a new class appears).</summary>
+        private static readonly Dictionary<Type, List<List<Component>>> s_ListsFor = new Dictionary<Type, List<List<Component>>>();
+
         internal static void AddGameObject(GameObject go) { lock (s_Lock) s_GameObjects.Add(go); }
 
         internal static void AddBehaviour(MonoBehaviour mb) { lock (s_Lock) s_Behaviours.Add(mb); }
 
         internal static void AddScriptableObject(ScriptableObject so) { lock (s_Lock) s_ScriptableObjects.Add(so); }
+
+        internal static void AddComponent(Component c)
+        {
+            lock (s_Lock)
+            {
+                List<Component> list;
+                if (!s_ComponentsByClass.TryGetValue(c.GetType(), out list))
+                {
+                    list = new List<Component>();
+                    s_ComponentsByClass[c.GetType()] = list;
+                    s_ListsFor.Clear();
+                }
+                list.Add(c);
+            }
+        }
 
         /// <summary>Called after an object was marked destroyed; the lists are compacted now and then.</summary>
         internal static void NoteRemoved()
@@ -30,6 +51,7 @@ namespace UnityEngine
                 s_GameObjects.RemoveAll(o => o.IsDestroyed);
                 s_Behaviours.RemoveAll(o => o.IsDestroyed);
                 s_ScriptableObjects.RemoveAll(o => o.IsDestroyed);
+                foreach (List<Component> list in s_ComponentsByClass.Values) list.RemoveAll(o => o.IsDestroyed);
                 s_Removed = 0;
             }
         }
@@ -48,6 +70,7 @@ namespace UnityEngine
         {
             List<Object> result = new List<Object>();
             if (type == null) return result;
+            if (typeof(Component).IsAssignableFrom(type)) return FindComponents(type, firstOnly);
             foreach (GameObject go in GameObjectsSnapshot())
             {
                 if (!go.activeInHierarchy) continue;
@@ -74,6 +97,33 @@ namespace UnityEngine
             return result;
         }
 
+        /// <summary>FindObjects for a component type: the live ones of its classes on active GameObjects, in the order of their GameObjects' creation, then their place on the GameObject.</summary>
+        private static List<Object> FindComponents(Type type, bool firstOnly)
+        {
+            List<Component> found = new List<Component>();
+            lock (s_Lock)
+            {
+                List<List<Component>> lists;
+                if (!s_ListsFor.TryGetValue(type, out lists))
+                {
+                    lists = new List<List<Component>>();
+                    foreach (KeyValuePair<Type, List<Component>> p in s_ComponentsByClass)
+                        if (type.IsAssignableFrom(p.Key)) lists.Add(p.Value);
+                    s_ListsFor[type] = lists;
+                }
+                foreach (List<Component> list in lists)
+                    foreach (Component c in list)
+                        if (!c.IsDestroyed) found.Add(c);
+            }
+            found.RemoveAll(c => c.m_GameObject == null || !c.m_GameObject.activeInHierarchy);
+            // instance ids count down as objects are made
+            if (found.Count > 1) found.Sort((a, b) => ReferenceEquals(a.m_GameObject, b.m_GameObject)
+                ? a.m_GameObject.IndexOfComponent(a).CompareTo(a.m_GameObject.IndexOfComponent(b))
+                : b.m_GameObject.GetInstanceID().CompareTo(a.m_GameObject.GetInstanceID()));
+            if (firstOnly && found.Count > 1) found.RemoveRange(1, found.Count - 1);
+            return found.ConvertAll(c => (Object)c);
+        }
+
         internal static int RootIndex(Transform t)
         {
             int index = 0;
@@ -94,6 +144,8 @@ namespace UnityEngine
                 s_GameObjects.Clear();
                 s_Behaviours.Clear();
                 s_ScriptableObjects.Clear();
+                s_ComponentsByClass.Clear();
+                s_ListsFor.Clear();
                 s_Removed = 0;
             }
         }
@@ -184,6 +236,7 @@ namespace UnityEngine
             {
                 Component c = (Component)Activator.CreateInstance(type, true);
                 c.m_GameObject = owner;
+                Registry.AddComponent(c);
                 return c;
             }
             finally
