@@ -30,6 +30,7 @@ namespace UnityEngine
     public static class EngineLoop
     {
         private static bool s_InTick;
+        private static readonly List<MonoBehaviour> s_FrameScripts = new List<MonoBehaviour>();
         private static float s_LastRealTime = -1f;
 
         /// <summary>Seconds of game time per Tick; 0 or less uses the real time elapsed (capped at maximumDeltaTime).</summary>
@@ -149,7 +150,8 @@ namespace UnityEngine
             for (int pass = 0; pass < 32; pass++)
             {
                 bool any = false;
-                foreach (MonoBehaviour mb in Registry.BehavioursSnapshot())
+                Registry.BehavioursSnapshot(s_FrameScripts);
+                foreach (MonoBehaviour mb in s_FrameScripts)
                 {
                     if (mb.IsDestroyed || !mb.m_Running || mb.m_Started) continue;
                     mb.m_Started = true;
@@ -164,7 +166,8 @@ namespace UnityEngine
 
         private static void RunMessage(string message)
         {
-            foreach (MonoBehaviour mb in Registry.BehavioursSnapshot())
+            Registry.BehavioursSnapshot(s_FrameScripts);
+            foreach (MonoBehaviour mb in s_FrameScripts)
             {
                 if (mb.IsDestroyed || !mb.m_Running || !mb.m_Started) continue;
                 Messages.Send(mb, message);

@@ -66,6 +66,15 @@ namespace UnityEngine
             lock (s_Lock) return s_Behaviours.FindAll(o => !o.IsDestroyed);
         }
 
+        /// <summary>BehavioursSnapshot into a list the caller keeps, so that the player loop allocates nothing per frame.</summary>
+        internal static void BehavioursSnapshot(List<MonoBehaviour> into)
+        {
+            into.Clear();
+            lock (s_Lock)
+                foreach (MonoBehaviour mb in s_Behaviours)
+                    if (!mb.IsDestroyed) into.Add(mb);
+        }
+
         internal static List<Object> FindObjects(Type type, bool firstOnly)
         {
             List<Object> result = new List<Object>();
@@ -168,7 +177,7 @@ namespace UnityEngine
                     s_Cache[type] = perType;
                 }
                 MethodInfo cached;
-                string key = name + "/" + argCount;
+                string key = argCount == 0 ? name : name + "/" + argCount;
                 if (perType.TryGetValue(key, out cached)) return cached;
                 MethodInfo found = null;
                 for (Type t = type; t != null && !IsEngineBase(t); t = t.BaseType)
