@@ -587,9 +587,9 @@ namespace Host
 
         /// <summary>
         /// Whether a working turn state waits for this player or for another program rather than
-        /// for this one: InitTurn while a screen, an invitation or a co-op trade waits for an
-        /// answer; in multiplayer the ended turn, for the other players to end theirs; on a
-        /// program whose server is the master's, every state.
+        /// for this one: InitTurn or EnemyTurn (an event met on the enemies' moves) while a screen,
+        /// an invitation or a co-op trade waits for an answer; in multiplayer the ended turn, for
+        /// the other players to end theirs; on a program whose server is the master's, every state.
         /// </summary>
         private static bool WaitsForOthers(string state)
         {
@@ -597,7 +597,7 @@ namespace Host
             {
                 return true;
             }
-            return state == "InitTurn"
+            return (state == "InitTurn" || state == "EnemyTurn")
                 && (Flag(ClientManager.EBusy.ScreenOpen) || Flag(ClientManager.EBusy.InvitationWaiting) || Flag(ClientManager.EBusy.CoopTrade));
         }
 
