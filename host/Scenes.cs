@@ -266,11 +266,10 @@ namespace Host
         /// objects) and the item pictures are mounted into them before the boot loads them: the
         /// object models the database names (TerrainModel of settlements and resources) and the
         /// code spawns (ClientGroup's GroundCargo, Camp1 and the HumanVillage1 sizes) into
-        /// ab_3dobjects, the character models
-        /// (ICON_TO_MODEL_LIBRARY's IconModelLink ModelName) into ab_3dcharacters; the item
-        /// pictures (the IconName of resources, item recipes and recipe icon links) into ab_items
-        /// as blank textures of that name. The names are read from the DATA files database.xml
-        /// lists.
+        /// ab_3dobjects, the character models (ICON_TO_MODEL_LIBRARY's IconModelLink ModelName)
+        /// into ab_3dcharacters; the item pictures (the IconName of resources, item recipes and
+        /// recipe icon links) into ab_items as blank textures of that name. The names are read
+        /// from the DATA files database.xml lists.
         /// </summary>
         private static void MountPlaceholderAssets()
         {
