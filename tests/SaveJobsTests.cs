@@ -625,7 +625,7 @@ internal sealed class SaveGame : System.IDisposable
             ui.screens.Add(screen);
         }
         ScreenTable table = new ScreenTable(assets.transform);
-        foreach (System.Type screen in new[] { typeof(MainMenu), typeof(PopupGeneral), typeof(HUD), typeof(ResolveEvent), typeof(PauseMenu), typeof(Save), typeof(LoadSave), typeof(EndGame), typeof(DominationVictory), typeof(CardGameUI), typeof(ViewGroups) })
+        foreach (System.Type screen in new[] { typeof(MainMenu), typeof(PopupGeneral), typeof(HUD), typeof(ResolveEvent), typeof(PauseMenu), typeof(Save), typeof(LoadSave), typeof(EndGame), typeof(DominationVictory), typeof(CardGameUI), typeof(ViewGroups), typeof(NavBar), typeof(Inventory) })
         {
             ui.screens.Add(table.Screen(screen));
         }

@@ -876,7 +876,7 @@ namespace Thea2.Client
                 if (mainGroup.Get().Settlement)
                     return false;
 
-                if (entityReferences.ContainsKey(mainGroup) && entityReferences[mainGroup] != null && entityReferences[mainGroup].Count > 1)
+                if (entityReferences.ContainsKey(mainGroup) && entityReferences[mainGroup] != null && entityReferences[mainGroup].Count > 0)
                     foreach (int i in entityReferences[mainGroup])
                         if (entityAtlass[i] is ClientEntityCharacter)
                             return false;
