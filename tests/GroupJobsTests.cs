@@ -342,7 +342,7 @@ public class GroupJobsTests : IClassFixture<GroupGame>
         NOUnlocks unlocks = game.Last<NOUnlocks>();
         Assert.Equal(game.Player.unlockPoints, unlocks.unlockPoints);
         Assert.Equal(game.Player.researchProgress, unlocks.rpProgress);
-        Assert.Contains("ITEM_TECH-SWORDS", unlocks.unlocks);
+        Assert.Contains("BUILDING_TECH-IDOL", unlocks.unlocks);
     }
 
     // Cooking screen, materials: a crafted resource is made of its parent resource and one coal;
@@ -457,6 +457,30 @@ public class GroupJobsTests : IClassFixture<GroupGame>
         Plan(g, task, c);
         TurnsUntil(() => !g.tasks.Any(t => t is RitualsTask), 4);
         Assert.Equal(c.GetSpiritHealthMAX(), c.attributes.GetBase(TAG.HEALTH_SPIRIT).ToInt());
+    }
+
+    // Advancement, Equipment board (PopupUnlockItem): the sword tech shows the recipe it unlocks;
+    // bought with its point, the recipe is among those the Crafting screen is given. Without the
+    // points nothing is unlocked.
+    [Fact]
+    public void SwordTechUnlocksTheSwordRecipe()
+    {
+        const string sword = "ITEM_REC-SWORD_1H";
+        ItemTech tech = Globals.GetInstanceFromDB<ItemTech>("ITEM_TECH-SWORDS");
+        Assert.Equal(sword, tech.unlockRecipes.Single().itemRecipe.dbName);
+        SPlayer p = game.Player;
+        int points = p.unlockPoints;
+        p.unlockPoints = 0;
+        game.Send(new NOCSUnlockThis { dbName = tech.dbName });
+        Assert.DoesNotContain(tech.dbName, p.unlockedTechs);
+        Assert.DoesNotContain(p.unlockedRecipes, r => r.recipeSource == sword);
+
+        p.unlockPoints = points + tech.upgradeCost;
+        game.Send(new NOCSUnlockThis { dbName = tech.dbName });
+        Assert.Equal(points, p.unlockPoints);
+        game.Received.Clear();
+        game.Send(new NOCSGetUnlocks());
+        Assert.Contains(game.Last<NOUnlocks>().unlockedRecipes, r => r.recipeSource == sword && r.IsEquipmentRecipe());
     }
 
     // Exploring: gathering a terrain artifact finds it (the cell gets a resource of the biome
