@@ -175,6 +175,31 @@ public class SaveJobsTests
         }
     }
 
+    // The Logbook's filters with a story selected: one that empties the list and those that bring
+    // it back show the stories they let through, and the selected story's page stays.
+    [Fact]
+    public void TheLogbookFiltersTheStoriesWhileOneIsSelected()
+    {
+        using (SaveGame game = SaveGame.New())
+        {
+            Logbook logbook = game.Open<Logbook>(HUD.Get(), "btOpenQuestLog");
+            System.Func<IEnumerable<string>> stories = () => logbook.questsGrid.itemInstances.Where(go => go.activeSelf)
+                .Select(go => go.GetComponent<LogbookEntryListItem>().questName.text);
+            Assert.Equal(new[] { "Chosen by the gods" }, stories());
+            game.Select(logbook.questsGrid, 0);
+            Assert.NotEqual(0, logbook.layoutRoot.childCount);
+
+            logbook.activeQuests.isOn = false;
+            Assert.Empty(stories());
+            logbook.finishedQuests.isOn = true;
+            Assert.Empty(stories());
+            logbook.activeQuests.isOn = true;
+            Assert.Equal(new[] { "Chosen by the gods" }, stories());
+            Assert.NotEqual(0, logbook.layoutRoot.childCount);
+            game.AssertNoProblems();
+        }
+    }
+
     // The turn's end checks: the main quest done ends the game once and lets the player go on;
     // the END tag ends it for good. Each end's screen records the result in the profile, paid
     // once per game (the best result), and the pause menu's summary shows it too.
@@ -625,7 +650,7 @@ internal sealed class SaveGame : System.IDisposable
             ui.screens.Add(screen);
         }
         ScreenTable table = new ScreenTable(assets.transform);
-        foreach (System.Type screen in new[] { typeof(MainMenu), typeof(PopupGeneral), typeof(HUD), typeof(ResolveEvent), typeof(PauseMenu), typeof(Save), typeof(LoadSave), typeof(EndGame), typeof(DominationVictory), typeof(CardGameUI), typeof(ViewGroups) })
+        foreach (System.Type screen in new[] { typeof(MainMenu), typeof(PopupGeneral), typeof(HUD), typeof(ResolveEvent), typeof(PauseMenu), typeof(Save), typeof(LoadSave), typeof(EndGame), typeof(DominationVictory), typeof(CardGameUI), typeof(ViewGroups), typeof(Logbook) })
         {
             ui.screens.Add(table.Screen(screen));
         }

@@ -62,8 +62,11 @@ namespace Thea2.Client
         public TextMeshProUGUI pageingInfo;
 
         /// <summary>
-        /// Called with the selected row's Toggle, or null once no row is selected. Only real
-        /// changes are reported, so refilling a page with the same row on stays silent.
+        /// Called with the selected row's Toggle, or null once no row is selected. A selected
+        /// row that left the grid (a shorter list or page) is reported with its own Toggle, now
+        /// off and hidden, so the grid has nothing selected while a listener that reads the row
+        /// (Logbook's SelectStory) still finds what it showed. Only real changes are reported,
+        /// so refilling a page with the same row on stays silent.
         /// </summary>
         public Callback onSelectionChange;
         /// <summary>
@@ -835,10 +838,12 @@ namespace Thea2.Client
             Toggle current = Active();
             if (current != reportedSelection)
             {
+                Toggle report = current == null && reportedSelection != null
+                    && !reportedSelection.gameObject.activeSelf ? reportedSelection : current;
                 reportedSelection = current;
                 if (onSelectionChange != null)
                 {
-                    onSelectionChange(current);
+                    onSelectionChange(report);
                 }
                 else if (refresh != null)
                 {
