@@ -88,6 +88,7 @@ namespace Host
             PlayerPrefs.filePath = Path.Combine(runDir, "PlayerPrefs.txt");
 
             GameLog.Start(Path.Combine(runDir, "log.txt"), verbose);
+            int code;
             try
             {
                 // Deterministic frames: waits in game time (fades, WaitForSeconds) take a fixed
@@ -123,12 +124,16 @@ namespace Host
                 }
 
                 ConsoleHost host = new ConsoleHost(Console.Out, maxFrames, timeout);
-                return host.Run(input, interactive);
+                code = host.Run(input, interactive);
             }
             finally
             {
                 GameLog.Stop();
             }
+            // As the engine at quit: the process ends whatever threads the scripts started (each
+            // card battle's AI planner runs on a foreground thread that only a finalizer stops).
+            Environment.Exit(code);
+            return code;
         }
 
         /// <summary>The repository's data/ folder, looked for from the working folder and from the program's folder upwards.</summary>
