@@ -40,6 +40,8 @@ public sealed class MapGame : IDisposable
             // take their time)
             EngineLoop.fixedFrameTime = 1f / 60f;
             BuildScene();
+            // one world for every run: the tests look for shores and far cells around the group
+            HoneyDebug.Get().worldSeed = 2024;
             EngineLoop.Tick();
             PlayerProfile profile = PlayerProfile.CreateProfile("Tester");
             PlayerProfile.selectedProfile = profile;
