@@ -175,26 +175,36 @@ public class SaveJobsTests
         }
     }
 
-    // The Logbook's filters with a story selected: one that empties the list and those that bring
-    // it back show the stories they let through, and the selected story's page stays.
+    // The Logbook's stories are one choice: the chosen story clicked again stays chosen with its
+    // page, and choosing another moves the choice. The filters, with a story chosen, show the
+    // stories they let through (one that empties the list too) and the chosen story's page stays.
     [Fact]
-    public void TheLogbookFiltersTheStoriesWhileOneIsSelected()
+    public void TheLogbookKeepsOneStoryChosen()
     {
         using (SaveGame game = SaveGame.New())
         {
+            // a second story, finished
+            GameInstance.Get().adventreHistory.RecordEvent(DBDef.TAG.QUEST_RANK_MAINQUEST, new NOAdventureStatus(), new NodeAdventureEnd { logBookName = "QUEST_CHAPTER1_45_LOG", endOfQuest = true });
             Logbook logbook = game.Open<Logbook>(HUD.Get(), "btOpenQuestLog");
             System.Func<IEnumerable<string>> stories = () => logbook.questsGrid.itemInstances.Where(go => go.activeSelf)
                 .Select(go => go.GetComponent<LogbookEntryListItem>().questName.text);
             Assert.Equal(new[] { "Chosen by the gods" }, stories());
             game.Select(logbook.questsGrid, 0);
+            Toggle chosen = logbook.questsGrid.itemInstances[0].GetComponent<Toggle>();
+            UIManager.ClickFromScript(chosen);
+            EngineLoop.RunFrames(1);
+            Assert.True(chosen.isOn);
             Assert.NotEqual(0, logbook.layoutRoot.childCount);
 
             logbook.activeQuests.isOn = false;
             Assert.Empty(stories());
             logbook.finishedQuests.isOn = true;
-            Assert.Empty(stories());
+            Assert.Single(stories());
             logbook.activeQuests.isOn = true;
-            Assert.Equal(new[] { "Chosen by the gods" }, stories());
+            Assert.Equal(2, stories().Count());
+            UIManager.ClickFromScript(logbook.questsGrid.itemInstances.Where(go => go.activeSelf).ElementAt(1).GetComponent<Toggle>());
+            EngineLoop.RunFrames(1);
+            Assert.Equal(new[] { false, true }, logbook.questsGrid.itemInstances.Where(go => go.activeSelf).Select(go => go.GetComponent<Toggle>().isOn));
             Assert.NotEqual(0, logbook.layoutRoot.childCount);
             game.AssertNoProblems();
         }
