@@ -192,7 +192,7 @@ namespace Host
                 click.button = PointerEventData.InputButton.Right;
                 name = name.Substring(0, name.Length - 6).Trim();
             }
-            ScreenBase screen = OpenScreens().FindLast(s => s.ScreenType.ToString() == name && s is IPointerClickHandler);
+            ScreenBase screen = ReachableScreens().FindLast(s => s.ScreenType.ToString() == name && s is IPointerClickHandler);
             if (screen != null)
             {
                 // the mouse clicks in the middle of the screen, and stays there
@@ -470,7 +470,7 @@ namespace Host
         /// <summary>The active object of that name on the topmost open screen that takes a pointer.</summary>
         private static GameObject FindDropArea(string name)
         {
-            List<ScreenBase> screens = OpenScreens();
+            List<ScreenBase> screens = ReachableScreens();
             for (int i = screens.Count - 1; i >= 0; i--)
             {
                 foreach (MonoBehaviour b in screens[i].GetComponentsInChildren<MonoBehaviour>(true))
@@ -667,6 +667,17 @@ namespace Host
             return list;
         }
 
+        /// <summary>
+        /// The open screens the player reaches: while a screen on Standard or a higher layer blocks
+        /// interaction below it (UIManager.AnyBlocksingScreen), those on the HUD layer and the layers
+        /// under it (TopLayer aside) are covered, neither printed nor clickable.
+        /// </summary>
+        private static List<ScreenBase> ReachableScreens()
+        {
+            bool blocked = UIManager.AnyBlocksingScreen();
+            return OpenScreens().FindAll(s => !blocked || UIManager.GetLayerFor(s) == UIManager.Layer.TopLayer || UIManager.GetLayerFor(s) >= UIManager.Layer.Standard);
+        }
+
         /// <summary>Whether the screen shows: a screen still waiting to open or in PreStart (where it waits for its data) shows nothing yet.</summary>
         private static bool Shown(ScreenBase s)
         {
@@ -679,7 +690,7 @@ namespace Host
             PlayMakerFSM turn = Scenes.TurnFsm;
             output.WriteLine("-- " + StateName(Scenes.MainFsm) + (turn != null && turn.enabled && turn.Fsm.Started ? " / " + turn.Fsm.ActiveStateName : string.Empty));
             List<Control> controls = new List<Control>();
-            foreach (ScreenBase s in OpenScreens())
+            foreach (ScreenBase s in ReachableScreens())
             {
                 List<string> lines = new List<string>();
                 if (Shown(s))
@@ -913,7 +924,7 @@ namespace Host
         private Control Find(string name)
         {
             List<Control> controls = new List<Control>();
-            List<ScreenBase> screens = OpenScreens();
+            List<ScreenBase> screens = ReachableScreens();
             for (int i = 0; i < screens.Count; i++)
             {
                 int first = controls.Count;
