@@ -24,9 +24,18 @@ public class BattleFieldUtils {
 
 	public static void SortTargetsByDistanceFromAttacker(List<int> mainTargets, NetBattlefield bf, Vector2i attacker, MHRandom r = null)
 	{
+		Dictionary<int, int> tieKeys = null;
+		if(r != null){
+			tieKeys = new Dictionary<int, int>();
+			foreach(int t in mainTargets){
+				if(!tieKeys.ContainsKey(t)){
+					tieKeys[t] = r.GetInt(0, int.MaxValue);
+				}
+			}
+		}
 		mainTargets.Sort(delegate(int v1, int v2) {
 			if(!bf.IsBattleSlot(v1)){
-				return 1;
+				return bf.IsBattleSlot(v2) ? 1 : 0;
 			}
 			if(!bf.IsBattleSlot(v2)){
 				return -1;
@@ -44,7 +53,7 @@ public class BattleFieldUtils {
 			if(r==null){
 				return 0;
 			}
-			return r.GetInt(0, 2) == 0 ? -1 : 1;
+			return tieKeys[v1].CompareTo(tieKeys[v2]);
 		});
 	}
 }
