@@ -73,27 +73,20 @@ namespace DBDef
 			}
 			else
 			{
-				// The array is built from the dictionary keys only once. Keys registered later, or
-				// IDs set through RegisterCustomDIIndex that differ from the key order, will not
-				// match this array.
-				if (customDI == null && customDIdictionary != null)
-				{
-					List<DescriptionInfo> di = new List<DescriptionInfo>(customDIdictionary.Keys);
-					customDI = di.ToArray();
-				}
-
-				// For example, with 3 custom entries, id 100002 maps to customDI[2], while id
-				// 100003 falls through to the procedural lookup.
-				if (customDI != null && customDI.Length > id - customIDOffset)
-					return customDI[id - customIDOffset];
+				// Each entry's current ID is read from the dictionary, so entries registered later
+				// or under caller-chosen IDs are found. An id not registered for any custom entry
+				// falls through to the procedural lookup.
+				if (customDIdictionary != null)
+					foreach (var pair in customDIdictionary)
+						if (pair.Value == id)
+							return pair.Key;
 
                 //This is special we have skills and subskills that generate their descriptions ON RUNTIME
                 DBClass ss = Thea2.Common.ProceduralDBHub.GetProcedural(id);
-                // Anything that is not a Skill is cast to Subskill, so a null or unrelated result
-                // leads to a null reference here.
+                // A null result, or one that is neither a Skill nor a Subskill, returns null.
                 if (ss is Skill)
                     return (ss as Skill).descriptionInfo;
-                else
+                else if (ss is Subskill)
                     return (ss as Subskill).descriptionInfo;
             }
 			return null;
