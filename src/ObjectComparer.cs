@@ -102,13 +102,13 @@ public class ObjectComparer
             object oa = finfo.GetValue(a);
             object ob = finfo.GetValue(b);
 
-            if(finfo.FieldType.IsClass)
+            if(finfo.FieldType.IsClass && finfo.FieldType != typeof(string))
             {
                 Compare(sb, path + "->" + finfo.Name, oa, ob);
             }
             else
             {
-                if(!oa.Equals(ob))
+                if(!object.Equals(oa, ob))
                 {
                     sb.AppendLine(path + "->" + finfo.Name + " value " + oa + " vs " + ob);
                 }
@@ -134,13 +134,13 @@ public class ObjectComparer
             object oa = prop.GetValue(a, null);
             object ob = prop.GetValue(b, null);
 
-            if (prop.PropertyType.IsClass)
+            if (prop.PropertyType.IsClass && prop.PropertyType != typeof(string))
             {
                 Compare(sb, path + "->" + prop.Name, oa, ob);
             }
             else
             {
-                if (!oa.Equals(ob))
+                if (!object.Equals(oa, ob))
                 {
                     sb.AppendLine(path + "->" + prop.Name + " value " + oa + " vs " + ob);
                 }
