@@ -119,7 +119,7 @@ namespace PrinoVio
 
             foreach (string name in array)
             {
-                if (name.StartsWith("sun_"))
+                if (Path.GetFileName(name).StartsWith("sun_"))
                 {
                     var newmodel = GetTerrainEffect(name);
 
@@ -240,7 +240,9 @@ namespace PrinoVio
                     // piece count, with mipmaps. For example, three 64x64 pieces give 64x192.
                     Texture2D ret = new Texture2D(tex[0].width, tex[0].height * fallname.Length, TextureFormat.ARGB32, true);
 
-                    return MultiTextureConstructor(ret, tex);
+                    ret = MultiTextureConstructor(ret, tex);
+                    instance.multiTextures[name] = ret;
+                    return ret;
                 }
             }
 
@@ -335,7 +337,7 @@ namespace PrinoVio
 
             for (int i = 0; i < ts.Count; i++)
             {
-                if (ts[i].width != aw || ts[i].height != ah)
+                if (ts[i] == null || ts[i].width != aw || ts[i].height != ah)
                     continue;
                 Color32[] pixels = ts[i].GetPixels32();
                 t.SetPixels32(0, (ah * i), aw, ah, pixels, 0);
