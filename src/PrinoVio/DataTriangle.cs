@@ -98,6 +98,23 @@ namespace PrinoVio
 
             vertices[position] = vertex;
             vertex.triangles.Add(this);
+
+            float minX = float.MaxValue;
+            float maxX = float.MinValue;
+            float minY = float.MaxValue;
+            float maxY = float.MinValue;
+            foreach (DataVertex dv in vertices)
+            {
+                if (dv == null)
+                    continue;
+                minX = Mathf.Min(minX, dv.GetBasePosition().x);
+                maxX = Mathf.Max(maxX, dv.GetBasePosition().x);
+                minY = Mathf.Min(minY, dv.GetBasePosition().y);
+                maxY = Mathf.Max(maxY, dv.GetBasePosition().y);
+            }
+
+            min = new Vector2(minX, minY);
+            max = new Vector2(maxX, maxY);
         }
 
         public DataVertex[] GetVertices()
