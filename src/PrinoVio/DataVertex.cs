@@ -244,8 +244,8 @@ namespace PrinoVio
                 return Vector3.up;
             }
 
-            // Adds onto the stored normal, so a forced recompute starts from the old sum rather
-            // than zero.
+            // Sums the triangle normals starting from zero, so a forced recompute drops the old sum.
+            normal = Vector3.zero;
             foreach (DataTriangle dataTriangle in triangles)
             {
                 normal += dataTriangle.GetNormal(force);
