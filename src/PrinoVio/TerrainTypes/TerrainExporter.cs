@@ -170,7 +170,7 @@ namespace PrinoVio.TerrainTypes
                 if (terrain.diffuse != null && !string.IsNullOrEmpty(terrain.diffuse.path))
                 {
                     finalPath = Path.Combine(PATH, terrain.diffuse.path);
-                    localFile = new WWW("file:///" + WWW.EscapeURL(finalPath));
+                    localFile = new WWW(new Uri(finalPath).AbsoluteUri);
 
 
                     // The blend mask is optional; when present its red channel becomes the alpha
@@ -180,7 +180,7 @@ namespace PrinoVio.TerrainTypes
                     if (terrain.mixer != null && !string.IsNullOrEmpty(terrain.mixer.path))
                     {
                         finalPath = Path.Combine(PATH, terrain.mixer.path);
-                        localFile2 = new WWW("file:///" + WWW.EscapeURL(finalPath));
+                        localFile2 = new WWW(new Uri(finalPath).AbsoluteUri);
                         addMixer = true;
                     }
 
@@ -227,14 +227,14 @@ namespace PrinoVio.TerrainTypes
                 if (terrain.normal != null && !string.IsNullOrEmpty(terrain.normal.path))
                 {
                     finalPath = Path.Combine(PATH, terrain.normal.path);
-                    localFile = new WWW("file:///" + WWW.EscapeURL(finalPath));
+                    localFile = new WWW(new Uri(finalPath).AbsoluteUri);
 
                     bool addSpecular = false;
 
                     if (terrain.specular != null && !string.IsNullOrEmpty(terrain.specular.path))
                     {
                         finalPath = Path.Combine(PATH, terrain.specular.path);
-                        localFile2 = new WWW("file:///" + WWW.EscapeURL(finalPath));
+                        localFile2 = new WWW(new Uri(finalPath).AbsoluteUri);
                         addSpecular = true;
                     }
 
@@ -244,7 +244,7 @@ namespace PrinoVio.TerrainTypes
                     if (terrain.emission != null && !string.IsNullOrEmpty(terrain.emission.path))
                     {
                         finalPath = Path.Combine(PATH, terrain.emission.path);
-                        localFile3 = new WWW("file:///" + WWW.EscapeURL(finalPath));
+                        localFile3 = new WWW(new Uri(finalPath).AbsoluteUri);
                         addEmission = true;
                     }
 
@@ -253,7 +253,7 @@ namespace PrinoVio.TerrainTypes
                     if (terrain.animatedEmission != null && !string.IsNullOrEmpty(terrain.animatedEmission.path))
                     {
                         finalPath = Path.Combine(PATH, terrain.animatedEmission.path);
-                        localFile4 = new WWW("file:///" + WWW.EscapeURL(finalPath));
+                        localFile4 = new WWW(new Uri(finalPath).AbsoluteUri);
                         addAnimatedEmission = true;
                     }
 
@@ -336,7 +336,7 @@ namespace PrinoVio.TerrainTypes
                 if (terrain.height != null && !string.IsNullOrEmpty(terrain.height.path))
                 {
                     finalPath = Path.Combine(PATH, terrain.height.path);
-                    localFile = new WWW("file:///" + WWW.EscapeURL(finalPath));
+                    localFile = new WWW(new Uri(finalPath).AbsoluteUri);
 
                     yield return localFile;
 
@@ -477,6 +477,7 @@ namespace PrinoVio.TerrainTypes
                         addMixer = true;
                     }
 
+                    if (texture != null && (addMixer == false || texture1 != null))
                     for (int _x = 0; _x < textureSize; _x++)
                         for (int _y = 0; _y < textureSize; _y++)
                         {
@@ -498,6 +499,7 @@ namespace PrinoVio.TerrainTypes
                 if (terrain.normal != null && !string.IsNullOrEmpty(terrain.normal.path))
                 {
                     finalPath = Path.Combine(PATH, terrain.normal.path);
+                    texture = null;
                     if (File.Exists(finalPath))
                     {
                         var img = File.ReadAllBytes(finalPath);
@@ -510,6 +512,7 @@ namespace PrinoVio.TerrainTypes
                     if (terrain.specular != null && !string.IsNullOrEmpty(terrain.specular.path))
                     {
                         finalPath = Path.Combine(PATH, terrain.specular.path);
+                        texture1 = null;
                         if (File.Exists(finalPath))
                         {
                             var img = File.ReadAllBytes(finalPath);
@@ -550,6 +553,7 @@ namespace PrinoVio.TerrainTypes
 
 
 
+                    if (texture != null && (addSpecular == false || texture1 != null) && (addEmission == false || texture2 != null) && (addAnimatedEmission == false || texture3 != null))
                     for (int _x = 0; _x < textureSize; _x++)
                         for (int _y = 0; _y < textureSize; _y++)
                         {
@@ -592,6 +596,7 @@ namespace PrinoVio.TerrainTypes
                 if (terrain.height != null && !string.IsNullOrEmpty(terrain.height.path))
                 {
                     finalPath = Path.Combine(PATH, terrain.height.path);
+                    texture = null;
                     if (File.Exists(finalPath))
                     {
                         var img = File.ReadAllBytes(finalPath);
@@ -599,6 +604,7 @@ namespace PrinoVio.TerrainTypes
                         texture.LoadImage(img);
                     }
 
+                    if (texture != null)
                     for (int _x = 0; _x < textureSize; _x++)
                         for (int _y = 0; _y < textureSize; _y++)
                         {
@@ -641,6 +647,7 @@ namespace PrinoVio.TerrainTypes
             heights.Apply();
             b = heights.EncodeToPNG();
             name = td.setName + "_h.png";
+            WriteFile(PATH, name, b);
 
             if (callback != null)
             {
