@@ -26,21 +26,29 @@ namespace PrinoVio
 
         private IEnumerator Loader<T>(string path, MHThreadingSideLineSystem th) where T : class
         {
-            WWW loader = new WWW("File:///" + WWW.EscapeURL(path));
+            WWW loader = new WWW(new System.Uri(path).AbsoluteUri);
             yield return loader;
 
             XmlSerializer serializer = new XmlSerializer(typeof(XMLRoot));
-            XMLRoot root;
+            XMLRoot root = null;
             XmlReaderSettings settings = new XmlReaderSettings();
             // DTDs are refused and no external resolver is set, so the index cannot pull in
             // outside entities.
             settings.DtdProcessing = DtdProcessing.Prohibit;
             settings.XmlResolver = null;
-            using (TextReader reader = new StringReader(loader.text))
-            using (XmlReader xmlReader = XmlReader.Create(reader, settings))
+            try
             {
-                var deserializedObject = serializer.Deserialize(xmlReader);
-                root = deserializedObject as XMLRoot;
+                using (TextReader reader = new StringReader(loader.text))
+                using (XmlReader xmlReader = XmlReader.Create(reader, settings))
+                {
+                    var deserializedObject = serializer.Deserialize(xmlReader);
+                    root = deserializedObject as XMLRoot;
+                }
+            }
+            catch (System.Exception e)
+            {
+                Debug.LogError(e);
+                root = null;
             }
 
             if (root != null && root.files != null)
@@ -52,7 +60,7 @@ namespace PrinoVio
                     string fullpath = Path.Combine(Application.streamingAssetsPath, file.path);
                     // Index entries whose file is missing are skipped silently, so the returned
                     // arrays can be shorter than root.files.
-                    if (File.Exists(fullpath)) result.Add(new WWW("File:///" + WWW.EscapeURL(fullpath)));
+                    if (File.Exists(fullpath)) result.Add(new WWW(new System.Uri(fullpath).AbsoluteUri));
                 }
                 if (result.Count > 0)
                 {

@@ -54,7 +54,7 @@ public class AudioLibrary : MonoBehaviour{
 		{
 			index++;
 			string path = Path.Combine(sfxFolder,item.file);
-			WWW iamLocalFile = new WWW("file:///" + WWW.EscapeURL(path));
+			WWW iamLocalFile = new WWW(new Uri(path).AbsoluteUri);
 			yield return iamLocalFile;
 			if (!string.IsNullOrEmpty(iamLocalFile.error))
 			{
@@ -71,7 +71,7 @@ public class AudioLibrary : MonoBehaviour{
 		{
 			index++;
 			string path = Path.Combine(sfxFolder,item.file);
-			WWW iamLocalFile = new WWW("file:///" + WWW.EscapeURL(path));
+			WWW iamLocalFile = new WWW(new Uri(path).AbsoluteUri);
 			yield return iamLocalFile;
 			if (!string.IsNullOrEmpty(iamLocalFile.error))
 			{
@@ -353,14 +353,14 @@ public class AudioLibrary : MonoBehaviour{
 	private WWW GetMusic(string musicFileName){
 		string musicFolder = Path.Combine(sourceFolder, "Music");
 		string path = Path.Combine(musicFolder,musicFileName);
-		return new WWW("file:///" + WWW.EscapeURL(path));
+		return new WWW(new Uri(path).AbsoluteUri);
 	}
 
     private WWW GetVO(string voFileName)
     {
 		string voFolder = Path.Combine(sourceFolder, "Voiceover");
 		string path = Path.Combine(voFolder, voFileName);
-		return new WWW("file:///" + WWW.EscapeURL(path));
+		return new WWW(new Uri(path).AbsoluteUri);
 	}
 
 	float GetMusicVolume(){
