@@ -64,7 +64,11 @@ public class SteamManager : MonoBehaviour
 		}
 		if (SteamAPI.IsSteamRunning())
 		{
-			SteamAPI.Init();
+			if (!SteamAPI.Init())
+			{
+				Debug.Log("Steam API init failed");
+				return;
+			}
 			this.appID = SteamUtils.GetAppID();
 			Debug.Log("SteamRunning " + SteamRemoteStorage.IsCloudEnabledForAccount().ToString() + " " + SteamRemoteStorage.IsCloudEnabledForApp().ToString());
 			int fileCount = SteamRemoteStorage.GetFileCount();
@@ -172,9 +176,9 @@ public class SteamManager : MonoBehaviour
 		while (enumerator.MoveNext())
 		{
 			string text6 = enumerator.Current;
-			// Prefix match on the profile name. A profile whose name starts with another profile's
-			// name also matches that prefix, and its files can be deleted here.
-			if (text6.StartsWith(profile))
+			// Prefix match on the profile folder name followed by its separator, so only files of
+			// this profile match.
+			if (text6.StartsWith(profile + "/"))
 			{
 				if (!hashSet.Contains(text6))
 				{
@@ -191,8 +195,8 @@ public class SteamManager : MonoBehaviour
 		int num6 = 0;
 		long fileTimeUtc = DateTime.Now.ToFileTimeUtc();
 		byte[] bytes = BitConverter.GetBytes(fileTimeUtc);
-		// The hash is sent before the files. lastResult is never set to Failed by
-		// SendFileToCloud_2, so the failure branch below does not fire for this call.
+		// The hash is sent before the files. SendFileToCloud_2 sets lastResult to Failed when the
+		// stream cannot be opened, written or closed.
 		this.SendFileToCloud_2("cloud.hsh", bytes);
 		if (this.lastResult == SteamManager.LastResult.Failed)
 		{
@@ -479,12 +483,11 @@ public class SteamManager : MonoBehaviour
 		}
 		if (this.filePreservation == Mode.NotDecided)
 		{
-			// The mode is set to KeepCloudVersion before the popup opens, so the wait loop below
-			// ends at once and the merge goes on with cloud as the choice. Only the "use local"
-			// button callback changes it back.
-			this.filePreservation = Mode.KeepCloudVersion;
+			// The mode stays NotDecided while the popup is open, so the wait loop below holds the
+			// merge until one of the button callbacks sets the choice.
 			PopupGeneral.OpenPopup(null, "UI_WARNING", "UI_LOCAL_AND_CLOUD_IS_DIFFERENT", "UI_USE_CLOUD", delegate(object o)
 			{
+				this.filePreservation = Mode.KeepCloudVersion;
 			}, "UI_USE_LOCAL", delegate(object o)
 			{
 				this.filePreservation = Mode.KeepLocalVersion;
@@ -607,8 +610,22 @@ public class SteamManager : MonoBehaviour
 	{
 		this.lastResult = SteamManager.LastResult.None;
 		UGCFileWriteStreamHandle_t ugcfileWriteStreamHandle_t = SteamRemoteStorage.FileWriteStreamOpen(name);
-		SteamRemoteStorage.FileWriteStreamWriteChunk(ugcfileWriteStreamHandle_t, data, data.Length);
-		SteamRemoteStorage.FileWriteStreamClose(ugcfileWriteStreamHandle_t);
+		if (ugcfileWriteStreamHandle_t == UGCFileWriteStreamHandle_t.Invalid)
+		{
+			this.lastResult = SteamManager.LastResult.Failed;
+			return;
+		}
+		if (!SteamRemoteStorage.FileWriteStreamWriteChunk(ugcfileWriteStreamHandle_t, data, data.Length))
+		{
+			SteamRemoteStorage.FileWriteStreamCancel(ugcfileWriteStreamHandle_t);
+			this.lastResult = SteamManager.LastResult.Failed;
+			return;
+		}
+		if (!SteamRemoteStorage.FileWriteStreamClose(ugcfileWriteStreamHandle_t))
+		{
+			this.lastResult = SteamManager.LastResult.Failed;
+			return;
+		}
 		if (name != "cloud.hsh")
 		{
 			this.cloudFileNames.Add(name);

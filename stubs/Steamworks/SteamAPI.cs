@@ -121,6 +121,11 @@ namespace Steamworks
             return false;
         }
 
+        public static bool FileWriteStreamCancel(UGCFileWriteStreamHandle_t writeHandle)
+        {
+            return false;
+        }
+
         public static SteamAPICall_t EnumerateUserPublishedFiles(uint unStartIndex)
         {
             return SteamAPICall_t.Invalid;
