@@ -401,9 +401,10 @@ namespace Thea2.Client
                         if (GetParents(res) == null)
                             break;
 
-                        // Nodes are grouped only by an equal dbName, so a group normally holds a
-                        // single node and the arc offset is then zero.
-                        var group = resList2.FindAll(o => o.dbName == res.dbName);
+                        // Nodes are grouped by an equal parent set, so siblings of the same
+                        // parents share one arc and fan out round the parents' direction.
+                        var parentSet = new HashSet<T>(GetParents(res));
+                        var group = resList2.FindAll(o => GetParents(o) != null && parentSet.SetEquals(GetParents(o)));
                         resList2 = resList2.FindAll(o => !group.Contains(o));
 
                         var parentRadVec = Vector3.zero;
