@@ -160,8 +160,9 @@ namespace Thea2.Client
 							{
 								showTargetButton = true;
 
-								// The listener is added on every refresh and never removed here,
-								// so a reused button can fire the event more than once per click.
+								// Listeners are cleared before adding so a reused button fires
+								// the event once per click for the current item.
+								targets.onClick.RemoveAllListeners();
 								targets.onClick.AddListener(() =>
 								{
 									MHEventSystem.TriggerEvent(EventNames.SelectTargetsForSpellOnStack, item, new Multitype<NetBattlefield, NetQueueItem>(battlefield, queueItem));
@@ -508,9 +509,8 @@ namespace Thea2.Client
 					im.color = buff;
 				}
 				iamSummonGO = GameObjectUtils.FindByName(item, "Duplicate");
-				// The Duplicate marker is switched on whenever the list is valid, even when this
-				// card is not in it, and is never switched off here.
-				iamSummonGO.SetActive(true);
+				// The Duplicate marker is shown only when this card is in the duplicates list.
+				iamSummonGO.SetActive(index > -1);
 				if (index > -1)
 				{
 					Color buff = Globals.GetFactoryResult<Color>("XML_COLOR-DUPLICATE_" + index);
