@@ -556,8 +556,8 @@ namespace Thea2.Client
 
 						List<NetQueueItem> currentSE = battleField.GetSortedLocalStackEffects();
 						// Walks back to the nearest snapshot whose local stack differs in size or
-						// in its first entry. If none is found, goTo keeps the last snapshot.
-						int goTo = playbackStorage.Count - 1;
+						// in its first entry. If none is found, goTo stays 0, the first snapshot.
+						int goTo = 0;
 						for(int i = idindex - 1; i > 0; i--)
 						{
 							NetBattlefield bf = playbackStorage[i];
