@@ -30,6 +30,8 @@ public class ConnectionManager : MonoBehaviour {
         else {
             instance.host = false;
             instance.playersListData = null;
+            MHEventSystem.UnRegisterListenersLinkedToObject(instance);
+            MHEventSystem.RegisterListener<NOPLayerList>(instance.RecivedPlayerList, instance);
         }
     }
 
@@ -54,8 +56,8 @@ public class ConnectionManager : MonoBehaviour {
         if(Get() == null) {
             return false;
         }
-        // Throws if no player list has been received yet, because playersListData is still null.
-        return Get().playersListData.playerIDs.Count > 1;
+        // Returns false if no player list has been received yet, because playersListData is still null.
+        return Get().playersListData != null && Get().playersListData.playerIDs.Count > 1;
     }
 
     public void Disconnect() {
