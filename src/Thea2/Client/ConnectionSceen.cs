@@ -89,9 +89,9 @@ namespace Thea2.Client
 
             if (PlayerPrefs.HasKey("HostRegion"))
             {
-                // Reading HostRegion as a string here while Continue writes it with SetInt; the
-                // two types do not match for the same key.
-                region.SelectOption(PlayerPrefs.GetString("HostRegion"), false);
+                // Continue writes HostRegion with SetInt, so it is read back as the enum's
+                // integer value and turned into its name.
+                region.SelectOption(((CloudRegionCode)PlayerPrefs.GetInt("HostRegion")).ToString(), false);
             }
             else
             {
