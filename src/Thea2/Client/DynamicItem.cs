@@ -453,8 +453,9 @@ namespace Thea2.Client
 
                 var btnRemove = GameObjectUtils.FindByNameGetComponent<Button>(item, "ButtonRemove");
 
-                // Listeners here are added without clearing first, so reusing the same entry adds
-                // another remove handler.
+                // Listeners are cleared first, so reusing the same entry keeps a single remove
+                // handler.
+                btnRemove.onClick.RemoveAllListeners();
                 btnRemove.onClick.AddListener(delegate
                 {
                     // Source and the cast logic object are the same instance; both are sent to the
@@ -475,6 +476,7 @@ namespace Thea2.Client
                 var toggle = GameObjectUtils.FindByNameGetComponent<Toggle>(item, "ToggleButton");
                 // isOn is set before the listener is attached, so the initial value does not write
                 // back.
+                toggle.onValueChanged.RemoveAllListeners();
                 toggle.isOn = alb.makePublic;
                 toggle.onValueChanged.AddListener(delegate (bool b) {
                     alb.makePublic = b;
@@ -1344,6 +1346,8 @@ namespace Thea2.Client
                     string material1 = m1.iconName;
                     string material2 = m2.iconName;
 
+                    m1Icon.gameObject.transform.parent.gameObject.SetActive(true);
+                    m2Icon.gameObject.transform.parent.gameObject.SetActive(true);
                     m1Icon.gameObject.SetActive(true);
                     m2Icon.gameObject.SetActive(true);
 
