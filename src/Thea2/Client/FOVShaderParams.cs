@@ -259,7 +259,7 @@ namespace Thea2.Client
 
 
                 // Only newly visible cells refresh groups and trigger the upload.
-                if (curentVisibleArea[index].a == 0)
+                if (index >= 0 && index < curentVisibleArea.Length && curentVisibleArea[index].a == 0)
                 {
                     curentVisibleArea[index].a = 1;
                     anythingchanged = true;
