@@ -120,7 +120,11 @@ namespace Thea2.Client
 					foreach (CharacterActor c in characters) {
 						c.DestroyObject ();
 					}
+					characters.Clear ();
 				}
+				storagePosition.Clear ();
+				actorSources.Clear ();
+				actorScales.Clear ();
 
 				this.actorSource = actorSource;
 				return;
