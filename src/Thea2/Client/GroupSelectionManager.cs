@@ -242,10 +242,11 @@ namespace Thea2.Client
         {
 			List<ClientGroupData> playerGroups = ClientGroupData.GetPlayerGroups(RootNetworkManager.GetMyPlayerID(), false, false);
 
-			// This expects a current selection. If it is not in the list, currentIndex is -1 and
-			// the next group is index 0. If the list is empty, cnt is 0 and the modulo throws.
-			int currentIndex = playerGroups.FindIndex(o => o.GetID() == selectedGroup.GetID());
+			// With no current selection, or one not in the list, currentIndex is -1 and the next
+			// group is index 0. If the list is empty, cnt is 0 and nothing is selected.
+			int currentIndex = playerGroups.FindIndex(o => selectedGroup != null && o.GetID() == selectedGroup.GetID());
 			int cnt = playerGroups.Count;
+			if (cnt == 0) return;
 			int nextIdx = (currentIndex + 1) % cnt;
 
 			Select(playerGroups[nextIdx]);
@@ -255,8 +256,9 @@ namespace Thea2.Client
         {
 			List<ClientGroupData> playerGroups = ClientGroupData.GetPlayerGroups(RootNetworkManager.GetMyPlayerID(), false, false);
 
-			int currentIndex = playerGroups.FindIndex(o => o.GetID() == selectedGroup.GetID());
+			int currentIndex = playerGroups.FindIndex(o => selectedGroup != null && o.GetID() == selectedGroup.GetID());
 			int cnt = playerGroups.Count;
+			if (cnt == 0) return;
 			// Adding cnt keeps the index non-negative when currentIndex is 0.
 			int nextIdx = (cnt + currentIndex - 1) % cnt;
 
