@@ -892,12 +892,12 @@ namespace Thea2.Client
                     tr.tradePosition = trsg.GetPos();
 
                     List<ClientGroupData> trsgl = ClientGroupData.FindByLocation(tr.tradePosition);
-                    // The target is the first group on the hex with a positive owner ID, other
-                    // than the trading group. If none is found, tradeTargetGroup keeps its default
-                    // value.
+                    // The target is the first group on the hex with a positive owner ID, owned by
+                    // a player other than the trading group's owner. If none is found,
+                    // tradeTargetGroup keeps its default value.
                     foreach (ClientGroupData trg in trsgl)
                     {
-                        if (trg.GetOwnerID() > 0 && trg.GetID() != trsg.GetID())
+                        if (trg.GetOwnerID() > 0 && trg.GetID() != trsg.GetID() && trg.GetOwnerID() != trsg.GetOwnerID())
                         {
                             tr.tradeTargetGroup = trg.GetID();
                             break;
