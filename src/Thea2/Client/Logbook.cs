@@ -85,7 +85,7 @@ namespace Thea2.Client
 		void UpdateGrid()
 		{
 			List<AHStory> stories = null;
-			if (data.stories != null)
+			if (data != null && data.stories != null)
 			{
 				// With both toggles on, every story passes; with both off, the list is empty.
 				stories = data.stories.FindAll(o => { bool addcheck = (activeQuests.isOn && !o.storyFinished) || (finishedQuests.isOn && o.storyFinished);  return addcheck; });
