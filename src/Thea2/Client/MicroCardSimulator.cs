@@ -64,7 +64,7 @@ namespace Thea2.Client {
                 // random outcome.
                 MHRandom random = new MHRandom(0);
                 resolved = battlefield.CloneAndRemember();
-                battlefield.eventlessQueueResolve = true;
+                resolved.eventlessQueueResolve = true;
                 processedSkill = skill.Clone2<NetQueueItem>();
 
                 // A skill already waiting in the live queue is resolved from the local queue
