@@ -220,7 +220,7 @@ namespace Thea2.Client
 			// the spans become 200 wide by 100 high.
 			if(widthDivHextend<heightDivVextend)
 			{
-				vextend = hextend*textureWidth/textureHeight;
+				vextend = hextend*textureHeight/textureWidth;
 			}
 			else
 			{
