@@ -158,6 +158,8 @@ namespace Thea2.Client
 				if (selected != null)
 				{
 					ModInfo info = ModManager.Get().GetModInfo().Find(o => o.Name == selected.Name);
+					if (info == null)
+						return true;
 					publishPanel.SetActive(true);
 					StartCoroutine(PopulatePublish(info));
 				}
@@ -332,6 +334,11 @@ namespace Thea2.Client
 			else
 			{
 				ModInfo target = ModManager.Get().GetModInfo().Find(o => o.Name == set.Name);
+				if (target == null)
+				{
+					UpdateDetails(null);
+					return;
+				}
 				string fullName = target.Name + target.Graphic;
 				if (textures.ContainsKey(fullName))
 				{
