@@ -1401,10 +1401,10 @@ namespace Thea2.Client
                             if (r.IsBuildingRecipe())
                             {
                                 // Building recipes are listed only in a settlement, except the
-                                // idol recipe and recipes with the ship tag, which are listed
-                                // anywhere.
+                                // idol recipe, which is listed anywhere, and recipes with the ship
+                                // tag, which are listed wherever the group is next to water.
                                 if (!(isVillage || r.GetSource() == (DBDef.BuildingRecipe)DBDef.BUILD_REC.IDOL
-                                    || (
+                                    || (canBuildBoat &&
                                         Array.Find(r.GetRecipeBase().tags, k =>
                                             (k.tag == shipTag)) != null)))
 
@@ -2041,8 +2041,8 @@ namespace Thea2.Client
 
                 DBDef.Skill currentlyAssignedSkill;
 
-                // With no prior choice, the first skill is selected. Otherwise the grid keeps its
-                // current selection.
+                // With no prior choice, the first skill is selected. Otherwise the prior choice is
+                // selected again when it is still listed.
                 if (assignedSkill == null)
                 {
                     assignSkillGrid.SelectItem(0);
@@ -2053,6 +2053,11 @@ namespace Thea2.Client
                 else
                 {
                     int assignedSkillIndex = available.IndexOf(assignedSkill);
+
+                    if (assignedSkillIndex >= 0)
+                    {
+                        assignSkillGrid.SelectItem(assignedSkillIndex - assignSkillGrid.GetPageIndexOffset());
+                    }
 
                     assignSkillGrid.onSelectionChange = SkillSelectionChange;
 
