@@ -6,7 +6,7 @@ namespace Thea2.Client
 {
     /// <summary>
     /// Keeps a toggle's value in PlayerPrefs under a key built from uniqueNames, or from the object
-    /// name when uniqueNames is null.
+    /// name when uniqueNames is null or empty.
     /// </summary>
     [RequireComponent(typeof(Toggle))]
     public class StoreToggleState : MonoBehaviour
@@ -15,9 +15,8 @@ namespace Thea2.Client
         public string uniqueNames;
         void Awake()
         {
-            // Only null falls back to the object name; an empty uniqueNames still counts as a
-            // name.
-            if (uniqueNames == null)
+            // A null or empty uniqueNames falls back to the object name.
+            if (string.IsNullOrEmpty(uniqueNames))
             {
                 // With no saved key, the toggle keeps its scene value.
                 if (PlayerPrefs.HasKey(n + name))
@@ -31,7 +30,7 @@ namespace Thea2.Client
         }
         void OnDestroy()
         {
-            if (uniqueNames == null)
+            if (string.IsNullOrEmpty(uniqueNames))
                 PlayerPrefs.SetInt(n + name,GetComponent<Toggle>().isOn ? 1 : 0);
             else
                 PlayerPrefs.SetInt(n + uniqueNames, GetComponent<Toggle>().isOn ? 1 : 0);
