@@ -212,6 +212,12 @@ namespace Thea2.Client
 				return;
 			}
 
+			// A full task takes no one, so the character keeps its current task
+			if (task != null && task.workers != null && (task.maxWorkers - task.workers.Count < 1))
+			{
+				return;
+			}
+
 			if (prevTask != null)
 			{
 				prevTask.RemoveWorker(ce.Id);
