@@ -87,11 +87,14 @@ namespace Thea2.Client
 
 		void SetDataReciving(bool mode)
 		{
-			// Each true call starts a new coroutine and overwrites the handle, so only the latest
-			// one can be stopped. Calling true twice before false leaves the first coroutine
-			// running, and the indicator then shows.
+			// Each true call stops any earlier coroutine before starting a new one and storing
+			// its handle, so only one coroutine runs at a time and false can always stop it.
 			if (mode)
 			{
+				if(recivingDataAnimator != null)
+				{
+					StopCoroutine(recivingDataAnimator);
+				}
 				recivingDataAnimator=StartCoroutine(ShowRecivingDataWarning());
 			}
 			else
