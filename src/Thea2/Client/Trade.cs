@@ -656,6 +656,8 @@ namespace Thea2.Client
 			// On the player side the popup starts at the whole stack, and on the trader side it
 			// starts at 0. Keep this handle, because the cancel and confirm transfer buttons use
 			// it to stop the loop.
+			if (transferCoroutine != null)
+				StopCoroutine(transferCoroutine);
 			transferCoroutine = StartCoroutine(this.UpdateTransfer(transferObject, pItem, isPlayer ? maxCount : 0, maxCount, left));
 		}
 

@@ -586,6 +586,8 @@ namespace Thea2.Client
 
 			// Dragging in starts the popup with the whole stack offered, and dragging out starts
 			// it with nothing offered.
+			if (transferCoroutine != null)
+				StopCoroutine(transferCoroutine);
 			transferCoroutine = StartCoroutine(UpdateTransfer(go, clItem, isLeftSide ? c : 0, c, isLeftGrid));
 		}
 
