@@ -685,7 +685,7 @@ namespace Thea2.Client
 			int pOValue = 0;
 			int tOValue = 0;
 
-			// The dragged item is skipped here because it is counted through itemValue * offer
+			// The dragged item is skipped here because it is counted at its current amount
 			// instead.
 			foreach (var v in playerOffer)
 			{
@@ -710,7 +710,7 @@ namespace Thea2.Client
 			// example, itemValue 5, offer 3 and the rest of the offer worth 20 give 35. If the
 			// other offer is worth 30, the balance is 5.
 			int totalValueInt = (itemValue * offer) * (player ? 1 : -1) + pOValue;
-			int ballance = totalValueInt - tOValue;
+			int ballance = totalValueInt - tOValue - (player ? 0 : item.GetValue() * offer);
 
 			curentValue.text = Localization.Get("UI_CURRENT_TRADE_VALUE") + " " + ballance.ToString();
 
@@ -760,7 +760,7 @@ namespace Thea2.Client
 					}
 
 					totalValueInt = (itemValue * offer) * (player ? 1 : -1) + pOValue;
-					ballance = totalValueInt - tOValue;
+					ballance = totalValueInt - tOValue - (player ? 0 : item.GetValue() * offer);
 
 					curentValue.text = Localization.Get("UI_CURRENT_TRADE_VALUE") + " " + ballance.ToString();
 					totalValue.text = Localization.Get("UI_TOTAL_VALUE") + " " + totalValueInt.ToString();
