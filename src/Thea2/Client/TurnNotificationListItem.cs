@@ -171,7 +171,7 @@ namespace Thea2.Client
                     else
                         AddButtonNavBarScreen( CGD.GetID(), UIManager.Screen.Crafting );
                     // Only packs above one get a count, for example packSize 3 shows "+3".
-                    if( Task.packSize > 1 ) itemCount.text = "+" + Task.packSize.ToString();
+                    if( Task != null && Task.packSize > 1 ) itemCount.text = "+" + Task.packSize.ToString();
                 }
 
                 // An explicit description id overrides the task's own icon; with neither, the icon
