@@ -22,10 +22,14 @@ namespace Thea2.Client
         Dictionary<TextMeshProUGUI, string[]> tweaners = new Dictionary<TextMeshProUGUI, string[]>();
 
         float timeDelay = 0.4f;
+        void Awake()
+        {
+            instance = this;
+        }
         void Start()
         {
-            // Set in Start, so SmartLocalization called before this Start, or with no instance in
-            // the scene, has no manager to use.
+            // Also set in Awake, so the manager is ready before other scripts' Start; with no
+            // instance in the scene, SmartLocalization assigns the text directly.
             instance = this;
         }
         public static TweanTextManager Get()
@@ -37,6 +41,11 @@ namespace Thea2.Client
             if (targetField == null)
                 return;
             string tmp = Localization.Get(sourceText, true, localizationData);
+            if (Get() == null)
+            {
+                targetField.text = tmp.Split(splitter)[0];
+                return;
+            }
             // Only strings that contain '|' are registered for cycling; a plain string clears any
             // earlier cycling for that field.
             if (tmp.Contains(sSplitter))
