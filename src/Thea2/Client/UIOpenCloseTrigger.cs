@@ -15,10 +15,11 @@ namespace Thea2.Client
 
         public void OpenTargetScreen()
         {
-            // Any open instance of this screen is closed first, so each call leaves one fresh
-            // instance open.
+            // An open instance of this screen is closed and opened fresh when reopenIfNeeded is set;
+            // otherwise it is left as is.
             if(UIManager.IsOpen(screenSceneName, layer))            
             {
+                if (!reopenIfNeeded) return;
                 UIManager.Close(screenSceneName);
             }
             UIManager.Open<ScreenBase>(screenSceneName, layer);
@@ -28,6 +29,7 @@ namespace Thea2.Client
         {
             if (UIManager.IsOpen(screenSceneName, layer))
             {
+                if (!reopenIfNeeded) return;
                 UIManager.Close(screenSceneName);
             }
 
