@@ -160,6 +160,10 @@ namespace Thea2.Client
             else
             {
                 displayGroup = ClientGroupData.GetFor(displayGroupList[0]);
+                for (int i = 1; displayGroup == null && i < displayGroupList.Count; i++)
+                {
+                    displayGroup = ClientGroupData.GetFor(displayGroupList[i]);
+                }
             }
 
             if (displayGroup != null)
@@ -186,7 +190,12 @@ namespace Thea2.Client
                     // Index 0 is never stepped below here, because Prev is only interactable while
                     // idx > 0.
                     idx--;
-                    displayGroup = ClientGroupData.GetFor(displayGroupList[idx]);
+                    ClientGroupData prevGroup = ClientGroupData.GetFor(displayGroupList[idx]);
+                    if (prevGroup == null)
+                    {
+                        return;
+                    }
+                    displayGroup = prevGroup;
 
                     btPrevGroup.interactable = idx > 0;
                     btNextGroup.interactable = idx < displayGroupList.Count - 1;
@@ -205,7 +214,12 @@ namespace Thea2.Client
                         return;
                     }
                     idx++;
-                    displayGroup = ClientGroupData.GetFor(displayGroupList[idx]);
+                    ClientGroupData nextGroup = ClientGroupData.GetFor(displayGroupList[idx]);
+                    if (nextGroup == null)
+                    {
+                        return;
+                    }
+                    displayGroup = nextGroup;
 
                     btPrevGroup.interactable = idx > 0;
                     btNextGroup.interactable = idx < displayGroupList.Count - 1;
@@ -387,6 +401,10 @@ namespace Thea2.Client
 
         private void UpdateScreen()
         {
+            if (displayGroup == null)
+            {
+                return;
+            }
             // The inventory is rebuilt first because it also re-resolves or picks the character
             // that the selection side then draws.
             UpdateInventoryGrid();
@@ -862,13 +880,14 @@ namespace Thea2.Client
                 GridItemInteractiveRollOver gi = source as GridItemInteractiveRollOver;
                 ClientEntityItem cei = gi.itemDisplaySource as ClientEntityItem;
                 ClientEntity ce = gi.itemDisplaySource as ClientEntity;
-                // Hovering an equipped item that is not a resource makes its owner the current
-                // character. The tooltip then shows it from that owner's side.
+                // Hovering an equipped item that is not a resource shows the tooltip from its
+                // owner's side, without changing the current character.
+                ClientEntityCharacter viewer = character;
                 if (displayGroup != null && cei != null && cei.GetResource() == null && cei.Owner > 0)
                 {
-                    character = displayGroup.Entities.Find(o => o.Id == cei.Owner) as ClientEntityCharacter;
+                    viewer = displayGroup.Entities.Find(o => o.Id == cei.Owner) as ClientEntityCharacter;
                 }
-                TopLayer.ShowClientEntityInfo(ce, gameObject, character, displayGroup);
+                TopLayer.ShowClientEntityInfo(ce, gameObject, viewer, displayGroup);
             }
         }
 
