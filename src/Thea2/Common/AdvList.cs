@@ -238,10 +238,11 @@ namespace Thea2.Common
 			if (registeredItems.Contains (ei)) {
 				if (targetList != null) {
 					List<AdvListItem> m = adventureItems.FindAll(o => o.item == ei);
+					int remaining = overrideCount;
 					foreach (AdvListItem mm in m) {
-						// Every range already held by the item gets indexes startIndex through
-						// startIndex+overrideCount-1, whatever the range's own count.
-						for (int i = 0; i < overrideCount; i++) {
+						// Indexes are taken from the item's ranges, each within its own count,
+						// up to overrideCount in total.
+						for (int i = 0; i < mm.count && remaining > 0; i++, remaining--) {
 							targetList.itemIndexes.Add(mm.startIndex + i);
 						}
 					}
