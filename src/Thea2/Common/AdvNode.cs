@@ -317,7 +317,8 @@ namespace Thea2.Common
         }
 
         public bool HaveAnyLogic() {
-            return logic != null && logic.modifierBlock != null && logic.modifierBlock.resultModifiers != null;
+            List<LogicBase> all = GetAllLogic();
+            return all != null && all.Count > 0;
         }
 
         /// <summary>
