@@ -639,9 +639,9 @@ namespace Thea2.Common
                 unvrappedLearnedSkills = new List<SkillInstance>();
                 foreach (NetType entry in LearnedSkills.value)
                 {
-                    NetStringFloat data = entry as NetStringFloat;
-                    DBDef.Skill skill = Globals.GetInstanceFromDB<DBDef.Skill>(data.name);
-                    unvrappedLearnedSkills.Add(SkillInstance.Instantiate(skill, data.value));
+                    NetSkillData data = entry as NetSkillData;
+                    DBDef.Skill skill = Globals.GetInstanceFromDB<DBDef.Skill>(data.dbRef);
+                    unvrappedLearnedSkills.Add(SkillInstance.Instantiate(skill, data.level));
                 }
             }
             return unvrappedLearnedSkills;
@@ -654,9 +654,9 @@ namespace Thea2.Common
                 unvrappedEquipmentSkills = new List<SkillInstance>();
                 foreach (NetType entry in EquipmentSkills.value)
                 {
-                    NetStringFloat data = entry as NetStringFloat;
-                    DBDef.Skill skill = Globals.GetInstanceFromDB<DBDef.Skill>(data.name);
-                    unvrappedEquipmentSkills.Add(SkillInstance.Instantiate(skill, data.value));
+                    NetSkillData data = entry as NetSkillData;
+                    DBDef.Skill skill = Globals.GetInstanceFromDB<DBDef.Skill>(data.dbRef);
+                    unvrappedEquipmentSkills.Add(SkillInstance.Instantiate(skill, data.level));
                 }
             }
             return unvrappedEquipmentSkills;
