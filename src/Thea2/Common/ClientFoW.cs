@@ -134,7 +134,7 @@ namespace Thea2.Common
 
         public bool GetValueAt(Vector3i pos)
         {
-            return this.GetValueAt(pos.x, pos.y);
+            return this.GetValueAt((pos.x + this.worldDataX) % this.worldDataX, (pos.y + this.worldDataY) % this.worldDataY);
         }
 
         /// <summary>
