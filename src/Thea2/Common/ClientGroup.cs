@@ -592,7 +592,7 @@ namespace Thea2.Common
                 // camping or settlement group would have none here.
                 this.formation.Move(path);
                 this.Position = path[path.Count - 1];
-                if(this.ownerID > -1)
+                if(this.ownerID > 0)
                 {
                     FOVShaderParams.GetInstance().AddVisiblePath(path, this);
                     HUD.Get().UpdateSelectedUnit();
