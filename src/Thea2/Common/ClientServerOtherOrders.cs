@@ -226,6 +226,11 @@ namespace Thea2.Common
             if (chGroup != itGroup)
             {
                 Debug.LogWarning("Request to equip item from different group! ensure this is safe!");
+                if (itGroup.ownerID != source.sender)
+                {
+                    Debug.LogError("[ERROR]Sender requesting reequip is not an owner of the item!");
+                    return;
+                }
             }
 
             if (equip)
@@ -274,6 +279,10 @@ namespace Thea2.Common
             if (item != null)
             {
                 Group grpFrom = item.GetGroup();
+                if (grpFrom == null || grpFrom.ownerID != source.sender)
+                {
+                    return;
+                }
                 Group grpTo;
                 var newOrder = new NOGroupDetails();
                 if (groupTo == -1)
@@ -298,7 +307,7 @@ namespace Thea2.Common
                 {
                     grpTo = EntityManager.Get().GetEntity<Group>(groupTo);
 
-                    if (grpTo == null)
+                    if (grpTo == null || grpTo.ownerID != source.sender)
                     {
                         return;
                     }
@@ -416,6 +425,19 @@ namespace Thea2.Common
 
                     //If this is not a character
                     EntityInstance ent = EntityManager.Get().GetEntity<EntityInstance>(itemID);
+                    var entGroup = ent != null ? ent.GetGroup() : null;
+                    if (entGroup != null && entGroup.ownerID != source.sender)
+                    {
+                        return;
+                    }
+                    if (EntityManager.Get().HaveEntity(toGroup))
+                    {
+                        var toGrp = EntityManager.Get().GetEntity<Group>(toGroup);
+                        if (toGrp == null || toGrp.ownerID != source.sender)
+                        {
+                            return;
+                        }
+                    }
                     if (!(ent is Character))
                     {
                         var isOriginal = transferData.value[i + 2] > 0;
@@ -444,7 +466,7 @@ namespace Thea2.Common
                 var entity = EntityManager.Get().GetEntity<EntityInstance>(tr.t1);
                 if ((newGroupID == 0) && (newGroupID != tr.t0) && (!EntityManager.Get().HaveEntity(tr.t0)))
                 {
-                    if (entity.GetGroup() == null)
+                    if (entity == null || entity.GetGroup() == null)
                     {
                         Debug.LogError("[ERROR]moved item does not belong to the group");
                         return;
@@ -493,7 +515,7 @@ namespace Thea2.Common
                 var entity = EntityManager.Get().GetEntity<EntityInstance>(tr.t1);
                 if ((newGroupID == 0) && (newGroupID != tr.t0) &&  (!EntityManager.Get().HaveEntity(tr.t0)))
                 {
-                    if (entity.GetGroup() == null)
+                    if (entity == null || entity.GetGroup() == null)
                     {
                         Debug.LogError("[ERROR]moved item does not belong to the group");
                         return;
@@ -807,7 +829,7 @@ namespace Thea2.Common
             if (tasksData != null && tasksData.Count > 0)
             {
                 var group = EntityManager.Get<Group>(groupID, false);
-                if (group == null)
+                if (group == null || group.ownerID != source.sender)
                 {
                     return;
                 }
