@@ -281,6 +281,8 @@ namespace Thea2.Common
 
             List<DBDef.CountedResource> m1 = GetUnlockMaterial(0);
             List<DBDef.CountedResource> m2 = GetUnlockMaterial(1);
+            if (m1 == null || m2 == null)
+                return false;
 
             foreach (DBDef.CountedResource cr0 in m1) {
                 HashSet<DBDef.Resource> r0_child = DBTypeUtils<DBDef.Resource>.GetChildrenWithSelf(cr0.resourceName);
