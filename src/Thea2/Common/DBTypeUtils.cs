@@ -75,9 +75,9 @@ namespace Thea2.Common
 				parentsWithSelf[item].Add( item );
 			}
 
-			// This list starts unsorted. InitializeSortedTypes is the only place that orders it,
+			// This list starts null. InitializeSortedTypes is the only place that orders it,
 			// and GetParentSortedType calls that only while the list is null.
-			parentSortedType = new List<T>( all );
+			parentSortedType = null;
 		}
 
 		public static DBTypeUtils<T> Get()
