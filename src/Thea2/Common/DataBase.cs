@@ -396,11 +396,12 @@ namespace Thea2.Common
 			int index = instanceName.IndexOf("-");
 			string instanceType = null;
 
-			// When the name has no prefix, or starts with '-', instanceType stays null. The
-			// ContainsKey lookups below then throw on that null key.
+			// When the name has no prefix, or starts with '-', instanceType stays null and the
+			// entry is skipped.
 			if (index <= 0)
 			{ // not found
 				Debug.Log("Instance should have name, but instead its just named:" + instanceName);
+				return;
 			}
 			else
 			{
@@ -486,6 +487,7 @@ namespace Thea2.Common
 			if (index <= 0)
 			{ // not found
 				Debug.Log("Instance should have name, but instead its just named:" + instanceName);
+				return;
 			}
 			else
 			{
