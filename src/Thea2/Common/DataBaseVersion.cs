@@ -78,8 +78,10 @@ namespace Thea2.Common
                     string filePath = Path.Combine(folder, "info.data");
 
 
-                    // Opening fails with an exception if a history folder has no info.data, and
-                    // that exception is not caught here.
+                    // A history folder without info.data is skipped.
+                    if (!File.Exists(filePath))
+                        continue;
+
                     using (FileStream fs = File.OpenRead(filePath))
                     {
                         fs.Position = 0;
