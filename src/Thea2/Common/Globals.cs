@@ -371,9 +371,9 @@ namespace Thea2.Common
                         }
                     }
 
-                    if (delegates[scr.scriptName].GetParameters().Length != parameters.Length)
+                    if (delegates[scr.scriptName].GetParameters().Length != (parameters == null ? 0 : parameters.Length))
                     {
-                        Debug.LogError("[ERROR]Method " + scr.scriptName + " expected parameter count: " + delegates[scr.scriptName].GetParameters().Length + ", received: " + parameters.Length + extra + "\n" + e);
+                        Debug.LogError("[ERROR]Method " + scr.scriptName + " expected parameter count: " + delegates[scr.scriptName].GetParameters().Length + ", received: " + (parameters == null ? 0 : parameters.Length) + extra + "\n" + e);
                     }
                     else
                     {
@@ -420,9 +420,9 @@ namespace Thea2.Common
                             }
                         }
 
-                        if (delegates[name].GetParameters().Length != parameters.Length)
+                        if (delegates[name].GetParameters().Length != (parameters == null ? 0 : parameters.Length))
                         {
-                            Debug.LogError("[ERROR]Method " + name + " expected parameter count: " + delegates[name].GetParameters().Length + ", received: " + parameters.Length + extra + "\n" + e);
+                            Debug.LogError("[ERROR]Method " + name + " expected parameter count: " + delegates[name].GetParameters().Length + ", received: " + (parameters == null ? 0 : parameters.Length) + extra + "\n" + e);
                         }
                         else
                         {
