@@ -55,7 +55,7 @@ namespace Thea2.Common
                         allReady = false;
                     if (!String.IsNullOrEmpty(godSelected))
                     {
-                        p.chosenGod = Globals.GetInstanceFromDB<DBDef.God>(godSelected);
+                        player.chosenGod = Globals.GetInstanceFromDB<DBDef.God>(godSelected);
                     }
                 }
                 NOPLayerList lst = NOPLayerList.Create();
