@@ -36,7 +36,10 @@ namespace Thea2.Common
                 if (g.tasks != null)
                 {
                     GroupTask gt = g.tasks.Find(o => o.ID == task.ID);
-                    updateGroup = gt.Destroy() || updateGroup;
+                    if (gt != null)
+                    {
+                        updateGroup = gt.Destroy() || updateGroup;
+                    }
                 }
             }
             else
