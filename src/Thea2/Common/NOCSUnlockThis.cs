@@ -53,6 +53,10 @@ namespace Thea2.Common
                             if (r.resourceName != null && p.unlockedResources.Contains(r.resourceName.dbName))
                             {
                                 CraftingRecipe newRecipe = CraftingRecipe.FactoryFullFrom(r);
+                                if (p.unlockedRecipes == null)
+                                {
+                                    p.unlockedRecipes = new List<CraftingRecipe>();
+                                }
                                 p.unlockedRecipes.Add(newRecipe);
                             }
                         }
@@ -193,7 +197,7 @@ namespace Thea2.Common
 
             NOUnlocks u = new NOUnlocks();
             u.unlockPoints = p.unlockPoints;
-            u.unlocks = new List<string>(p.unlockedResources);
+            u.unlocks = p.unlockedResources != null ? new List<string>(p.unlockedResources) : new List<string>();
             if (p.unlockedTechs != null)
             {
                 u.unlocks.AddRange(p.unlockedTechs);
