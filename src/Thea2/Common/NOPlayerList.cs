@@ -133,12 +133,12 @@ namespace Thea2.Common
             }
             else
             {
-                // Outside load mode playerNetworkIDs receives no entries, so it stays shorter than
-                // the other lists.
+                // Outside load mode every lobby player is listed directly, one entry per list.
                 foreach( var p in GameInstance.Get().GetPlayers() )
     			{
     				o.playerNames.Add(p.Name );            
     				o.playerIDs.Add(p.ID);	
+    				o.playerNetworkIDs.Add(p.NetowrkID);
     				o.playersReady.Add(p.lobbyReady);
     				o.playerGods.Add(p.chosenGod != null ? p.chosenGod.dbName : string.Empty);
     				o.playersColors.Add( new NetColor(p.color) );
