@@ -46,6 +46,7 @@ namespace Thea2.Common
             foreach (KeyValuePair<int, ClientGroupData> kv in  ClientGroupData.GetAll() )
 			{               
 				bool found = false;
+				if (!NetType.IsNullOrEmpty(this.groups))
 				foreach ( ClientGroup g in this.groups.values )
 				{
 					if (kv.Value.Get().GroupID == g.GroupID) {
