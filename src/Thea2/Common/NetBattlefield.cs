@@ -470,6 +470,7 @@ namespace Thea2.Common
 			this.friendlyCardsOnBattelfield = null;
 			this.livingEnemyCharacterCards = null;
 			this.livingFriendlyCharacterCards = null;
+			this.knowHowManyAPUsed = false;
 			copySource = null;
 		}
 
@@ -511,7 +512,7 @@ namespace Thea2.Common
 		/// <param name="friendly">If set to <c>true</c> friendly.</param>
 		public int GetTotalAPUsed(bool friendly)
 		{
-			// Cached after the first call; nothing shown resets knowHowManyAPUsed. Per side, the
+			// Cached after the first call until CleanupCacheBuffers resets knowHowManyAPUsed. Per side, the
 			// total is ApLeft plus ApOrder for completed rounds. On turn 5, tMax = 2, so
 			// ApOrder[0] and ApOrder[1] are summed.
 			if (!knowHowManyAPUsed) {
@@ -569,7 +570,7 @@ namespace Thea2.Common
 			int ap = ncp.ApLeft;
 			
 			for (int i = 0; i < 4; i++) {
-				int apIndex = (CurentTurn + i * 2) % 2;
+				int apIndex = (CurentTurn + i * 2) / 2;
 				if (apIndex >= 4) {
 					//NOTE: This case should never occur!
 					break;
