@@ -108,8 +108,17 @@ namespace Thea2.Common {
 			}
 			
 			//Compare them
-			List<NetType> wanted = value.FindAll(o => d.value.Find(k => NetType.ValueEqual(k,o)) == null);
-			List<NetType> remove = d.value.FindAll(o => value.Find(k => NetType.ValueEqual(k,o)) == null);
+			List<NetType> wanted = new List<NetType>(value);
+			List<NetType> remove = new List<NetType>();
+			foreach(NetType o in d.value) {
+				int id = wanted.FindIndex(k => NetType.ValueEqual(k,o));
+				if(id > -1) {
+					wanted.RemoveAt(id);
+				}
+				else {
+					remove.Add(o);
+				}
+			}
 			
 			if(wanted.Count == 0 && remove.Count == 0) {
 				return null;
@@ -161,6 +170,15 @@ namespace Thea2.Common {
 			NetType rmv = d.value.Find(o => value.Find(k => NetType.ValueEqual(k,o)) == null);
 			if(rmv != null) {
 				return false;
+			}
+			//Match each item once so repeat counts must agree
+			List<NetType> rest = new List<NetType>(d.value);
+			foreach(NetType o in value) {
+				int id = rest.FindIndex(k => NetType.ValueEqual(k,o));
+				if(id < 0) {
+					return false;
+				}
+				rest.RemoveAt(id);
 			}
 			
 			return true;
