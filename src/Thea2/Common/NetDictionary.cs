@@ -27,6 +27,7 @@ namespace Thea2.Common
 		{
 			// Only the dictionary is copied; k and v stay null until SubmitChanges runs.
 			this.localDict = new Dictionary<K, V>(k.localDict);
+			this.dirty = true;
 		}
 
 		[ProtoMemberAttribute(1)]
@@ -174,7 +175,7 @@ namespace Thea2.Common
 				Mode = NetType.Change.Replace;
 				return this as T;
 			}
-			if (Keys == null && other.Keys == null)
+			if (Keys == null && (other == null || other.Keys == null))
 				return null;
 			if (Keys == null || other.Keys == null)
 			{
@@ -219,8 +220,8 @@ namespace Thea2.Common
 							aPrev.SubmitChanges();
 						// Lists and dictionary are copied, so later edits to prev do not leak into
 						// this instance.
-						k = new List<K>(aPrev.k);
-						v = new List<V>(aPrev.v);
+						k = aPrev.k == null ? null : new List<K>(aPrev.k);
+						v = aPrev.v == null ? null : new List<V>(aPrev.v);
 						localDict = new Dictionary<K, V>(aPrev.GetDict());
 					}
 					return;
@@ -253,6 +254,8 @@ namespace Thea2.Common
 			if (type == null || this.GetType() != type.GetType())
 				return false;
 			NetDictionary<K, V> other = type as NetDictionary<K, V>;
+			if (Keys == null || other.Keys == null)
+				return (Keys == null || Keys.Count == 0) && (other.Keys == null || other.Keys.Count == 0);
 			if (Keys.Count != other.Keys.Count)
 				return false;
 			for (int i = 0; i < Keys.Count; i++)
