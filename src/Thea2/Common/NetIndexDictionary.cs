@@ -65,13 +65,13 @@ namespace Thea2.Common {
 		/// </summary>
 		public Dictionary<int,NetType> GetCachedDictionary() {
 			if(cached == null) {
-				cached = new Dictionary<int, NetType>();
-				// The empty dictionary is already stored, so after this error later calls get an
-				// empty cache instead of null. Only this first call returns null.
+				// On this error an empty dictionary is returned and nothing is stored, so every
+				// call sees the same result.
 				if(keys == null || values == null || keys.Count != values.Count) {
 					UnityEngine.Debug.LogError("[ERROR]Dictionary error!");
-					return null;
+					return new Dictionary<int, NetType>();
 				}
+				cached = new Dictionary<int, NetType>();
 				for(int i=0; i<keys.Count; i++) {
 					// With duplicate keys the later value wins here, while Set and IndexOf find
 					// the first one.
@@ -129,8 +129,8 @@ namespace Thea2.Common {
 		/// <returns>The value.</returns>
 		/// <param name="key">Key.</param>
 		public NetType Get(int key) {
-			// Get and Contains call GetCachedDictionary, so a mismatched key and value list gives
-			// a null reference here.
+			// Get and Contains call GetCachedDictionary, so a mismatched key and value list reads
+			// as empty here.
 			if(GetCachedDictionary().ContainsKey(key)) {
 				return GetCachedDictionary()[key];
 			}
@@ -225,8 +225,8 @@ namespace Thea2.Common {
 		public override T StripForDelta<T>(T type) {
 			//Check
 			NetIndexDictionary d = type as NetIndexDictionary;
-			// With no previous dictionary, d.keys below would throw if this.keys were null.
-			if(d == null && this.keys != null) {
+			// With no previous dictionary, the whole dictionary is sent.
+			if(d == null) {
 				Mode = Change.Replace;
 				return this as T;
 			}
