@@ -75,7 +75,7 @@ namespace Thea2.Common {
 							if(forceRemoval != null && forceRemoval.Contains(i)) {
 								continue;
 							}
-							this.value[i] = l.value[i].Clone();
+							this.value[i] = l.value[i] != null ? l.value[i].Clone() : null;
 						}
 						else {
 							this.value[i] = NetType.RepairFromDelta(this.value[i], l.value[i]);
