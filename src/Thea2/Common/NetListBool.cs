@@ -101,7 +101,11 @@ namespace Thea2.Common {
 		public override T StripForDelta<T>(T type) {
 			//Check
 			NetListBool l = type as NetListBool;
-			// A null previous state throws here, unlike in NetListInt.
+			// A missing previous state, or one of another type, gives a replace delta.
+			if(l == null) {
+				Mode = Change.Replace;
+				return this as T;
+			}
 			if(this.value == null && l.value == null) {
 				return null;
 			}
