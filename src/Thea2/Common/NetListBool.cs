@@ -215,11 +215,11 @@ namespace Thea2.Common {
 		/// Clone this instance.
 		/// </summary>
 		public override NetType Clone() {
-			// Throws if value is null.
+			// A null value is cloned as null.
 			return new NetListBool() {
 				cutListTo = this.cutListTo,
 				Mode = this.Mode,
-				value = new List<bool>(this.value)
+				value = this.value != null ? new List<bool>(this.value) : null
 			};
 		}
 		

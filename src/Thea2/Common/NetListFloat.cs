@@ -102,7 +102,11 @@ namespace Thea2.Common {
 		public override T StripForDelta<T>(T type) {
 			//Check
 			NetListFloat l = type as NetListFloat;
-			// A null previous state throws here, unlike in NetListInt.
+			// A null previous state is sent as a full replacement.
+			if(l == null) {
+				Mode = Change.Replace;
+				return this as T;
+			}
 			if(this.value == null && l.value == null) {
 				return null;
 			}
@@ -212,11 +216,11 @@ namespace Thea2.Common {
 		/// Clone this instance.
 		/// </summary>
 		public override NetType Clone() {
-			// Throws if value is null, unlike NetListInt.Clone.
+			// A null value is cloned as null.
 			return new NetListFloat() {
 				cutListTo = this.cutListTo,
 				Mode = this.Mode,
-				value = new List<float>(this.value)
+				value = this.value != null ? new List<float>(this.value) : null
 			};
 		}
 		
