@@ -303,11 +303,13 @@ namespace Thea2.Common
             if (bf.IsBattleSlot(CastingPosition))
             {
                 Vector2i casterPos    = bf.Get2DBfPosition(CastingPosition);
+                Dictionary<int, int> tieBreak = new Dictionary<int, int>();
+                foreach (int t in targetList) tieBreak[t] = r.GetInt(0, targetList.Count);
                 targetList.Sort((v1, v2) =>
                     {
                         // Non-battle-slot positions sort to the end, so they are the first to be
                         // dropped when trimming to maximumTargets.
-                        if (!bf.IsBattleSlot(v1)) return 1;
+                        if (!bf.IsBattleSlot(v1)) return bf.IsBattleSlot(v2) ? 1 : 0;
                         if (!bf.IsBattleSlot(v2)) return -1;
 
                         Vector2i v1Pos = bf.Get2DBfPosition(v1);
@@ -319,9 +321,9 @@ namespace Thea2.Common
                         // distance. A target 3 cells away sorts before one 1 cell away.
                         int comparison = -comp1.CompareTo(comp2);
 
-                        // Equal distances get a random -1, 0 or 1, so the comparer is not
-                        // consistent and tie order depends on the random stream.
-                        return comparison != 0 ? comparison : r.GetInt(-1, 2);
+                        // Equal distances are ordered by a random key drawn once per target before
+                        // sorting, so tie order depends on the random stream.
+                        return comparison != 0 ? comparison : tieBreak[v1].CompareTo(tieBreak[v2]);
                     });
                 
                 if (targetList.Count > maximumTargets)
@@ -490,6 +492,8 @@ namespace Thea2.Common
                 {
                     this.Targets        = new NetListInt(new List<int>());
                 }
+                this.InitializeSecondaryTargets(bf, r);
+                bf.CleanupCacheBuffers();
             }
         }
 
