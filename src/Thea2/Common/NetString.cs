@@ -188,7 +188,7 @@ namespace Thea2.Common
                 if (keys == null || values == null || keys.Count != values.Count)
                 {
                     UnityEngine.Debug.LogError("[ERROR]Dictionary error!");
-                    return null;
+                    return cached;
                 }
                 for (int i = 0; i < keys.Count; i++)
                 {
