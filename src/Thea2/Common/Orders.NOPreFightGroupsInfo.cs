@@ -199,6 +199,7 @@ namespace Thea2.Common
                 float playerPower = Mathf.Max(pPower1, pPower2, pPower3);
                 float enemyPower = Mathf.Max(ePower1, ePower2, ePower3);
                 enemyPower *= profDamageIn;
+                enemyPower *= profDamageOut;
 
                 float relation = playerPower / enemyPower;
 
