@@ -82,9 +82,15 @@ namespace Thea2.Common
             foreach (PrinoVio.Biome b in World.worldBiomes)
             {
                 List<DataCell> dc = b.GetBiomeLand();
-                // The comparer returns -1, 0 or 1 at random, so the Find calls below pick a
+                // The cells are shuffled at random, so the Find calls below pick a
                 // different matching cell from game to game.
-                dc.Sort((A, B) => { return UnityEngine.Random.Range(-1, 2); });
+                for (int j = dc.Count - 1; j > 0; --j)
+                {
+                    int k = UnityEngine.Random.Range(0, j + 1);
+                    DataCell tmp = dc[j];
+                    dc[j] = dc[k];
+                    dc[k] = tmp;
+                }
                 for (int i = 0; i < (int)ResearchArtifactsTerrain.TerrainArtifacts.MAX; ++i)
                 {
                     ResearchArtifactsTerrain.TerrainArtifacts at = (ResearchArtifactsTerrain.TerrainArtifacts)i;
