@@ -653,6 +653,7 @@ namespace Thea2.Server.Save
        
             difficulty = NOGameDifficultySettings.current;
             minTaskID = GroupTask.minTaskID;
+            turnsTillNextEvent = GameInstance.Get().turnsTillNextEvent;
             gameData = GameInstance.Get().gameData;
             turn = ServerManager.GetTurnManager().tunrIndex;
             sharedAttributes = GameInstance.Get().sharedAttributes;
