@@ -240,7 +240,7 @@ namespace Thea2.Client
                             }
                         }
 
-                        if (loaded)
+                        if (loaded && SaveManager.Get().mode != SaveManager.Mode.None)
                         {
                             // The menu is locked only when a load actually began.
                             cGroup.interactable = false;

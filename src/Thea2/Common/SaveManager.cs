@@ -551,6 +551,13 @@ namespace Thea2.Common
             // The file name always comes from saveName, even when the folder was found by game id.
             SaveBlock save = LoadData<SaveBlock>(info.saveName + ".sav", path, false, out hash);
 
+            if (save == null)
+            {
+                Globals.RemoveDynamicData<SaveBlockMeta>("SaveBlockMeta");
+                mode = Mode.None;
+                yield break;
+            }
+
             if(save!=null)
                 Globals.SetDynamicData<SaveBlock>("SaveBlock", save);
 
@@ -562,8 +569,7 @@ namespace Thea2.Common
             else
                 PhotonManager.InitializeServer();
             
-            // save is used here even when LoadData returned null, so a missing or unreadable save
-            // throws at this line.
+            // A missing or unreadable save has already ended the load above, so save is set here.
             save.ApplyEarlySettings();
 
             while (mode != Mode.Loading_Connected)
