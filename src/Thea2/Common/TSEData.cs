@@ -29,19 +29,19 @@ namespace Thea2.Common
 
 		public override NetworkBase StripForDelta(NetworkBase previous)
 		{
-			if (previous == null || !(previous is TSEData))
+			if (previous == null || !(previous is TSEData) || (previous as TSEData).data == null)
 			{
 				return this;
 			}
             // The previous data is cloned because stripping and repair alter their arguments; a
-            // null previous data throws here.
+            // null previous data leaves the message whole.
             data = NetType.StripForDelta(data, (previous as TSEData).data.Clone());
             return this;
         }
 
 		public override void RepairFromDelta(NetworkBase previous)
 		{
-			if (previous == null || !(previous is TSEData))
+			if (previous == null || !(previous is TSEData) || (previous as TSEData).data == null)
 			{
 				return;
 			}
