@@ -90,20 +90,36 @@ namespace Thea2.Common
         //static
         public static void RegisterReciver(object reciver)
         {
-            Get().messagesDirectionMainT[reciver] = new List<TSEvent>();
-            Get().messagesDirectionSubT[reciver] = new List<TSEvent>();
+            Get().semaphore.WaitOne();
+            try
+            {
+                Get().messagesDirectionMainT[reciver] = new List<TSEvent>();
+                Get().messagesDirectionSubT[reciver] = new List<TSEvent>();
+            }
+            finally
+            {
+                Get().semaphore.Release();
+            }
         }
 
         //static
         public static void RemoveReciver(object reciver)
         {
-            if (!Get().messagesDirectionMainT.ContainsKey(reciver))
+            Get().semaphore.WaitOne();
+            try
             {
-                Debug.LogError("[ERROR]No reciver registered under " + reciver);
-                return;
+                if (!Get().messagesDirectionMainT.ContainsKey(reciver))
+                {
+                    Debug.LogError("[ERROR]No reciver registered under " + reciver);
+                    return;
+                }
+                Get().messagesDirectionMainT.Remove(reciver);
+                Get().messagesDirectionSubT.Remove(reciver);
             }
-            Get().messagesDirectionMainT.Remove(reciver);
-            Get().messagesDirectionSubT.Remove(reciver);
+            finally
+            {
+                Get().semaphore.Release();
+            }
         }        
     }
 }
