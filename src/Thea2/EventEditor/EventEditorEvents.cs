@@ -86,6 +86,7 @@ namespace Thea2.EventEditor
             {
                 case "ButtonSave":
                     var EEM = global::Thea2.Client.UIManager.GetScreenByClass<global::Thea2.EventEditor.EventEditorModules>();
+                    UpdateToggles();
                     MakeModuleDirty();
                     EEM.SaveNow();
                     break;
@@ -345,6 +346,7 @@ namespace Thea2.EventEditor
             enteredName = SanitizeName(enteredName, modifiedEvent);
 
             modifiedEvent.name = enteredName;
+            MakeModuleDirty(selectedModule);
 
             UpdateScreen();
 
