@@ -469,6 +469,7 @@ namespace Thea2.EventEditor
             RectTransform parentRectTransform = scrollingContent.transform as RectTransform;
             Vector3 scale = parentRectTransform.lossyScale;
             Vector3 pos = parentRectTransform.position;
+            if (selectedEvent.nodes == null) return false;
             foreach (AdvNode n in selectedEvent.nodes)
             {
                 // Nodes never measured have no size yet, so a 300 by 1000 box is assumed. For
