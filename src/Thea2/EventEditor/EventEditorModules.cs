@@ -697,6 +697,20 @@ namespace Thea2.EventEditor
             }
         }
 
+        private static int NonEmptyOutputIndex(AdvNode node, int n)
+        {
+            for (int j = 0; j < node.outputs.Count; j++)
+            {
+                if (string.IsNullOrEmpty(node.outputs[j].name) == false)
+                {
+                    if (n == 0)
+                        return j;
+                    n--;
+                }
+            }
+            return -1;
+        }
+
         private void ImportBlockOfModules(object obj)
         {
             // Bundle import reads BundleBlock.txt and BundleBlockRef.bin from the export folder.
@@ -931,7 +945,7 @@ namespace Thea2.EventEditor
                             }
                             ((currentNode as NodeAdventure)).story = idedDictionary[IDcode];
                         }
-                        else if (currentNode.outputs == null || currentOutputIndex >= currentNode.outputs.Count)
+                        else if (currentNode.outputs == null || NonEmptyOutputIndex(currentNode, currentOutputIndex) < 0)
                         {
                             Debug.LogError("[ERROR]localization for node in module :" + currentModule.name + " ,event id: " + currentEventUniqueID + " in node id: " + currentNodeUniqueID + " refers to output " + (currentOutputIndex + 1) + " but it does not have that many");
                             acceptableError = true;
@@ -939,7 +953,7 @@ namespace Thea2.EventEditor
                         }
                         else
                         {
-                            currentNode.outputs[currentOutputIndex].name = idedDictionary[IDcode];
+                            currentNode.outputs[NonEmptyOutputIndex(currentNode, currentOutputIndex)].name = idedDictionary[IDcode];
                         }
                     }
 
@@ -1215,7 +1229,10 @@ namespace Thea2.EventEditor
             {
                 moduleName = module.name;
 
-                StreamReader read = new StreamReader(overridingDirectory + "/" + module.name + ".txt");
+                string filePath = overridingDirectory + "/" + module.name + ".txt";
+                if (File.Exists(filePath) == false)
+                    errorCode = 1;
+                StreamReader read = errorCode == 0 ? new StreamReader(filePath) : new StreamReader(new MemoryStream());
                 for (int i = 0; errorCode == 0 && i < module.events.Length; i++)
                 {
                     AdvEvent advEvent = module.events[i];
