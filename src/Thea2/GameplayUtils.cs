@@ -653,7 +653,7 @@ namespace Thea2
 
 
 		public static int TimeToSeconds( DateTime dt) {
-			TimeSpan dif = System.DateTime.Now.Subtract (new DateTime (1984, 12, 12, 9, 12, 0, DateTimeKind.Utc));
+			TimeSpan dif = dt.Subtract (new DateTime (1984, 12, 12, 9, 12, 0, DateTimeKind.Utc));
 			return (int)dif.TotalSeconds;
 		}
 
