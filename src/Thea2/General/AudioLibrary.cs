@@ -207,7 +207,7 @@ public class AudioLibrary : MonoBehaviour{
 
 		// stop playing
 		if(musicAS != null){
-			if(musicASOwner != null){
+			if(musicASOwner != null && musicASOwner != pm){
 				// The track that is playing is pushed so it can be resumed once the new owner is
 				// cleared.
 				musicStack.Push(musicASOwner);
