@@ -124,7 +124,7 @@ namespace Thea2.General
             if (type == EMessageType.Ping)
             {
                 int newIndex = GetByteArrayIntTo(content);
-                instance.client.SetTemporalSendIndex(senderid, newIndex, true);
+                instance.client.SetTemporalSendIndex(GetPlayerFromNetworkID(senderid), newIndex, true);
             }
             else if(type == EMessageType.PlayerList)
             {
@@ -175,10 +175,11 @@ namespace Thea2.General
         {
             if(netowrkToPlayerID == null)
             {
-                freezeTime -= Time.realtimeSinceStartup;
+                freezeTime -= Time.unscaledDeltaTime;
                 if (freezeTime < 0)
                 {
                     pingTime++;
+                    freezeTime = pingDelay;
                     RequestPlayerList();
                 }
 
@@ -206,7 +207,7 @@ namespace Thea2.General
                             if (player != hostID)
                             {
                                 int curIndex = client.GetTemporalRecivedIndex(player);
-                                senderCallback(player, (byte)EMessageType.Ping, GetIntToByteArray(curIndex), false);
+                                senderCallback(GetNetworkFromPlayerID(player), (byte)EMessageType.Ping, GetIntToByteArray(curIndex), false);
                             }
                         }
                     }
@@ -214,7 +215,7 @@ namespace Thea2.General
                 else
                 {
                     int curIndex = client.GetTemporalRecivedIndex(hostID);
-                    senderCallback(hostID, (byte)EMessageType.Ping, GetIntToByteArray(curIndex), false);
+                    senderCallback(GetHostNetworkID(), (byte)EMessageType.Ping, GetIntToByteArray(curIndex), false);
                 }
             }
         }
@@ -292,7 +293,8 @@ namespace Thea2.General
                 }
 
                 NetworkBase dataClone = data.Clone();
-                ServerManager.Get().GetDeltaLibary()[clientTarget][data.keyID] = dataClone;
+                if (ServerManager.Get().GetDeltaLibary().ContainsKey(clientTarget))
+                    ServerManager.Get().GetDeltaLibary()[clientTarget][data.keyID] = dataClone;
 
                 if (delta != null)
                 {

@@ -139,6 +139,7 @@ namespace UnityEngine
                 if (dt > maximumDeltaTime) dt = maximumDeltaTime;
             }
             s_LastRealTime = now;
+            Time.unscaledDeltaTime = dt;
             Time.deltaTime = dt * Time.timeScale;
             Time.time += Time.deltaTime;
             Time.frameCount++;

@@ -21,6 +21,9 @@ namespace UnityEngine
         /// <summary>Seconds from the previous frame to this one, scaled by timeScale.</summary>
         public static float deltaTime { get; internal set; }
 
+        /// <summary>Seconds from the previous frame to this one, not scaled by timeScale.</summary>
+        public static float unscaledDeltaTime { get; internal set; }
+
         public static float timeScale
         {
             get { return s_TimeScale; }
