@@ -267,9 +267,10 @@ namespace Thea2.General
             FInt bestLevel = FInt.ZERO;
             if (targetAttributes.ContainsKey(GrayEssence())) bestLevel = targetAttributes[GrayEssence(), true];
             if (essenceScale != 1) bestLevel *= essenceScale;
-            // A skill with no base essence has cost zero here, so its level comes from dividing by
-            // zero.
-            bestLevel = bestLevel / GetCost(skill);
+            // A skill with no base essence has cost zero here, so its level falls back to zero
+            // before the bounds apply.
+            FInt cost = GetCost(skill);
+            bestLevel = cost > 0 ? bestLevel / cost : FInt.ZERO;
 
             if (min > 0 && min > bestLevel) bestLevel = min;
             if (max > 0 && max < bestLevel) bestLevel = max;
