@@ -324,7 +324,7 @@ namespace Thea2.Server
 
 			foreach (AICardPlannerNode node in speciallySeleceted)
 			{
-				node.doCastFor = 1;
+				node.doCastFor = 0;
 				// If the battlefield is on the requesting side's turn it is advanced twice to skip
 				// the opponent's turn; otherwise once.
 				if (((node.GetBFForNewPlan ().IsEnemyTurn () == enemyAsRequestingSide)
