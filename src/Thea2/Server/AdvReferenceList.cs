@@ -172,7 +172,7 @@ namespace Thea2.Server
                 int i = listOfIndexes.IndexOf(index);
                 if (i >= 0)
                 {
-                    tempRemove.Add(i);
+                    tempRemove.Add(index);
                 }
             }
             ar.indexEnumerator = false;
@@ -212,42 +212,52 @@ namespace Thea2.Server
         // Constructor
         public AdvReferenceListCore()
         {
+            Initialize();
         }
 
         // Destructor
         ~AdvReferenceListCore()
         {
-            // Hands the pooled lists back by clearing them and setting their owner to null.
-            cachedCoreLists[listOfReferences] = null;
-
-            listOfReferences.Clear();
-
-            foreach (var items in cachedLists)
+            lock (cachedLists)
             {
-                if (items.Value == this)
+                // Hands the pooled lists back by clearing them and setting their owner to null.
+                if (listOfReferences != null)
                 {
-                    items.Key.Clear();
-                    cachedLists[items.Key] = null;
+                    cachedCoreLists[listOfReferences] = null;
+
+                    listOfReferences.Clear();
+                }
+
+                foreach (var key in new List<List<int>>(cachedLists.Keys))
+                {
+                    if (cachedLists[key] == this)
+                    {
+                        key.Clear();
+                        cachedLists[key] = null;
+                    }
                 }
             }
         }
 
         private void Initialize()
         {
-            // Get cached list
-            foreach (var itemsCore in cachedCoreLists)
+            lock (cachedLists)
             {
-                if (itemsCore.Value == null)
+                // Get cached list
+                foreach (var itemsCore in cachedCoreLists)
                 {
-                    listOfReferences = itemsCore.Key;
-                    cachedCoreLists[itemsCore.Key] = this;
-                    return;
+                    if (itemsCore.Value == null)
+                    {
+                        listOfReferences = itemsCore.Key;
+                        cachedCoreLists[itemsCore.Key] = this;
+                        return;
+                    }
                 }
+                // Create new list if there are no cached list
+                List<EntityInstance> evReferences64 = new List<EntityInstance>(64);
+                listOfReferences = evReferences64;
+                cachedCoreLists[evReferences64] = this;
             }
-            // Create new list if there are no cached list
-            List<EntityInstance> evReferences64 = new List<EntityInstance>(64);
-            listOfReferences = evReferences64;
-            cachedCoreLists[evReferences64] = this;
         }
 
         /// <summary>
@@ -255,21 +265,24 @@ namespace Thea2.Server
         /// </summary>
         public List<int> GetListInt()
         {
-            foreach (var items in cachedLists)
+            lock (cachedLists)
             {
-                if (items.Value == null)
+                foreach (var items in cachedLists)
                 {
-                    // Returning right after claiming the list keeps the loop from going on over a
-                    // changed dictionary.
-                    cachedLists[items.Key] = this;
-                    return items.Key;
+                    if (items.Value == null)
+                    {
+                        // Returning right after claiming the list keeps the loop from going on over a
+                        // changed dictionary.
+                        cachedLists[items.Key] = this;
+                        return items.Key;
+                    }
                 }
-            }
 
-            // No free list is left, so a new one with capacity 64 is registered to this core.
-            List<int> evIndexes64 = new List<int>(64);
-            cachedLists[evIndexes64] = this;
-            return evIndexes64;
+                // No free list is left, so a new one with capacity 64 is registered to this core.
+                List<int> evIndexes64 = new List<int>(64);
+                cachedLists[evIndexes64] = this;
+                return evIndexes64;
+            }
         }
 
         // Adds an entity to requesting list and to the core
