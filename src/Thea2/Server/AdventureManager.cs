@@ -304,6 +304,14 @@ namespace Thea2.Server
                     NOCSAdventureAction action = Dequeue<NOCSAdventureAction>();
                     if (action != null && status.availableOptions.Contains(action.selectedOption))
                     {
+                        int lastNodeID = visitedNodes[visitedNodes.Count - 1];
+                        AdvNode fromNode = Array.Find(playedEvent.nodes, delegate (AdvNode o)
+                        {
+                            return o.ID == lastNodeID;
+                        });
+                        action.fromNode = lastNodeID;
+                        action.toNode = fromNode.outputs[action.selectedOption].targetID;
+
                         AdvNode curentNode = Array.Find(playedEvent.nodes, delegate (AdvNode o)
                         {
                             return o.ID == action.toNode;
