@@ -89,7 +89,7 @@ namespace Thea2.Server
                 if (nc.character != null)
                     ret.characterSources[nc.CardID] = nc.character;
             }
-            ret.InitializeSummons(ret.battlefield, vsConcept);
+            ret.InitializeSummons(ret.battlefield, vsConcept, superTag);
 
             if(manualResolve)
                 ret.stateMachine.OpenState(new TSSInitialization());
@@ -226,6 +226,7 @@ namespace Thea2.Server
             }
             catch (Exception ex)
             {
+                isRunning = false;
                 if (ex is ThreadAbortException)
                 {
                     Debug.Log("Card Game Instance stopped with exception: " + ex);
