@@ -297,7 +297,7 @@ namespace Thea2.Server
 
             // A null graphic here means the character is male or no female look was found, so a
             // male look is chosen. The name is also filled from male names if still empty.
-            if (graphic == null)
+            if (graphic == null || !female)
             {
                 if (newLook)
                 {
@@ -1019,8 +1019,8 @@ namespace Thea2.Server
             {
                 // The skill is linked to its item so UnEquip can find and remove it.
                 equipment.skill.skillItemSource = equipment;
+                LearnEquipmentSkill(equipment.skill);
             }
-            LearnEquipmentSkill(equipment.skill);
 
             UpdateOverEncumberedSkill();
             attributes.SetDirty();
@@ -1280,6 +1280,7 @@ namespace Thea2.Server
                         foreach (var instance in l)
                         {
                             bool legit = false;
+                            if (sr.NaturalSkills != null && SkillInstance.skillPacks.ContainsKey(sr.NaturalSkills))
                             foreach (var s in SkillInstance.skillPacks[sr.NaturalSkills])
                             {
                                 if (s == sk)
