@@ -114,7 +114,7 @@ namespace Thea2.Server
             Initialize();
             if (e.ID < 0)
             {
-                library[-e.ID] = e;
+                library[e.ID] = e;
             }
             else
             {
