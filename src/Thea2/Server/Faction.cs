@@ -222,6 +222,9 @@ namespace Thea2.Server
             }
 
             Group newGroup = Group.FactoryFromDBGroup(spawnSource, -1, parent.position, false, false, true);
+            if (newGroup == null) {
+                return false;
+            }
             newGroup.faction = !neutralFaction;
             if (neutralFaction) {
                 newGroup.groupName = Thea2.General.Localization.Get("DES_ENEMY_GROUP");
