@@ -144,9 +144,11 @@ namespace Thea2.Server
             if (eb.group != null && eb.group.Get() != this)
             {
                 var entityGroup = eb.group.Get().TakeItem(eb, count);
-                if (entityGroup.count != count)
+                if (entityGroup == null || entityGroup.count != count)
                 {
                     Debug.LogError("[ERROR]Moving between groups more items than exists! ");
+                    if (entityGroup == null)
+                        return null;
                 }
                 eb = entityGroup.item.Get();
             }
@@ -307,7 +309,7 @@ namespace Thea2.Server
                 }
 
                 if (target != this)
-                    target.TakeCharacter(eb, true);
+                    TakeCharacter(eb, true);
             }
             else
             {
@@ -1041,7 +1043,7 @@ namespace Thea2.Server
 
         public static void AddEventFromCollection(Group g, DBDef.EventCollection ec)
         {
-            if (ec.events == null || ec.events.Length < 0)
+            if (ec.events == null || ec.events.Length < 1)
             {
                 Debug.LogError("[ERROR]Group created is missing list of events ");
                 return;
@@ -1052,7 +1054,7 @@ namespace Thea2.Server
                 List<DBDef.EventReference> finalItemsList = new List<DBDef.EventReference>();
                 foreach (var item in ec.events)
                 {
-                    var m = System.Array.Find(Common.AdventureLibrary.modules, o => { return o.name == g.eventModuleName; });
+                    var m = System.Array.Find(Common.AdventureLibrary.modules, o => { return o.name == item.moduleName; });
 
                     if (m == null)
                         continue;
