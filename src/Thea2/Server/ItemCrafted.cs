@@ -761,6 +761,7 @@ namespace Thea2.Server
                                     {
                                         continue;
                                     }
+                                    added.Add(new Multitype<Resource, int, int>(resBChild, resA.resourceCount, resB.resourceCount));
                                     ItemResource newItemResource = new ItemResource();
                                     newItemResource.resource = cookedRes;
                                     newItemResource.recipeSource = itItemRecipe;
