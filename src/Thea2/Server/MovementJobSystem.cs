@@ -93,7 +93,7 @@ namespace Thea2.Server
             if (jobSemaphore.WaitOne(timeout))
             {
                 jobs.Enqueue(job);
-                inProcess++;
+                Interlocked.Increment(ref inProcess);
                 jobSemaphore.Release();
             }
             else
@@ -112,7 +112,7 @@ namespace Thea2.Server
                     }
                     // Counts the whole batch under one lock so IsWorking cannot report idle
                     // partway through.
-                    inProcess += jobsSource.Count;
+                    Interlocked.Add(ref inProcess, jobsSource.Count);
                     jobSemaphore.Release();
                 }
                 else
@@ -196,7 +196,7 @@ namespace Thea2.Server
                     // missing buffer.
                     if (retSemaphore.WaitOne(timeout))
                     {
-                        inProcess--;
+                        Interlocked.Decrement(ref inProcess);
                         returns.Add(job);
                         retSemaphore.Release();
                     }
