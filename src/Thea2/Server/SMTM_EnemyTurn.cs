@@ -548,7 +548,7 @@ namespace Thea2.Server
                     continue;
                 }
 
-                if (cell.biome.source.factionsRogue == null || cell.biome.source.factionsRogue.Length < 1)
+                if (cell.biome.source.factionsRogue == null || cell.biome.source.factionsRogue.Length < 1 || cell.biome.factions == null)
                 {
                     continue;
                 }
