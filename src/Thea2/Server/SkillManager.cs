@@ -249,7 +249,7 @@ namespace Thea2.Server
                     SkillInstance skill = ceb.GetItem().skill;
                     foreach(Subskill s in ceb.GetItem().skill.source.Get().skillSubskills)
                     {
-                        if (s.trigger.triggerGroup != eventType)
+                        if (s.trigger == null || s.trigger.triggerGroup != eventType)
                             continue;
 
                         // Nearby camps are searched at most once per group, and only when some
