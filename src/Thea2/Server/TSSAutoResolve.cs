@@ -299,6 +299,8 @@ namespace Thea2.Server
                                 for (int i = curentPlan.Count - 1; i >= 0; i--)
                                 {
                                     p = curentPlan[i];
+                                    if (p.action == null)
+                                        continue;
                                     c = GetBattlefield().GetCardByID(p.action.CardID);
                                     s.AppendLine("- play " + c.ToString() + " to " + p.action.CastingPosition + " for " + c.GetCastingCost() + " [" + GetBattlefield().CurentTurn + "]");
                                 }

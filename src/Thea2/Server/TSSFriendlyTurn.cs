@@ -115,6 +115,8 @@ namespace Thea2.Server {
 										Debug.Log ("- play " + playedCard.ToString () + " to " + step.action.CastingPosition + " for " + playedCard.GetCastingCost ());
 										for (int i = actionList.Count - 1; i >= 0; i--) {
 											step = actionList [i];
+											if (step.action == null)
+												continue;
 											playedCard = GetBattlefield ().GetCardByID (step.action.CardID);
 											Debug.Log ("- play " + playedCard.ToString () + " to " + step.action.CastingPosition + " for " + playedCard.GetCastingCost ());
 										}
