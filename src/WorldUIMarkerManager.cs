@@ -587,11 +587,11 @@ public class WorldUIMarkerManager : MonoBehaviour
         }
         if (cgs.Count == 1)
         {
-            if (markers.ContainsKey(cgs[0]))
+            if (markers.ContainsKey(cgs[0].Get()))
             {
-                if (markers[cgs[0]].displayObject != null)
+                if (markers[cgs[0].Get()].displayObject != null)
                 {
-                    MarkerData md = markers[cgs[0]];
+                    MarkerData md = markers[cgs[0].Get()];
                     GameObject root = GameObjectUtils.FindByName(md.displayObject, "GroupCountBg", false);
                     root.SetActive(false);
                 }
@@ -646,11 +646,11 @@ public class WorldUIMarkerManager : MonoBehaviour
                 // Only the topmost marker shows the counter and the paging buttons. The others
                 // hide theirs so that only one counter appears on a shared tile.
                 bool bottom = i + 1 == cgsOrder.Count;
-                if (markers.ContainsKey(o))
+                if (markers.ContainsKey(o.Get()))
                 {
-                    if (markers[o].displayObject != null)
+                    if (markers[o.Get()].displayObject != null)
                     {
-                        MarkerData md = markers[o];
+                        MarkerData md = markers[o.Get()];
                         GameObject root = GameObjectUtils.FindByName(md.displayObject, "GroupCountBg", false);
                         md.displayObject.transform.SetAsLastSibling();
                         root.SetActive(bottom);
