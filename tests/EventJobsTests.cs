@@ -368,6 +368,32 @@ public class EventJobsTests : IClassFixture<EventGame>
         }
     }
 
+    // An event's filter lists the group's goods again after a stack grew (as the peddler's trade
+    // or an item cargo grows it): the stack keeps to its own indexes, each listed once.
+    [Fact]
+    public void AGrownStackListedAgainKeepsToItsOwnIndexes()
+    {
+        Group group = game.MainGroup;
+        ItemBase.InstantaiteFrom(Globals.GetInstanceFromDB<ItemCargo>("ITEM_CARGO-BASIC_FEW_RANDOM_ITEMS"), group);
+        List<CountEntityBase> goods = new List<CountEntityBase>(group.items);
+        AdvListManager lists = new AdvListManager();
+        lists.CreateNewList("Goods", goods);
+        CountEntityBase grown = goods.First();
+        grown.count += 2;
+        try
+        {
+            AdvList again = lists.CreateNewList("Goods", goods);
+            Assert.Equal(again.itemIndexes.Distinct().Count(), again.itemIndexes.Count);
+            Assert.All(again.itemIndexes, i => Assert.NotNull(lists.GetItem(i)));
+            Assert.All(goods, g => Assert.Equal(g == grown ? g.count - 2 : g.count,
+                again.itemIndexes.Count(i => lists.GetItem(i).item == g.GetItem())));
+        }
+        finally
+        {
+            grown.count -= 2;
+        }
+    }
+
     // ---------------------------------------------------------------------------------------
 
     /// <summary>
