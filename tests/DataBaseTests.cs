@@ -37,7 +37,8 @@ public class DataBaseTests
             Assert.True(absent == null);
             Assert.False(dwarf == null);
 
-            // a name missing from the generated enum is still loaded, by name only
+            // a name missing from the generated enum is still loaded, by name only; one without a
+            // TYPE- prefix is passed over
             Assert.NotNull(Globals.GetInstanceFromDB<Group>("GROUP-NOT_IN_ENUM"));
             Assert.Equal(2, Globals.GetTypeFromDB<Group>().Count);
 
@@ -88,6 +89,7 @@ internal static class TestDataBase
         "    </Member>\n" +
         "  </GROUP-TUT_DWARF>\n" +
         "  <GROUP-NOT_IN_ENUM />\n" +
+        "  <UNNAMED />\n" +
         "</GROUPS>\n";
 
     /// <summary>One biome theme "Test" and the terrains WorldTests' theme links to.</summary>
