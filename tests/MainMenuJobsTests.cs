@@ -250,6 +250,21 @@ public class MainMenuJobsTests
         }
     }
 
+    // A DataHistory folder without info.data (a backup cut short) is passed over: the main menu's
+    // backup is still made and listed.
+    [Fact]
+    public void AHistoryFolderWithoutInfoDataIsPassedOver()
+    {
+        using (GameData data = GameData.Load())
+        {
+            DBVersionControl.instance = null; // a new start scans DataHistory again
+            Directory.CreateDirectory(Path.Combine(GameData.StreamingAssets, "DataHistory", "12345"));
+            DBVersionControl.EnsureBackup();
+            string version = DBVersionControl.GetDBVersion();
+            Assert.Equal(version, DBVersionControl.GetAvaliableVersions().Single().dbHash.storage.ToString());
+        }
+    }
+
     // ---------------------------------------------------------------------------------------
     // Mods
 
