@@ -271,6 +271,35 @@ public class EventJobsTests : IClassFixture<EventGame>
         NoProblems();
     }
 
+    // The difficulty's auto-resolve proficiency lowers the damage the player's side takes: the
+    // same auto-fight on the same seed costs the warrior less health on High than on Low.
+    [Fact]
+    public void AutoresolveProficiencyLowersTheDamageTaken()
+    {
+        Character hero = Heal(game.MainGroup);
+        Group wolves = Group.FactoryFromDBGroup("GROUP-STRAY_WOLF", -1, game.MainGroup.position, false, false);
+        DBDef.Difficulty difficulty = Globals.GetInstanceFromDB<DBDef.Difficulty>("DIFFICULTY-BASE");
+        int setting = NOGameDifficultySettings.current.settings[Array.FindIndex(difficulty.options, o => o.title == "UI_AUTORESOLVE_PROFICIENCY")];
+        try
+        {
+            var info = new NOPreFightGroupsInfo { cType = EChallengeType.TypePhysical, mainPlayer = game.Player.ID, seed = 7 };
+            info.PopulateGroups(new[] { hero }, wolves.GetCharactersAsList());
+            List<Multitype<int, int>> changes;
+            NOGameDifficultySettings.SetValue("UI_AUTORESOLVE_PROFICIENCY", 0); // High, 20
+            info.CalculateAutoFight(out changes);
+            int lossHigh = -changes.Single(c => c.t0 == hero.ID).t1;
+            NOGameDifficultySettings.SetValue("UI_AUTORESOLVE_PROFICIENCY", 2); // Low, 0
+            info.CalculateAutoFight(out changes);
+            int lossLow = -changes.Single(c => c.t0 == hero.ID).t1;
+            Assert.True(lossHigh < lossLow, "health lost on High " + lossHigh + ", on Low " + lossLow);
+        }
+        finally
+        {
+            NOGameDifficultySettings.SetValue("UI_AUTORESOLVE_PROFICIENCY", setting);
+            wolves.Destroy();
+        }
+    }
+
     // A village patrol's encounter is the peddler. Its trade node lists the group's goods (the
     // node's filter) and the trader's, made for the trade from the trader profile. The player's
     // offers go by the ids of those lists (anything else is ignored); confirming moves the
