@@ -423,6 +423,37 @@ public class EventJobsTests : IClassFixture<EventGame>
         }
     }
 
+    // A group made for the map (a faction's or a nest's) draws its encounter from a collection of
+    // several events among those fitting its place's difficulty: at the first turns (difficulty
+    // below 2) never the ambush (difficulty 2), whatever the group held before.
+    [Fact]
+    public void AFreshGroupDrawsItsEncounterAmongTheEventsFittingItsPlace()
+    {
+        SMTM turns = ServerManager.GetTurnManager();
+        int turn = turns.tunrIndex;
+        Group wolves = MapGroup("GROUP-WOLF_PACK", game.MainGroup.position);
+        try
+        {
+            turns.tunrIndex = 1;
+            Assert.True(World.GetDifficulty(wolves.position) < 2);
+            EventCollection ec = new EventCollection();
+            ec.events = new[] { new EventReference { moduleName = "mRoadside", eventID = 3 }, new EventReference { moduleName = "mRoadside", eventID = 1 } };
+            for (int i = 0; i < 16; i++)
+            {
+                wolves.eventModuleName = null;
+                wolves.eventID = 0;
+                Group.AddEventFromCollection(wolves, ec);
+                Assert.Equal("mRoadside:1", wolves.eventModuleName + ":" + wolves.eventID);
+            }
+            NoProblems();
+        }
+        finally
+        {
+            turns.tunrIndex = turn;
+            wolves.Destroy();
+        }
+    }
+
     // ---------------------------------------------------------------------------------------
 
     /// <summary>
