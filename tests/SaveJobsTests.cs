@@ -49,7 +49,7 @@ public class SaveJobsTests
                 new object[] { meta.turn, meta.seed, meta.gameID, meta.databaseHash });
             MHHash hash;
             SaveBlock block = SaveManager.LoadData<SaveBlock>("Turn 3.sav", folder, false, out hash);
-            Assert.Equal(new object[] { 3, "Tester" }, new object[] { block.turn, block.players.Single().Name });
+            Assert.Equal(new object[] { 3, "Tester", GameInstance.Get().turnsTillNextEvent }, new object[] { block.turn, block.players.Single().Name, block.turnsTillNextEvent });
             // newest first
             Assert.Equal(new[] { "Turn 3", "Autosave" }, SaveManager.GetSaveDatas(true).Select(m => m.t1.saveName));
             game.AssertNoProblems();
