@@ -168,6 +168,10 @@ public class SaveJobsTests
             Assert.Equal(Localization.Get("UI_LOAD_ANYWAY", true), popup.gameObject.FindByName("Button3").FindByNameGetComponent<TMPro.TextMeshProUGUI>("Label").text);
             game.Click(popup, "Button1"); // cancel
             Assert.Equal(SaveManager.Mode.None, SaveManager.Get().mode);
+            // loaded anyway, the listing has no game file: the load ends and the menu stays
+            game.Click(load, "btLoad");
+            game.Click(game.Popups().Single(), "Button3");
+            Assert.True(GameData.RunUntil(() => SaveManager.Get().mode == SaveManager.Mode.None, 5), game.Data.Tail());
 
             game.Click(load, "btCancel");
             Assert.True(GameData.RunUntil(() => game.Fsm.ActiveStateName == "MainMenu", 5));
