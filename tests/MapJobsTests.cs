@@ -703,6 +703,21 @@ public class MapJobsTests : IClassFixture<MapGame>
         Assert.Empty(game.ServerProblems());
     }
 
+    // The HUD's next and previous group buttons with no group selected (the selected one went
+    // out of sight or was removed) select one of the player's groups.
+    [Fact]
+    public void TheGroupButtonsSelectAGroupWhenNoneIsSelected()
+    {
+        game.FreshMainGroup();
+        GroupSelectionManager.Get().Unselect();
+        MapGame.Click(HUD.Get().btNextGroup.gameObject);
+        Assert.Equal(game.Player.ID, GroupSelectionManager.Get().GetSelectedGroup()?.GetOwnerID());
+
+        GroupSelectionManager.Get().Unselect();
+        MapGame.Click(HUD.Get().btPrevGroup.gameObject);
+        Assert.Equal(game.Player.ID, GroupSelectionManager.Get().GetSelectedGroup()?.GetOwnerID());
+    }
+
     // The HUD's end-turn toggle (NOCSClientMessage EndTurnOn): the client turn FSM goes through
     // EndTurnPressed and EnemyTurn, the server runs the enemy turn (SMTM_EnemyTurn) and starts the
     // next player turn (SMTM_PlayerTurn): the group eats, its points are back, the turn counter
