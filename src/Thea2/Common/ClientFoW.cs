@@ -57,15 +57,15 @@ namespace Thea2.Common
             this.worldDataY = World.GetInstance().playableArea.max.y - World.GetInstance().playableArea.min.y;
             this.flipX = World.GetInstance().playableArea.max.x;
             this.flipY = World.GetInstance().playableArea.max.y;
-            int num = this.worldDataX % 8;
-            if (num > 0)
+            int restX = this.worldDataX % 8;
+            if (restX > 0)
             {
-                this.worldDataX += 8 - num;
+                this.worldDataX += 8 - restX;
             }
-            int num2 = this.worldDataY % 4;
-            if (num2 > 0)
+            int restY = this.worldDataY % 4;
+            if (restY > 0)
             {
-                this.worldDataY += 4 - num2;
+                this.worldDataY += 4 - restY;
             }
             this.data = new byte[this.GetCompressedWidth() * this.GetCompressedHeight()];
             this.dirty = true;
@@ -73,12 +73,12 @@ namespace Thea2.Common
 
         public bool MarkPositionsAsDiscovered(IEnumerable<Vector3i> pos)
         {
-            bool flag = false;
-            foreach (Vector3i ni2 in pos)
+            bool newlyDiscovered = false;
+            foreach (Vector3i position in pos)
             {
-                flag = this.MarkPositionsAsDiscovered(ni2) || flag;
+                newlyDiscovered = this.MarkPositionsAsDiscovered(position) || newlyDiscovered;
             }
-            return flag;
+            return newlyDiscovered;
         }
 
         public bool MarkPositionsAsDiscovered(Vector3i pos)
@@ -108,28 +108,28 @@ namespace Thea2.Common
 
         public bool MarkValueAt(int x, int y)
         {
-            int num = x / 8;
-            int num2 = x % 8;
+            int byteColumn = x / 8;
+            int bit = x % 8;
             // Example: x 19, y 2 at width 13 reads byte 2 + 26 = 28, bit 3.
-            int num3 = num + (y * this.GetCompressedWidth());
-            bool flag = ((this.data[num3] >> num2) & 1) == 1;
-            if (flag)
+            int byteIndex = byteColumn + (y * this.GetCompressedWidth());
+            bool discovered = ((this.data[byteIndex] >> bit) & 1) == 1;
+            if (discovered)
             {
                 // Returns false when already discovered so callers only react to newly revealed
                 // tiles.
                 return false;
             }
-            this.data[num3] = (byte) (this.data[num3] | (1 << num2));
+            this.data[byteIndex] = (byte) (this.data[byteIndex] | (1 << bit));
             this.dirty = true;
             return true;
         }
 
         public bool GetValueAt(int x, int y)
         {
-            int num = x / 8;
-            int num2 = x % 8;
-            int num3 = num + (y * this.GetCompressedWidth());
-            return (((this.data[num3] >> num2) & 1) == 1);
+            int byteColumn = x / 8;
+            int bit = x % 8;
+            int byteIndex = byteColumn + (y * this.GetCompressedWidth());
+            return (((this.data[byteIndex] >> bit) & 1) == 1);
         }
 
         public bool GetValueAt(Vector3i pos)
@@ -172,7 +172,7 @@ namespace Thea2.Common
             }
             // The delta is abandoned for a full Replace once changed bytes exceed one 32nd of the
             // array.
-            int num = this.data.Length >> 5;
+            int maxChanges = this.data.Length >> 5;
             List<int> list = new List<int>();
             for (int i = 0; i < this.data.Length; i++)
             {
@@ -180,12 +180,12 @@ namespace Thea2.Common
                 {
                     list.Add(this.SetChangeData(i, this.data[i]));
                 }
-                if (list.Count > num)
+                if (list.Count > maxChanges)
                 {
                     break;
                 }
             }
-            if (list.Count > num)
+            if (list.Count > maxChanges)
             {
                 base.Mode = NetType.Change.Replace;
                 return (this as T);
@@ -213,10 +213,10 @@ namespace Thea2.Common
                     Array.Copy(fow.data, this.data, fow.data.Length);
                     // Each entry overwrites a whole byte, so all eight tiles in it take the sent
                     // value.
-                    foreach (int num in this.changeData)
+                    foreach (int change in this.changeData)
                     {
-                        int changeDataIndex = this.GetChangeDataIndex(num);
-                        byte changeDataValue = this.GetChangeDataValue(num);
+                        int changeDataIndex = this.GetChangeDataIndex(change);
+                        byte changeDataValue = this.GetChangeDataValue(change);
                         this.data[changeDataIndex] = changeDataValue;
                     }
                 }
