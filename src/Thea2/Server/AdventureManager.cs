@@ -1714,8 +1714,8 @@ namespace Thea2.Server
                 }
             }
 
-            Dictionary<string, AdvList> dictionary = new Dictionary<string, AdvList>();
-            d.temporalNodeLists[node] = dictionary;
+            Dictionary<string, AdvList> nodeLists = new Dictionary<string, AdvList>();
+            d.temporalNodeLists[node] = nodeLists;
             if (node.logic.filterBlock.filters != null)
             {
                 foreach (LogicFilter logicFilter in node.logic.filterBlock.filters)
@@ -1732,12 +1732,12 @@ namespace Thea2.Server
                             continue;
                         }
 
-                        if (dictionary.ContainsKey(advList.name))
+                        if (nodeLists.ContainsKey(advList.name))
                         {
                             UnityEngine.Debug.LogError("[ERROR]Event " + e.name + " overrides list");
                         }
                         advList.globalList = logicFilter.makePublic;
-                        dictionary[advList.name] = advList;
+                        nodeLists[advList.name] = advList;
                     }
                 }
             }
@@ -1752,26 +1752,26 @@ namespace Thea2.Server
                     }
                     else
                     {
-                        AdvList advList2 = Globals.CallFunction(logicProcessing.scriptCallWithTag.scriptName, d, logicProcessing, node) as AdvList;
-                        if (advList2 == null)
+                        AdvList processedList = Globals.CallFunction(logicProcessing.scriptCallWithTag.scriptName, d, logicProcessing, node) as AdvList;
+                        if (processedList == null)
                         {
                             UnityEngine.Debug.LogError("[ERROR]Event: " + e.name + "(" + e.uniqueID + ") refers to the list which does not exist. Node: " + node.ID + " Script:  " + logicProcessing.scriptCallWithTag.scriptName);
                             continue;
                         }
 
-                        if (dictionary.ContainsKey(advList2.name))
+                        if (nodeLists.ContainsKey(processedList.name))
                         {
                             UnityEngine.Debug.LogError("[ERROR]Event " + e.name + "(" + e.uniqueID + ")  overrides list. Node: " + node.ID + " Script:  " + logicProcessing.scriptCallWithTag.scriptName);
                         }
-                        advList2.globalList = logicProcessing.makePublic;
-                        dictionary[advList2.name] = advList2;
+                        processedList.globalList = logicProcessing.makePublic;
+                        nodeLists[processedList.name] = processedList;
                     }
                 }
             }
 
             if (node.logic.filterBlock.resultAction != null)
             {
-                Dictionary<LogicResultAction.LogicGroupHint, bool> dictionary2 = new Dictionary<LogicResultAction.LogicGroupHint, bool>();
+                Dictionary<LogicResultAction.LogicGroupHint, bool> groupResults = new Dictionary<LogicResultAction.LogicGroupHint, bool>();
                 foreach (LogicResultAction logicResultAction in node.logic.filterBlock.resultAction)
                 {
                     if (logicResultAction == null)
@@ -1780,48 +1780,48 @@ namespace Thea2.Server
                     }
                     else
                     {
-                        if (logicResultAction.resultGroup != 0 && dictionary2.ContainsKey(logicResultAction.resultGroup) && dictionary2[logicResultAction.resultGroup])
+                        if (logicResultAction.resultGroup != 0 && groupResults.ContainsKey(logicResultAction.resultGroup) && groupResults[logicResultAction.resultGroup])
                         {
                             continue;
                         }
-                        bool flag2;
+                        bool passed;
                         if (logicResultAction.scriptCallWithTag != null && logicResultAction.resultGroup == 0 && logicResultAction.scriptCallWithTag.scriptName == "FRA_Chance")
                         {
-                            flag2 = true;
+                            passed = true;
                         }
                         else
                         {
-                            flag2 = (bool)Globals.CallFunction(logicResultAction.scriptCallWithTag.scriptName, d, logicResultAction, node);
+                            passed = (bool)Globals.CallFunction(logicResultAction.scriptCallWithTag.scriptName, d, logicResultAction, node);
                         }
 
                         
                         if (logicResultAction.resultGroup == LogicResultAction.LogicGroupHint.None)
                         {
-                            if (dictionary2.ContainsKey(logicResultAction.resultGroup))
+                            if (groupResults.ContainsKey(logicResultAction.resultGroup))
                             {
-                                dictionary2[logicResultAction.resultGroup] = dictionary2[logicResultAction.resultGroup] && flag2;
+                                groupResults[logicResultAction.resultGroup] = groupResults[logicResultAction.resultGroup] && passed;
                             }
                             else
                             {
-                                dictionary2[logicResultAction.resultGroup] = flag2;
+                                groupResults[logicResultAction.resultGroup] = passed;
                             }
-                            if (!flag2)
+                            if (!passed)
                             {
                                 break;
                             }
                         }
-                        else if (dictionary2.ContainsKey(logicResultAction.resultGroup))
+                        else if (groupResults.ContainsKey(logicResultAction.resultGroup))
                         {
-                            dictionary2[logicResultAction.resultGroup] = (dictionary2[logicResultAction.resultGroup] || flag2);
+                            groupResults[logicResultAction.resultGroup] = (groupResults[logicResultAction.resultGroup] || passed);
                         }
                         else
                         {
-                            dictionary2[logicResultAction.resultGroup] = flag2;
+                            groupResults[logicResultAction.resultGroup] = passed;
                         }
                     }
                 }
 
-                foreach (KeyValuePair<LogicResultAction.LogicGroupHint, bool> keyValuePair in dictionary2)
+                foreach (KeyValuePair<LogicResultAction.LogicGroupHint, bool> keyValuePair in groupResults)
                 {
                     if (!keyValuePair.Value)
                     {
