@@ -401,8 +401,8 @@ namespace Thea2.Common
             if (si != null)
             {
                 float power = si.GetPower();
-                float num = 1f + (Mathf.Sqrt(power) * 0.1f);
-                base.Value = (int) (base.Value * Mathf.Max(num, 1f));
+                float factor = 1f + (Mathf.Sqrt(power) * 0.1f);
+                base.Value = (int) (base.Value * Mathf.Max(factor, 1f));
             }
         }
 
@@ -413,13 +413,13 @@ namespace Thea2.Common
         /// </summary>
         private void CalculateValue()
         {
-            int num = 0;
+            int value = 0;
             if (this.Material1DescriptionInfoID < 0L)
             {
-                List<DBDef.Resource> typeFromDB = Globals.GetTypeFromDB<DBDef.Resource>();
+                List<DBDef.Resource> resources = Globals.GetTypeFromDB<DBDef.Resource>();
                 DBDef.DescriptionInfo di = DBDef.DescriptionInfoUtils.GetDescriptionInfo(base.DescriptionInfoID, true);
-                DBDef.Resource resource2 = typeFromDB.Find(o => o.descriptionInfo == di);
-                if (resource2 == null)
+                DBDef.Resource resource = resources.Find(o => o.descriptionInfo == di);
+                if (resource == null)
                 {
                     if (!NetType.IsNullOrEmpty(this.RecipeDBID))
                     {
@@ -429,40 +429,40 @@ namespace Thea2.Common
                             DBDef.Tag cf = (DBDef.Tag)DBDef.TAG.COOKED_FOOD;
                             if (Array.Find(recipe.recipeBase.tags, o => o.tag == cf) != null)
                             {
-                                resource2 = Globals.GetInstanceFromDB<DBDef.Resource>(DBDef.RES.COOKED_FOOD);
+                                resource = Globals.GetInstanceFromDB<DBDef.Resource>(DBDef.RES.COOKED_FOOD);
                             }
                         }
                     }
-                    if (resource2 == null)
+                    if (resource == null)
                     {
                         // Leaves Value unchanged when no resource can be matched.
                         Debug.LogError("[ERROR]No resrource found!");
                         return;
                     }
                 }
-                num = resource2.worth;
+                value = resource.worth;
             }
             else
             {
-                DBDef.DescriptionInfo info3 = DBDef.DescriptionInfoUtils.GetDescriptionInfo(this.Material1DescriptionInfoID, false);
-                DBDef.DescriptionInfo info4 = DBDef.DescriptionInfoUtils.GetDescriptionInfo(this.Material2DescriptionInfoID, false);
-                if (info3 != null)
+                DBDef.DescriptionInfo material1Info = DBDef.DescriptionInfoUtils.GetDescriptionInfo(this.Material1DescriptionInfoID, false);
+                DBDef.DescriptionInfo material2Info = DBDef.DescriptionInfoUtils.GetDescriptionInfo(this.Material2DescriptionInfoID, false);
+                if (material1Info != null)
                 {
-                    List<DBDef.Resource> list2 = Globals.GetTypeFromDB<DBDef.Resource>();
-                    DBDef.Resource resource3 = list2.Find(o => o.descriptionInfo == info3);
-                    int worth = resource3.worth;
+                    List<DBDef.Resource> resources = Globals.GetTypeFromDB<DBDef.Resource>();
+                    DBDef.Resource material1 = resources.Find(o => o.descriptionInfo == material1Info);
+                    int worth = material1.worth;
                     // Example: 3 units of worth 10 plus 2 units of worth 5 gives 40.
-                    num = this.Material1Count * worth;
+                    value = this.Material1Count * worth;
                 }
-                if (info4 != null)
+                if (material2Info != null)
                 {
-                    List<DBDef.Resource> list3 = Globals.GetTypeFromDB<DBDef.Resource>();
-                    DBDef.Resource resource4 = list3.Find(o => o.descriptionInfo == info4);
-                    int num3 = resource4.worth;
-                    num += this.Material2Count * num3;
+                    List<DBDef.Resource> resources = Globals.GetTypeFromDB<DBDef.Resource>();
+                    DBDef.Resource material2 = resources.Find(o => o.descriptionInfo == material2Info);
+                    int worth = material2.worth;
+                    value += this.Material2Count * worth;
                 }
             }
-            base.Value = num;
+            base.Value = value;
             // Trash quality halves the value (41 becomes 20 with integer division); masterpiece
             // multiplies it by 1.5, and trash wins if both are set.
             if (base.GetAttribute(DBDef.TAG.TRASH_QUALITY) > 0)

@@ -897,13 +897,13 @@ namespace Thea2.Server
 			for (int i = minRadius; i <= maxRadius; i++)
 			{
 				List<Vector3i> range = HexNeighbors.GetRange(pos, i, i);
-				int num = UnityEngine.Random.Range(0, range.Count);
+				int start = UnityEngine.Random.Range(0, range.Count);
 				for (int j = 0; j < range.Count; j++)
 				{
-					int num2 = (j + num) % range.Count;
-					if (GameInstance.ValidForSettlement(range[num2], owner))
+					int index = (j + start) % range.Count;
+					if (GameInstance.ValidForSettlement(range[index], owner))
 					{
-						return range[num2];
+						return range[index];
 					}
 				}
 			}
