@@ -39,25 +39,25 @@ public class SteamManager : MonoBehaviour
 
 	private void Start()
 	{
-		bool flag = false;
+		bool connectToSteam = false;
 		string[] commandLineArgs = Environment.GetCommandLineArgs();
-		string text = string.Empty;
+		string argsText = string.Empty;
 		for (int i = 0; i < commandLineArgs.Length; i++)
 		{
-			text = string.Concat(new object[]
+			argsText = string.Concat(new object[]
 			{
-				text,
+				argsText,
 				i,
 				": ",
 				commandLineArgs[i]
 			});
 			if (commandLineArgs[i] == "-ConnectToSteam")
 			{
-				flag = true;
+				connectToSteam = true;
 			}
 		}
-		Debug.Log("ARGS: " + text);
-		if (!flag)
+		Debug.Log("ARGS: " + argsText);
+		if (!connectToSteam)
 		{
 			Debug.Log("Steam IS NOT Running, lack or parameter: -ConnectToSteam");
 			return;
@@ -93,14 +93,14 @@ public class SteamManager : MonoBehaviour
 		string profilePath = SaveManager.GetProfilePath(true);
 		long fileTimeUtc = DateTime.Now.ToFileTimeUtc();
 		byte[] bytes = BitConverter.GetBytes(fileTimeUtc);
-		string text = Path.Combine(profilePath, "cloud.hsh");
+		string hashPath = Path.Combine(profilePath, "cloud.hsh");
 		try
 		{
-			File.WriteAllBytes(text, bytes);
+			File.WriteAllBytes(hashPath, bytes);
 		}
 		catch (Exception)
 		{
-			Debug.Log("Saving " + text + " to drive failed");
+			Debug.Log("Saving " + hashPath + " to drive failed");
 		}
 	}
 
@@ -117,53 +117,51 @@ public class SteamManager : MonoBehaviour
 	private void CloudSaveProfiles(string profile)
 	{
 		int fileCount = SteamRemoteStorage.GetFileCount();
-		HashSet<string> hashSet = new HashSet<string>();
+		HashSet<string> localFileNames = new HashSet<string>();
 		Debug.Log("Files in cloud count:" + fileCount);
 		if (this.GetCloudFileNames() == null)
 		{
 			this.cloudFileNames = new HashSet<string>();
 			if (fileCount > 0)
 			{
-				int num = 0;
-				int num2 = fileCount - 1;
-				for (int i = num; i <= num2; i++)
+				for (int i = 0; i < fileCount; i++)
 				{
-					int num3 = 0;
-					string text = SteamRemoteStorage.GetFileNameAndSize(i, out num3).ToLower();
-					if (text != "cloud.hsh")
+					int fileSize = 0;
+					string cloudFileName = SteamRemoteStorage.GetFileNameAndSize(i, out fileSize).ToLower();
+					if (cloudFileName != "cloud.hsh")
 					{
-						this.cloudFileNames.Add(text);
+						this.cloudFileNames.Add(cloudFileName);
 					}
 				}
 			}
 		}
 		string profilePath = SaveManager.GetProfilePath(true);
-		string path = Path.Combine(profilePath, profile);
-		if (Directory.Exists(path))
+		string profileFolder = Path.Combine(profilePath, profile);
+		if (Directory.Exists(profileFolder))
 		{
-			string text2 = Path.Combine(path, "PlayerProfile.ppsav");
-			if (File.Exists(text2))
+			string profileFilePath = Path.Combine(profileFolder, "PlayerProfile.ppsav");
+			if (File.Exists(profileFilePath))
 			{
-				string text3 = this.CutToRelative(text2);
-				hashSet.Add(text3.ToLower());
-				Debug.Log("Profile file " + text3);
-				string path2 = Path.Combine(path, "Save");
-				if (Directory.Exists(path2))
+				string relativeName = this.CutToRelative(profileFilePath);
+				localFileNames.Add(relativeName.ToLower());
+				Debug.Log("Profile file " + relativeName);
+				string saveRoot = Path.Combine(profileFolder, "Save");
+				if (Directory.Exists(saveRoot))
 				{
-					string[] directories = Directory.GetDirectories(path2);
-					foreach (string text4 in directories)
+					string[] directories = Directory.GetDirectories(saveRoot);
+					foreach (string saveDirectory in directories)
 					{
-						string text5 = Path.Combine(path2, text4);
-						string[] files = Directory.GetFiles(text5);
+						string saveFolder = Path.Combine(saveRoot, saveDirectory);
+						string[] files = Directory.GetFiles(saveFolder);
 						if (files != null)
 						{
 							if (files.Length != 0)
 							{
 								foreach (string file in files)
 								{
-									string path3 = Path.Combine(text5, file);
-									text3 = this.CutToRelative(path3);
-									hashSet.Add(text3.ToLower());
+									string filePath = Path.Combine(saveFolder, file);
+									relativeName = this.CutToRelative(filePath);
+									localFileNames.Add(relativeName.ToLower());
 								}
 							}
 						}
@@ -171,28 +169,28 @@ public class SteamManager : MonoBehaviour
 				}
 			}
 		}
-		int num4 = 0;
-		HashSet<string>.Enumerator enumerator = new HashSet<string>(this.GetCloudFileNames()).GetEnumerator();
-		while (enumerator.MoveNext())
+		int filesRemoved = 0;
+		HashSet<string>.Enumerator cloudNameEnumerator = new HashSet<string>(this.GetCloudFileNames()).GetEnumerator();
+		while (cloudNameEnumerator.MoveNext())
 		{
-			string text6 = enumerator.Current;
+			string cloudFileName = cloudNameEnumerator.Current;
 			// Prefix match on the profile folder name followed by its separator, so only files of
 			// this profile match.
-			if (text6.StartsWith(profile + "/"))
+			if (cloudFileName.StartsWith(profile + "/"))
 			{
-				if (!hashSet.Contains(text6))
+				if (!localFileNames.Contains(cloudFileName))
 				{
-					num4++;
-					SteamRemoteStorage.FileDelete(text6);
-					this.cloudFileNames.Remove(text6);
+					filesRemoved++;
+					SteamRemoteStorage.FileDelete(cloudFileName);
+					this.cloudFileNames.Remove(cloudFileName);
 				}
 			}
 		}
-		Debug.Log("Files removed count: " + num4);
-		int num5 = 0;
-		string profilePath2 = SaveManager.GetProfilePath(true);
-		string text7 = null;
-		int num6 = 0;
+		Debug.Log("Files removed count: " + filesRemoved);
+		int filesSaved = 0;
+		string profilesPath = SaveManager.GetProfilePath(true);
+		string localFilePath = null;
+		int errorCount = 0;
 		long fileTimeUtc = DateTime.Now.ToFileTimeUtc();
 		byte[] bytes = BitConverter.GetBytes(fileTimeUtc);
 		// The hash is sent before the files. SendFileToCloud_2 sets lastResult to Failed when the
@@ -201,70 +199,70 @@ public class SteamManager : MonoBehaviour
 		if (this.lastResult == SteamManager.LastResult.Failed)
 		{
 			Debug.LogWarning("Writing file cloud.hsh failed ");
-			num6++;
+			errorCount++;
 		}
 		else
 		{
 			try
 			{
-				text7 = Path.Combine(profilePath2, "cloud.hsh");
-				File.WriteAllBytes(text7, bytes);
+				localFilePath = Path.Combine(profilesPath, "cloud.hsh");
+				File.WriteAllBytes(localFilePath, bytes);
 			}
 			catch (Exception)
 			{
-				Debug.Log("Saving " + text7 + " to drive failed");
+				Debug.Log("Saving " + localFilePath + " to drive failed");
 			}
 		}
 		DateTime utcNow = DateTime.UtcNow;
-		double realtimeSinceStartup = (double)Time.realtimeSinceStartup;
-		foreach (string text8 in hashSet)
+		double realtimeSinceStartup = Time.realtimeSinceStartup;
+		foreach (string localFileName in localFileNames)
 		{
-			text7 = Path.Combine(profilePath2, text8);
-			byte[] array2 = null;
+			localFilePath = Path.Combine(profilesPath, localFileName);
+			byte[] fileData = null;
 			try
 			{
-				DateTime lastWriteTimeUtc = File.GetLastWriteTimeUtc(text7);
-				TimeSpan timeSpan = utcNow.Subtract(lastWriteTimeUtc);
-				double totalSeconds = timeSpan.TotalSeconds;
+				DateTime lastWriteTimeUtc = File.GetLastWriteTimeUtc(localFilePath);
+				TimeSpan sinceLastWrite = utcNow.Subtract(lastWriteTimeUtc);
+				double secondsSinceWrite = sinceLastWrite.TotalSeconds;
 				// A file is uploaded only if it was written after the game started and its write
 				// time differs from the last one submitted. For example, if the game started 600 s
 				// ago, a file written 700 s ago is skipped.
-				if (totalSeconds < realtimeSinceStartup && this.ManagedChangeFileRequiresSubmit(text7, lastWriteTimeUtc))
+				if (secondsSinceWrite < realtimeSinceStartup && this.ManagedChangeFileRequiresSubmit(localFilePath, lastWriteTimeUtc))
 				{
 					// The marker is stored before the read and upload, so a failed read still
 					// counts as submitted until the file changes again.
-					this.lastSubmitMarker[text7] = lastWriteTimeUtc;
-					Debug.LogWarning("Make save of file " + text7);
+					this.lastSubmitMarker[localFilePath] = lastWriteTimeUtc;
+					Debug.LogWarning("Make save of file " + localFilePath);
 				}
 				else
 				{
-					Debug.LogWarning("Skip save of file " + text7);
+					Debug.LogWarning("Skip save of file " + localFilePath);
 					continue;
 				}
-				array2 = File.ReadAllBytes(text7);
+				fileData = File.ReadAllBytes(localFilePath);
 			}
 			catch (Exception ex)
 			{
 				Debug.LogWarning(ex);
 			}
-			if (array2 != null)
+			if (fileData != null)
 			{
-				if (array2.Length > 0)
+				if (fileData.Length > 0)
 				{
-					this.SendFileToCloud_2(text8, array2);
+					this.SendFileToCloud_2(localFileName, fileData);
 					if (this.lastResult == SteamManager.LastResult.Failed)
 					{
-						Debug.LogWarning("Writing file " + text8 + " failed ");
-						num6++;
+						Debug.LogWarning("Writing file " + localFileName + " failed ");
+						errorCount++;
 					}
 					else
 					{
-						num5++;
+						filesSaved++;
 					}
 				}
 			}
 		}
-		Debug.Log("Files saved to cloud: " + num5 + " files and had error count: " + num6);
+		Debug.Log("Files saved to cloud: " + filesSaved + " files and had error count: " + errorCount);
 	}
 
 	private bool ManagedChangeFileRequiresSubmit(string name, DateTime lastChangedUTC)
@@ -276,8 +274,7 @@ public class SteamManager : MonoBehaviour
 	{
 		bytes = null;
 		string profilePath = SaveManager.GetProfilePath(true);
-		string path = null;
-		path = Path.Combine(profilePath, file);
+		string path = Path.Combine(profilePath, file);
 		try
 		{
 			bytes = File.ReadAllBytes(path);
