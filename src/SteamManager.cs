@@ -374,52 +374,50 @@ public class SteamManager : MonoBehaviour
 			this.cloudFileNames = new HashSet<string>();
 			if (filesInCloud > 0)
 			{
-				int num = 0;
-				int num2 = filesInCloud - 1;
-				for (int i = num; i <= num2; i++)
+				for (int i = 0; i < filesInCloud; i++)
 				{
-					int num3 = 0;
-					string text = SteamRemoteStorage.GetFileNameAndSize(i, out num3).ToLower();
-					if (text != "cloud.hsh")
+					int fileSize = 0;
+					string cloudFileName = SteamRemoteStorage.GetFileNameAndSize(i, out fileSize).ToLower();
+					if (cloudFileName != "cloud.hsh")
 					{
-						this.cloudFileNames.Add(text);
+						this.cloudFileNames.Add(cloudFileName);
 					}
 				}
 			}
 		}
 		string profilesPath = SaveManager.GetProfilePath(true);
 		string[] directories = Directory.GetDirectories(profilesPath);
-		foreach (string text2 in directories)
+		foreach (string profileDirectory in directories)
 		{
-			string text3 = Path.Combine(profilesPath, text2.ToString());
-			if (!Directory.Exists(text3))
+			string profileFolder = Path.Combine(profilesPath, profileDirectory.ToString());
+			if (!Directory.Exists(profileFolder))
 			{
-				Debug.LogWarning("No root profile path :" + text3 + " available during load");
+				Debug.LogWarning("No root profile path :" + profileFolder + " available during load");
 			}
-			string text4 = Path.Combine(text3, "PlayerProfile.ppsav");
-			if (File.Exists(text4))
+			string profileFilePath = Path.Combine(profileFolder, "PlayerProfile.ppsav");
+			if (File.Exists(profileFilePath))
 			{
-				string text5 = this.CutToRelative(text4);
-				string text6 = text5.ToLower();
-				gameFiles[text6] = 0L;
-				string path2 = Path.Combine(text3, "Save");
-				if (Directory.Exists(path2))
+				string relativeName = this.CutToRelative(profileFilePath);
+				string gameFileName = relativeName.ToLower();
+				gameFiles[gameFileName] = 0L;
+				string saveRoot = Path.Combine(profileFolder, "Save");
+				if (Directory.Exists(saveRoot))
 				{
-					string[] directories2 = Directory.GetDirectories(path2);
-					foreach (string text7 in directories2)
+					string[] saveDirectories = Directory.GetDirectories(saveRoot);
+					foreach (string saveDirectory in saveDirectories)
 					{
-						string text8 = Path.Combine(path2, text7);
-						string[] files = Directory.GetFiles(text8);
+						string saveFolder = Path.Combine(saveRoot, saveDirectory);
+						string[] files = Directory.GetFiles(saveFolder);
 						if (files != null)
 						{
 							if (files.Length != 0)
 							{
 								foreach (string file in files)
 								{
-									string path3 = Path.Combine(text8, file);
-									text5 = this.CutToRelative(path3);
-									text6 = text5.ToLower();
-									gameFiles[text6] = 0L;
+									string filePath = Path.Combine(saveFolder, file);
+									relativeName = this.CutToRelative(filePath);
+									gameFileName = relativeName.ToLower();
+									gameFiles[gameFileName] = 0L;
 								}
 							}
 						}
@@ -432,23 +430,23 @@ public class SteamManager : MonoBehaviour
 		// do not trigger the prompt.
 		this.filePreservation = Mode.KeepLocalVersion;
 		Dictionary<string, byte[]> cloudContent = new Dictionary<string, byte[]>();
-		foreach (string text9 in this.GetCloudFileNames())
+		foreach (string cloudFileName in this.GetCloudFileNames())
 		{
-			if (!text9.Equals("cloud.hsh"))
+			if (!cloudFileName.Equals("cloud.hsh"))
 			{
-				Debug.Log("Load file " + text9 + " from cloud ");
-				uint size2 = (uint)SteamRemoteStorage.GetFileSize(text9);
+				Debug.Log("Load file " + cloudFileName + " from cloud ");
+				uint fileSize = (uint)SteamRemoteStorage.GetFileSize(cloudFileName);
 				// A zero-length cloud file is deleted instead of read, so an empty upload never
 				// overwrites a local file.
-				if (size2 == 0U)
+				if (fileSize == 0U)
 				{
-					SteamRemoteStorage.FileDelete(text9);
+					SteamRemoteStorage.FileDelete(cloudFileName);
 				}
 				else
 				{
-					byte[] data2 = new byte[size2];
-					cloudContent[text9] = data2;
-					yield return this.GetFileFromCloud(text9, data2);
+					byte[] cloudData = new byte[fileSize];
+					cloudContent[cloudFileName] = cloudData;
+					yield return this.GetFileFromCloud(cloudFileName, cloudData);
 				}
 			}
 		}
@@ -457,11 +455,11 @@ public class SteamManager : MonoBehaviour
 		{
 			if (!file.Key.Equals("cloud.hsh"))
 			{
-				byte[] array2 = null;
-				this.ReadLocalFile(file.Key, out array2);
-				if (array2 != null)
+				byte[] localData = null;
+				this.ReadLocalFile(file.Key, out localData);
+				if (localData != null)
 				{
-					localContent[file.Key] = array2;
+					localContent[file.Key] = localData;
 				}
 			}
 		}
@@ -469,9 +467,9 @@ public class SteamManager : MonoBehaviour
 		{
 			if (localContent.ContainsKey(cloudKeyValue.Key))
 			{
-				byte[] array3 = cloudKeyValue.Value;
-				byte[] array4 = localContent[cloudKeyValue.Key];
-				if (!array3.SequenceEqual(array4))
+				byte[] cloudData = cloudKeyValue.Value;
+				byte[] localData = localContent[cloudKeyValue.Key];
+				if (!cloudData.SequenceEqual(localData))
 				{
 					this.filePreservation = Mode.NotDecided;
 					break;
@@ -495,7 +493,7 @@ public class SteamManager : MonoBehaviour
 			}
 		}
 		int filesLoaded = 0;
-		foreach (KeyValuePair<string, byte[]> cloudKeyValue2 in cloudContent)
+		foreach (KeyValuePair<string, byte[]> cloudKeyValue in cloudContent)
 		{
 			if (this.errorDuringMerge)
 			{
@@ -503,10 +501,10 @@ public class SteamManager : MonoBehaviour
 			}
 			// Cloud files missing locally are always written, whichever side was chosen. When
 			// cloud wins, every cloud file is written over its local copy.
-			if (this.filePreservation == Mode.KeepCloudVersion || !gameFiles.ContainsKey(cloudKeyValue2.Key))
+			if (this.filePreservation == Mode.KeepCloudVersion || !gameFiles.ContainsKey(cloudKeyValue.Key))
 			{
-				Debug.Log("Save to game " + cloudKeyValue2.Key + " from cloud ");
-				this.AddFile(cloudKeyValue2.Key, cloudContent[cloudKeyValue2.Key]);
+				Debug.Log("Save to game " + cloudKeyValue.Key + " from cloud ");
+				this.AddFile(cloudKeyValue.Key, cloudContent[cloudKeyValue.Key]);
 				Debug.Log("Save complete ");
 				filesLoaded++;
 			}
