@@ -548,15 +548,15 @@ public class SteamManager : MonoBehaviour
 		{
 			return path;
 		}
-		string text = "Profiles";
-		int num = path.IndexOf(text);
-		string text2 = path;
-		if (num > -1)
+		string profilesFolder = "Profiles";
+		int profilesIndex = path.IndexOf(profilesFolder);
+		string relativePath = path;
+		if (profilesIndex > -1)
 		{
-			text2 = path.Substring(num + text.Length + 1);
+			relativePath = path.Substring(profilesIndex + profilesFolder.Length + 1);
 		}
-		text2 = text2.Replace("\\", "/");
-		return text2;
+		relativePath = relativePath.Replace("\\", "/");
+		return relativePath;
 	}
 
 	/// <summary>
@@ -568,23 +568,21 @@ public class SteamManager : MonoBehaviour
 		try
 		{
 			string profilePath = SaveManager.GetProfilePath(true);
-			string[] array = name.Split(new char[]
+			string[] nameParts = name.Split(new char[]
 			{
 				'/'
 			});
-			string text = profilePath;
-			int num = 0;
-			int num2 = array.Length - 2;
-			for (int i = num; i <= num2; i++)
+			string path = profilePath;
+			for (int i = 0; i < nameParts.Length - 1; i++)
 			{
-				text = Path.Combine(text, array[i]);
-				if (!Directory.Exists(text))
+				path = Path.Combine(path, nameParts[i]);
+				if (!Directory.Exists(path))
 				{
-					Directory.CreateDirectory(text);
+					Directory.CreateDirectory(path);
 				}
 			}
-			text = Path.Combine(text, array[array.Length - 1]);
-			using (Stream stream = File.Open(text, FileMode.Create))
+			path = Path.Combine(path, nameParts[nameParts.Length - 1]);
+			using (Stream stream = File.Open(path, FileMode.Create))
 			{
 				stream.Write(data, 0, data.Length);
 			}
@@ -604,19 +602,19 @@ public class SteamManager : MonoBehaviour
 	private void SendFileToCloud_2(string name, byte[] data)
 	{
 		this.lastResult = SteamManager.LastResult.None;
-		UGCFileWriteStreamHandle_t ugcfileWriteStreamHandle_t = SteamRemoteStorage.FileWriteStreamOpen(name);
-		if (ugcfileWriteStreamHandle_t == UGCFileWriteStreamHandle_t.Invalid)
+		UGCFileWriteStreamHandle_t streamHandle = SteamRemoteStorage.FileWriteStreamOpen(name);
+		if (streamHandle == UGCFileWriteStreamHandle_t.Invalid)
 		{
 			this.lastResult = SteamManager.LastResult.Failed;
 			return;
 		}
-		if (!SteamRemoteStorage.FileWriteStreamWriteChunk(ugcfileWriteStreamHandle_t, data, data.Length))
+		if (!SteamRemoteStorage.FileWriteStreamWriteChunk(streamHandle, data, data.Length))
 		{
-			SteamRemoteStorage.FileWriteStreamCancel(ugcfileWriteStreamHandle_t);
+			SteamRemoteStorage.FileWriteStreamCancel(streamHandle);
 			this.lastResult = SteamManager.LastResult.Failed;
 			return;
 		}
-		if (!SteamRemoteStorage.FileWriteStreamClose(ugcfileWriteStreamHandle_t))
+		if (!SteamRemoteStorage.FileWriteStreamClose(streamHandle))
 		{
 			this.lastResult = SteamManager.LastResult.Failed;
 			return;
@@ -631,9 +629,9 @@ public class SteamManager : MonoBehaviour
 	{
 		this.lastResult = SteamManager.LastResult.None;
 		bool errorIO;
-		SteamAPICall_t m_SteamAPICall = SteamRemoteStorage.FileWriteAsync(name, data, (uint)data.Length);
-		Debug.Log("Cloud writing call: " + m_SteamAPICall.ToString());
-		while (!SteamUtils.IsAPICallCompleted(m_SteamAPICall, out errorIO))
+		SteamAPICall_t apiCall = SteamRemoteStorage.FileWriteAsync(name, data, (uint)data.Length);
+		Debug.Log("Cloud writing call: " + apiCall.ToString());
+		while (!SteamUtils.IsAPICallCompleted(apiCall, out errorIO))
 		{
 			yield return null;
 		}
@@ -657,10 +655,10 @@ public class SteamManager : MonoBehaviour
 	{
 		this.lastResult = SteamManager.LastResult.None;
 		uint size = (uint)data.Length;
-		SteamAPICall_t m_SteamAPICall = SteamRemoteStorage.FileReadAsync(name, 0U, size);
-		Debug.Log("Cloud reading call: " + m_SteamAPICall.ToString());
+		SteamAPICall_t apiCall = SteamRemoteStorage.FileReadAsync(name, 0U, size);
+		Debug.Log("Cloud reading call: " + apiCall.ToString());
 		bool errorIO;
-		while (!SteamUtils.IsAPICallCompleted(m_SteamAPICall, out errorIO))
+		while (!SteamUtils.IsAPICallCompleted(apiCall, out errorIO))
 		{
 			yield return null;
 		}
@@ -671,7 +669,7 @@ public class SteamManager : MonoBehaviour
 		}
 		else
 		{
-			SteamRemoteStorage.FileReadAsyncComplete(m_SteamAPICall, data, size);
+			SteamRemoteStorage.FileReadAsyncComplete(apiCall, data, size);
 		}
 		yield break;
 	}
@@ -687,12 +685,12 @@ public class SteamManager : MonoBehaviour
 		{
 			return;
 		}
-		foreach (int num in unlockedAchievements)
+		foreach (int achievementId in unlockedAchievements)
 		{
-			AchievementsManager.Achievement achievement = (AchievementsManager.Achievement)num;
-			bool flag;
-			SteamUserStats.GetAchievement(achievement.ToString(), out flag);
-			if (!flag)
+			AchievementsManager.Achievement achievement = (AchievementsManager.Achievement)achievementId;
+			bool achieved;
+			SteamUserStats.GetAchievement(achievement.ToString(), out achieved);
+			if (!achieved)
 			{
 				SteamUserStats.SetAchievement(achievement.ToString());
 			}
@@ -707,12 +705,12 @@ public class SteamManager : MonoBehaviour
 			return;
 		}
 		// Clears achievement ids 0 to 27 and resets the selected profile's list to match.
-		for (int i = 0; i < 28; i++)
+		for (int i = 0; i < (int)AchievementsManager.Achievement.MAX; i++)
 		{
 			AchievementsManager.Achievement achievement = (AchievementsManager.Achievement)i;
-			bool flag;
-			SteamUserStats.GetAchievement(achievement.ToString(), out flag);
-			if (flag)
+			bool achieved;
+			SteamUserStats.GetAchievement(achievement.ToString(), out achieved);
+			if (achieved)
 			{
 				SteamUserStats.ClearAchievement(achievement.ToString());
 			}
