@@ -84,13 +84,7 @@ namespace Thea2.Common
                 List<DataCell> dc = b.GetBiomeLand();
                 // The cells are shuffled at random, so the Find calls below pick a
                 // different matching cell from game to game.
-                for (int j = dc.Count - 1; j > 0; --j)
-                {
-                    int k = UnityEngine.Random.Range(0, j + 1);
-                    DataCell tmp = dc[j];
-                    dc[j] = dc[k];
-                    dc[k] = tmp;
-                }
+                dc.Shuffle();
                 for (int i = 0; i < (int)ResearchArtifactsTerrain.TerrainArtifacts.MAX; ++i)
                 {
                     ResearchArtifactsTerrain.TerrainArtifacts at = (ResearchArtifactsTerrain.TerrainArtifacts)i;
