@@ -27,6 +27,11 @@ namespace Thea2.Common
                 foreach (Multitype<int, int, string, string> c in levelupData)
                 {
                     Server.Character ch = EntityManager.Get<Server.Character>(c.t0, true);
+                    // Only the sender's own characters with the experience of their level go up,
+                    // by the boost the level-up screen offers (2 or 1).
+                    if (ch == null || ch.GetGroup() == null || ch.GetGroup().ownerID != source.sender ||
+                        ch.Xp < GameplayUtils.XPRequiredForNextLevel(ch.level) || c.t1 < 1 || c.t1 > 2)
+                        continue;
 
                     if (!string.IsNullOrEmpty(c.t2))
                     {
