@@ -344,6 +344,10 @@ namespace Thea2.Common
 
         public override void Activate(NONetworkOrder source)
         {
+            // A player cleans up only his own groups.
+            if (ownerID != source.sender)
+                return;
+
             var groups = GameInstance.Get().GetPlayerExpeditions().FindAll(o => o.ownerID == ownerID);
             foreach (var group in groups)
             {
