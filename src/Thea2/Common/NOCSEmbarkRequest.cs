@@ -24,7 +24,9 @@ namespace Thea2.Common
             
             Group g = EntityManager.Get<Group>(group, true);
 
-            if (g == null)
+            // Only the owner embarks his group, and only onto a cell beside it, where the client
+            // marks embarking.
+            if (g == null || g.ownerID != source.sender || HexCoordinates.HexDistance(g.position, position) != 1)
                 return;
 
             if (World.IsLand(g.position) != World.IsLand(position))
