@@ -388,8 +388,9 @@ public class MultiplayerTests
         return string.Join(",", new[] { slot.playing, slot.turnFinished, slot.inEvent, slot.inChallenge }.Where(o => o.activeSelf).Select(o => o.name));
     }
 
-    // Joining, through the (local) Photon relay: a room name nobody hosts is refused with the
-    // game's warning, and its OK leads back to the main menu.
+    // Joining, through the (local) Photon relay at the address and port typed for a self-hosted
+    // server: a room name nobody hosts is refused with the game's warning, and its OK leads back
+    // to the main menu.
     [Fact]
     public void JoiningARoomThatDoesNotExistIsRefused()
     {
@@ -398,10 +399,12 @@ public class MultiplayerTests
         {
             LeavePhoton();
             IPunTransport transport = PhotonNetwork.Transport;
-            PhotonNetwork.Transport = new RelayTransport { StandInPort = relay.Port };
+            PhotonNetwork.Transport = new RelayTransport();
             Fsm fsm = null;
             try
             {
+                PlayerPrefs.SetInt("HostType", 1); // the Join screen's self-hosted server
+                PlayerPrefs.SetString("IPJoin", "127.0.0.1:" + relay.Port);
                 new GameObject("SaveManager").AddComponent<SaveManager>();
                 new GameObject("PhotonManager").AddComponent<PhotonManager>();
                 UIWithPopup();

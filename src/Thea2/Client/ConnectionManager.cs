@@ -112,10 +112,12 @@ public class ConnectionManager : MonoBehaviour {
             string address = PlayerPrefs.GetString("IPJoin");
             int port = settings.port;
             if(address.Contains(":")) {
-                // "::"[0] is the char ':', so a "host:port" string keeps only the host; the port
-                // always comes from the settings.
+                // "::"[0] is the char ':', so a "host:port" string gives the host and the port; a
+                // port that is not a number leaves the one from the settings.
                 string[] split = address.Split("::" [0]);
                 address = split[0];
+                int typedPort;
+                if(int.TryParse(split[1], out typedPort)) port = typedPort;
             }
 
             PhotonNetwork.PhotonServerSettings.ServerAddress = address;
