@@ -166,6 +166,8 @@ public class MainMenuJobsTests
 
             settings.masterVolume.value = 40;
             Click(settings, settings.superSampling);
+            settings.vsync.Choose(settings.vsync.GetOptionLabels().IndexOf("Every second refresh"));
+            Assert.Equal(2, QualitySettings.vSyncCount);
             settings.vsync.Choose(settings.vsync.GetOptionLabels().IndexOf("Off"));
             Assert.Equal(0.4f, PlayerPrefs.GetFloat("MasterAudio"), 3);
             Assert.Equal(0, PlayerPrefs.GetInt("SuperSampling"));

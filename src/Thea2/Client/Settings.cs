@@ -17,13 +17,13 @@ namespace Thea2.Client {
     /// </summary>
     public class Settings : GameSMScreen {
         /// <summary>
-        /// The ordinal is used as QualitySettings.vSyncCount: OFF=0, VSYNC_2=2 frames per sync,
-        /// VSYNC_1=1. Reordering changes behaviour and stored values.
+        /// The value is used as QualitySettings.vSyncCount: OFF=0, VSYNC_2=2 frames per sync,
+        /// VSYNC_1=1. The dropdown lists them by value, so its index is the value too.
         /// </summary>
         private enum VSync {
             UI_OFF,
-            UI_VSYNC_2,
-            UI_VSYNC_1,
+            UI_VSYNC_2 = 2,
+            UI_VSYNC_1 = 1,
         }
         /// <summary>
         /// The value is the target frame rate itself; 0 is stored for off.
