@@ -75,9 +75,10 @@ namespace Thea2.Client
                 unlockInfo.text = Localization.Get(uInfo);
             }
 
-            // The recipe must exist and have at least two material rows, because it is used
-            // without a null check.
+            // A tech with no recipe shows no icon or materials; a recipe must have at least two
+            // material rows.
             var recipe = GetRecipe();
+            if (recipe == null) return;
             unlockIcon.texture = AssetManager.GetTexture(recipe);
             primaryMaterials.UpdateGrid(recipe.recipeBase.materialRows[0].materials);
             secondaryMaterials.UpdateGrid(recipe.recipeBase.materialRows[1].materials);

@@ -124,9 +124,13 @@ public class PopupUnlockItem: ScreenBase
 			unlockInfo.text = Localization.Get( uInfo );
 		}
 
-		// Assumes the item has at least one unlock or upgrade recipe; a null recipe would fail on
-		// the next line.
+		// An item with neither unlock nor upgrade recipes shows no recipe and no recipe switch.
 		var recipe = GetRecipe();
+		if ( recipe == null )
+		{
+			recipeSwitch.SetActive( false );
+			return;
+		}
 		recipeName.text = Localization.Get( recipe.recipeBase.descriptionInfo.name );
 		unlockIcon.texture = AssetManager.GetTexture( recipe );
 
