@@ -202,12 +202,14 @@ namespace Thea2.Server
         HashSet<EntityInstance> referencedInstances = new HashSet<EntityInstance>();
 
         // Cached reference lists
-        static System.Collections.Generic.Dictionary<List<EntityInstance>, AdvReferenceListCore> cachedCoreLists = new Dictionary<List<EntityInstance>, AdvReferenceListCore>();
+        static System.Collections.Generic.Dictionary<List<EntityInstance>, object> cachedCoreLists = new Dictionary<List<EntityInstance>, object>();
         /// <summary>
         /// Pools of lists shared by all cores. A null value marks a list as free, and a non-null
-        /// value is the core that owns it.
+        /// value is the poolOwner of the core that owns it. The pools hold that token, not the
+        /// core, so an unused core is still collected and its destructor frees its lists.
         /// </summary>
-        static System.Collections.Generic.Dictionary<List<int>, AdvReferenceListCore> cachedLists = new Dictionary<List<int>, AdvReferenceListCore>();
+        static System.Collections.Generic.Dictionary<List<int>, object> cachedLists = new Dictionary<List<int>, object>();
+        readonly object poolOwner = new object();
 
         // Constructor
         public AdvReferenceListCore()
@@ -230,7 +232,7 @@ namespace Thea2.Server
 
                 foreach (var key in new List<List<int>>(cachedLists.Keys))
                 {
-                    if (cachedLists[key] == this)
+                    if (cachedLists[key] == poolOwner)
                     {
                         key.Clear();
                         cachedLists[key] = null;
@@ -249,14 +251,14 @@ namespace Thea2.Server
                     if (itemsCore.Value == null)
                     {
                         listOfReferences = itemsCore.Key;
-                        cachedCoreLists[itemsCore.Key] = this;
+                        cachedCoreLists[itemsCore.Key] = poolOwner;
                         return;
                     }
                 }
                 // Create new list if there are no cached list
                 List<EntityInstance> evReferences64 = new List<EntityInstance>(64);
                 listOfReferences = evReferences64;
-                cachedCoreLists[evReferences64] = this;
+                cachedCoreLists[evReferences64] = poolOwner;
             }
         }
 
@@ -273,14 +275,14 @@ namespace Thea2.Server
                     {
                         // Returning right after claiming the list keeps the loop from going on over a
                         // changed dictionary.
-                        cachedLists[items.Key] = this;
+                        cachedLists[items.Key] = poolOwner;
                         return items.Key;
                     }
                 }
 
                 // No free list is left, so a new one with capacity 64 is registered to this core.
                 List<int> evIndexes64 = new List<int>(64);
-                cachedLists[evIndexes64] = this;
+                cachedLists[evIndexes64] = poolOwner;
                 return evIndexes64;
             }
         }
@@ -299,13 +301,13 @@ namespace Thea2.Server
             // To lighten memory load, check if there is a reference in the list
             bool referenceExists = referencedInstances.Contains(ei);
 
-            // When ei is already in the core, every slot holding it is reused and counts toward
-            // count. Example: ei at slots 1 and 4 with count 3 gives local 1, 4 and one new slot;
-            // count 1 gives 1, 4 and nothing new, since count drops to -1.
+            // When ei is already in the core, the slots holding it are reused, up to count.
+            // Example: ei at slots 1 and 4 with count 3 gives local 1, 4 and one new slot;
+            // count 1 gives 1 only.
             if (referenceExists)
             {
                 // scroll through existing EntityInstances and see where its located at in the core list
-                for (int i = 0; i < listOfReferences.Count; i++)
+                for (int i = 0; i < listOfReferences.Count && count > 0; i++)
                 {
                     if (listOfReferences[i] == ei)
                     {
