@@ -196,14 +196,16 @@ namespace Thea2.Common
 		}
 
 		/// <summary>
-		/// The argument is ignored. The result is the first entry of the sorted list.
+		/// Of the entry and its ancestors, the one with the fewest parents (a root), taken from
+		/// the end of the sorted list; null for an entry that is not in the database.
 		/// </summary>
 		public static T GetMostParentOf(T t)
 		{
 			Get();
 			List<T> sorted = GetParentSortedType();
-			if (sorted.Count > 0)
-				return sorted[0];
+			HashSet<T> line = GetParentsWithSelf( t );
+			if (line != null)
+				return sorted.FindLast( o => line.Contains( o ) );
 			return null;
 		}
 
